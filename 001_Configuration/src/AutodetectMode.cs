@@ -1,0 +1,11 @@
+namespace Configuration
+{
+    public enum AutoDetectMode
+    {
+        On,
+        AskMe,
+        Off,
+        OnPlaylistRule,
+        OnPlaylistNo
+    }
+}

@@ -1,0 +1,10 @@
+namespace Configuration
+{
+    public enum ChooseFormat
+    {
+        audio,
+        video,
+        None,
+        Playlist
+    }
+}

@@ -1,0 +1,9 @@
+namespace Configuration
+{
+    public enum Format
+    {
+        audio,
+        video,
+        None
+    }
+}

@@ -1,0 +1,13 @@
+namespace Configuration
+{
+    public enum License
+    {
+		Unknown,
+		NoConnection,
+        Trial,
+        TrialEnded,
+        License,
+        LicenseExpired,
+        NoConnectionToServer
+    }
+}

@@ -1,0 +1,8 @@
+namespace Configuration
+{
+    public enum LiveVideoMode
+    {
+        Current,
+        Begnining
+    }
+}

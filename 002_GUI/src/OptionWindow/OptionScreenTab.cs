@@ -1,0 +1,9 @@
+namespace GUI.OptionWindow
+{
+  public interface OptionScreenTab
+  {
+    bool SaveNeeded();
+
+    void SaveChanges();
+  }
+}
