@@ -109,7 +109,6 @@ namespace Configuration
         public bool Limited
         {
             get {
-                _License = License.License;
                 return _License == License.NoConnection;
             }
         }

@@ -3,6 +3,8 @@ namespace Configuration
     public enum LiveVideoMode
     {
         Current,
-        Begnining
+        Begnining,
+        Separated,
+        Together
     }
 }

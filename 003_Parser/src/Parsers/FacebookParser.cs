@@ -345,7 +345,7 @@ namespace Parser.Parsers
                         throw ex2;
                     }
                     Stream stream2 = response.GetResponseStream();
-                    Encoding encoding = this.GetEncoding();
+                    Encoding encoding = GetEncoding();
                     string text = new StreamReader(stream2, encoding).ReadToEnd();
                     response.Close();
                     videoLinks = GetVideoLinks(text, GetId(parseConfig.Url));
@@ -536,7 +536,7 @@ namespace Parser.Parsers
             }
             if (string.IsNullOrEmpty(title))
             {
-                title = DefaultParser.GetTitleFromMeta(pageContent);
+                title = DefaultParser.GetTitle(pageContent);
             }
             if (!string.IsNullOrEmpty(title) && title.EndsWith(" | Facebook"))
             {

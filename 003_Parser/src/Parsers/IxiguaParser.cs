@@ -94,7 +94,7 @@ namespace Parser.Parsers
                 string image = FindImage(parseConfig.PageContent);
 
                 int duration = FindDuration(parseConfig.PageContent);
-                string title = FixTitle(DefaultParser.FindTitle(parseConfig.PageContent));
+                string title = FixTitle(DefaultParser.GetTitle(parseConfig.PageContent));
 
                 return new VideoParseResult(null, payload, GetSource(), title, duration, image, "", AuthenticationManager.AuthenticationNeededReason.none, parseConfig.Url, "", "");
             }

@@ -51,9 +51,9 @@ namespace Parser.Parsers
 
         protected override ParseResult ParserContent(ParseConfig parseConfig)
         {
-            if (soundCloudParser.a() == null)
+            if (soundCloudParser.GetClientId() == null)
             {
-                if (!soundCloudParser.b(parseConfig.PageContent))
+                if (!soundCloudParser.FindClientId(parseConfig.PageContent))
                 {
                     return EmptyParseResult();
                 }
@@ -93,7 +93,7 @@ namespace Parser.Parsers
             {
                 list.AddRange(GetTracks(list2));
             }
-            string title = FixTitle(DefaultParser.a(parseConfig.PageContent));
+            string title = FixTitle(DefaultParser.GetTitle(parseConfig.PageContent));
             string image = FindStringBetween(parseConfig.PageContent, "og:image\" content=\"", "\"");
             if (string.IsNullOrEmpty(image) && list.Count > 0)
             {
@@ -105,7 +105,7 @@ namespace Parser.Parsers
         private List<PlaylistVideo> GetTracks(List<string> ids)
         {
             string value = string.Join(",", ids.Select((string id) => id.ToString()).ToArray());
-            string json = RetrieveURL($"https://api-v2.soundcloud.com/tracks?ids={HttpUtility.UrlEncode(value)}&client_id={soundCloudParser.a()}&%5Bobject%20Object%5D=&app_version=1584522397&app_locale=en");
+            string json = RetrieveURL($"https://api-v2.soundcloud.com/tracks?ids={HttpUtility.UrlEncode(value)}&client_id={soundCloudParser.GetClientId()}&%5Bobject%20Object%5D=&app_version=1584522397&app_locale=en");
             List<PlaylistVideo> list = new List<PlaylistVideo>();
             JContainer jContainer = JsonConvert.DeserializeObject(json) as JContainer;
             foreach (string item in ids)

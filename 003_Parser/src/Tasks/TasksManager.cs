@@ -627,7 +627,7 @@ namespace Parser.Tasks
 
                 if (UpdateHistoryTimes >= 2)
                 {
-                    GlobalConfiguration.Instance.License = License.TrialExpired;
+                    GlobalConfiguration.Instance.License = License.TrialEnded;
                     ConfigurationManager.Instance.DefaultBB = true;
                     ConfigurationManager.Instance.Save();
                     

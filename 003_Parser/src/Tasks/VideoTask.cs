@@ -133,21 +133,21 @@ namespace Parser.Tasks
         {
             switch (videoQuality)
             {
-                case VideoQuality._144:
+                case VideoQuality.Q144:
                     return 144;
-                case VideoQuality._240:
+                case VideoQuality.Q240:
                     return 240;
-                case VideoQuality._360:
+                case VideoQuality.Q360:
                     return 360;
-                case VideoQuality._480:
+                case VideoQuality.Q480:
                     return 480;
-                case VideoQuality._720:
+                case VideoQuality.Q720:
                     return 720;
-                case VideoQuality._1080:
+                case VideoQuality.Q1080:
                     return 1080;
-                case VideoQuality._1440:
+                case VideoQuality.Q1440:
                     return 1440;
-                case VideoQuality._4K:
+                case VideoQuality.Q4K:
                     return 2160;
                 default:
                     return 4320;

@@ -539,7 +539,7 @@ namespace Parser.Parsers.YouTubeParser
 
 		private string RetrieveAuthorHomePage(string htmlContent, string url, string artist)
 		{
-			if (new Facebook(base.Authenticator, this).IsUrlSupported(url))
+			if (new FacebookParser(base.Authenticator).IsUrlSupported(url))
 			{
 				return url;
 			}
@@ -902,7 +902,7 @@ namespace Parser.Parsers.YouTubeParser
 				if (match.Success)
 				{
 					List<VideoLink> list2 = new List<VideoLink>();
-					if (ConfigurationManager.Instance.LiveVideoMode == LiveVideoMode.SoundAndVideo)
+					if (ConfigurationManager.Instance.LiveVideoMode == LiveVideoMode.Separated)
 					{
 						list2 = this.GetMediaLinks(playerResponse, new List<int>(), true, out is_vevo);
 					}
@@ -1250,7 +1250,7 @@ namespace Parser.Parsers.YouTubeParser
 
 		private bool NeedToFilterDashMedia(TaskConfig taskConfig)
 		{
-			return taskConfig is VideoTaskConfig && VideoTask.GetVideoQualityAsInt(((VideoTaskConfig)taskConfig).VideoQuality) > 720;
+			return taskConfig is VideoTaskConfig && VideoTask.CalculateVideoQuality(((VideoTaskConfig)taskConfig).VideoQuality) > 720;
 		}
 
 		private List<VideoLink> CreateVideoLinks(JArray streamInfoArray, string ytPlayerConfig, string htmlContent, ref bool enforceHTML5)

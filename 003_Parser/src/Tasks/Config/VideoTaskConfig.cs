@@ -23,11 +23,11 @@ namespace Parser.Tasks.Config
 
         public override string QualityToString()
         {
-            if (videoQuality == VideoQuality._4K)
+            if (videoQuality == VideoQuality.Q4K)
             {
                 return "4K";
             }
-            if (videoQuality == VideoQuality._8K)
+            if (videoQuality == VideoQuality.Q8K)
             {
                 return "8K";
             }

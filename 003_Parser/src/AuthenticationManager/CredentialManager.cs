@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using Configuration;
+
+namespace AuthenticationManager
+{
+    /// <summary>
+    /// User names and passwords per source, kept in credentials.xml in the program's data folder.
+    /// </summary>
+    public class CredentialManager
+    {
+        private static readonly CredentialManager instance = new CredentialManager();
+        private static object syncRoot = new object();
+
+        private string m_Path = Path.Combine(ConfigurationManager.DataFolder, "credentials.xml");
+
+        public static CredentialManager Instance
+        {
+            get { return instance; }
+        }
+
+        private XmlDocument Load()
+        {
+            XmlDocument doc = new XmlDocument();
+            if (File.Exists(m_Path))
+            {
+                doc.Load(m_Path);
+            }
+            else
+            {
+                doc.AppendChild(doc.CreateElement("Credentials"));
+            }
+            return doc;
+        }
+
+        private XmlElement Find(XmlDocument doc, string source)
+        {
+            foreach (XmlElement element in doc.DocumentElement.ChildNodes)
+            {
+                if (element.GetAttribute("Source") == source)
+                {
+                    return element;
+                }
+            }
+            return null;
+        }
+
+        public KeyValuePair<string, string> GetCredentioal(string source)
+        {
+            lock (syncRoot)
+            {
+                XmlElement element = Find(Load(), source);
+                if (element == null)
+                {
+                    return new KeyValuePair<string, string>("", "");
+                }
+                return new KeyValuePair<string, string>(element.GetAttribute("UserName"), element.GetAttribute("Password"));
+            }
+        }
+
+        public void AddCredentioal(string userName, string password, string source)
+        {
+            lock (syncRoot)
+            {
+                XmlDocument doc = Load();
+                XmlElement element = Find(doc, source);
+                if (element == null)
+                {
+                    element = doc.CreateElement("Credential");
+                    element.SetAttribute("Source", source);
+                    doc.DocumentElement.AppendChild(element);
+                }
+                element.SetAttribute("UserName", userName);
+                element.SetAttribute("Password", password);
+                Directory.CreateDirectory(Path.GetDirectoryName(m_Path));
+                doc.Save(m_Path);
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Parser.Tasks
+{
+    public enum ProgressState
+    {
+        None,
+        Starting,
+        Processing,
+        Converting,
+        Complete,
+        Error
+    }
+}

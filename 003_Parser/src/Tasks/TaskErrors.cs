@@ -1,0 +1,13 @@
+namespace Parser.Tasks
+{
+    public enum TaskErrors
+    {
+        None,
+        ParseFailed,
+        NoLinkFound,
+        DownloadFailed,
+        ConversionFailed,
+        Private,
+        NoGoogleAccess
+    }
+}

@@ -1,0 +1,12 @@
+namespace Parser.Tasks
+{
+    public enum TaskStatus
+    {
+        Waiting,
+        Downloading,
+        Converting,
+        Complete,
+        Failed,
+        Deleted
+    }
+}
