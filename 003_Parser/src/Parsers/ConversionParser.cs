@@ -19,7 +19,7 @@ namespace Parser.Parsers
             var videoLinks = new List<VideoLink>();
             videoLinks.Add(new VideoLink("file:" + parseConfig.Url, new FormatInfo(parseConfig.Url.Substring(parseConfig.Url.LastIndexOf('.') + 1).ToLower(), 480, 256)));
 
-            var title = parseConfig.Url.Substring(parseConfig.Url.LastIndexOf('\\') + 1);
+            var title = parseConfig.Url.Substring(parseConfig.Url.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
             title = title.Substring(0, title.LastIndexOf('.'));
             return new VideoParseResult(null, videoLinks, GetSource(), title, 0, "", "", AuthenticationNeededReason.NotNeeded, parseConfig.Url, "", "");
         }

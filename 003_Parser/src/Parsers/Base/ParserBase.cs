@@ -130,6 +130,10 @@ namespace Parser.Parsers.Base
             {
                 req.CookieContainer = m_Authenticator.GetCookieContainer();
             }
+            else
+            {
+                req.CookieContainer = new CookieContainer();
+            }
         }
 
         public virtual ParseResult HandleParseException(Exception e, string url, string lastUrl)
