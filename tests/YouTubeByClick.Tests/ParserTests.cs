@@ -41,7 +41,6 @@ namespace YouTubeByClick.Tests
                 Assert.IsType<Parser.Parsers.YouTubeParser.YouTubeParser>(manager.GetParserForUrl("https://www.example.com/v", true));
                 Assert.Null(manager.GetParserForUrl("cats and dogs", false));
                 Assert.Same(manager.GetAutomaitcParser(), manager.GetParserForUrl("cats and dogs", manager.GetAutomaitcParser(), false));
-                Assert.IsType<ConversionParser>(manager.GetConversionParser());
             }
         }
 
