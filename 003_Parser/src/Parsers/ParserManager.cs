@@ -104,7 +104,7 @@ namespace Parser.Parsers
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url.StartsWith("http") ? url : "http://" + url);
                 req.UserAgent = AuthenticatorBase.GetDefaultUserAgent();
-                req.Timeout = 5000;
+                req.Timeout = 15000;
                 using (HttpWebResponse response = (HttpWebResponse)req.GetResponse())
                 using (StreamReader reader = new StreamReader(response.GetResponseStream(), ParserBase.GetEncoding()))
                 {
