@@ -35,7 +35,7 @@ namespace GUI.OptionWindow
         {
             this.InitializeComponent();
             LanguageManager.Instance.SetLanguage(this.Resources);
-            this.textBlock22.Text = this.FindResource("Minimize_button_minimizes_YouTube_by_Click_to_tray").ToString().Replace("YouTube By Click", MainWindow.Appname);
+            this.textBlock22.Text = this.FindResource("Minimize_button_minimizes_YouTube_by_Click_to_tray").ToString().Replace("YouTube By Click", MainWindow.AppName);
 
             this.checkBox1.IsChecked = ConfigurationManager.Instance.DownloadStartedBalloon;
             this.checkBox2.IsChecked = ConfigurationManager.Instance.DownloadFinishedBalloon;

@@ -96,7 +96,7 @@ namespace GUI.OptionWindow
             }
             ConfigurationManager.Instance.Save();
 
-            ProxyUtils.UpdateProxy();
+            ProxyUtils.SetProxy();
         }
 
         #endregion
