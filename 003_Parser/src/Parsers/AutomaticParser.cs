@@ -4,6 +4,9 @@ using Parser.Parsers.Base;
 
 namespace Parser.Parsers
 {
+    /// <summary>
+    /// Download by name: searches YouTube for the name and parses the first video found.
+    /// </summary>
     public class AutomaticParser : ParserBase
     {
         private YouTubeSearchResultParser m_SearchParser;
@@ -27,12 +30,25 @@ namespace Parser.Parsers
 
         public override string GetSource()
         {
-            throw new NotImplementedException();
+            return m_YouTubeParser.GetSource();
         }
 
         public override ParseResult EmptyParseResult()
         {
-            throw new NotImplementedException();
+            return m_YouTubeParser.EmptyParseResult();
+        }
+
+        /// <summary>
+        /// parseConfig.Url is the name to search for.
+        /// </summary>
+        public override ParseResult ParseUrl(ParseConfig parseConfig)
+        {
+            PlaylistParserResult found = m_SearchParser.ParseUrl(new ParseConfig(parseConfig.Url, parseConfig.Config, parseConfig.Depth)) as PlaylistParserResult;
+            if (found == null || found.Videos.Count == 0)
+            {
+                return new VideoParseResult(null, null, GetSource(), "", 0, "", "", AuthenticationNeededReason.VideoNotFound, parseConfig.Url, "", "");
+            }
+            return m_YouTubeParser.ParseUrl(new ParseConfig(found.Videos[0].VideoUrl, parseConfig.Config, parseConfig.Depth + 1));
         }
     }
 }

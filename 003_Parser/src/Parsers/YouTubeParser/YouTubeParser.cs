@@ -1866,6 +1866,11 @@ namespace Parser.Parsers.YouTubeParser
 			return "";
 		}
 
+		internal string RetrievePlayerScript(string url)
+		{
+			return base.RetrieveURL(url, 0);
+		}
+
 		public static string extraCookies = "";
 
 		public static string extraCookies2 = "";
