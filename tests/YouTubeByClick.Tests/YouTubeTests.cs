@@ -162,8 +162,12 @@ namespace YouTubeByClick.Tests
             using (SiteProxy proxy = YouTubeSite())
             {
                 AddSearch(proxy);
+                proxy.Add("https://www.youtube.com/results?search_query=nothing", "<html><script>var ytInitialData = {\"contents\":{}};</script></html>");
+                ParserBase parser = new ParserManager().GetAutomaitcParser();
 
-                VideoParseResult result = (VideoParseResult)new ParserManager().GetAutomaitcParser().ParseUrl(new ParseConfig("test song", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q720), 0));
+                VideoParseResult result = (VideoParseResult)parser.ParseUrl(new ParseConfig("test song", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q720), 0));
+
+                Assert.Equal(AuthenticationNeededReason.VideoNotFound, parser.ParseUrl(new ParseConfig("nothing", null, 0)).Result);
 
                 Assert.Equal(("Test song", Watch), (result.Title, result.Url));
                 AssertLink(result, 140, "m4a", 0, 128, Media + "?itag=140");
