@@ -109,11 +109,12 @@ namespace Parser.Parsers
 				string responseFromServer = reader.ReadToEnd();
 
 				// Cleanup the streams and the response.
+				Uri responseUri = webResponse.ResponseUri;
 				webResponse.Close();
 
-				if (webResponse.ResponseUri != null && webResponse.ResponseUri.ToString() != parseConfig.Url)
+				if (responseUri != null && responseUri.ToString() != parseConfig.Url)
 				{
-					string newPageUrl = webResponse.ResponseUri.ToString();
+					string newPageUrl = responseUri.ToString();
 
 					ParserBase newParser = m_ParentParserManager.GetParserForUrl(newPageUrl, null, false);
 

@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Text.RegularExpressions;
 using AuthenticationManager;
 using Parser.Parsers.Base;
 
 namespace Parser.Parsers
 {
+    /// <summary>
+    /// A zapkolik.com video page (www.zapkolik.com/video/name-123): its meta tags name the mp4 file.
+    /// </summary>
     public class ZapkolikParser : ParserBase
     {
         public ZapkolikParser(AuthenticatorBase authenticator) : base(authenticator)
@@ -13,27 +18,45 @@ namespace Parser.Parsers
 
         public override bool IsUrlSupported(string Url)
         {
-            return base.IsUrlSupported(Url) && Url.ToLower().Contains("zapkolik.com/");
+            return base.IsUrlSupported(Url) && Url.ToLower().Contains("zapkolik.com/video/");
         }
 
         public override bool IsTitleSupported(string title)
         {
-            throw new NotImplementedException();
+            return title.EndsWith(" - Zapkolik");
         }
 
         public override string FixTitle(string title)
         {
-            throw new NotImplementedException();
+            return title.Replace(" - Zapkolik", "");
         }
 
         public override string GetSource()
         {
-            throw new NotImplementedException();
+            return "Zapkolik";
         }
 
         public override ParseResult EmptyParseResult()
         {
-            throw new NotImplementedException();
+            return new VideoParseResult(null, null, GetSource(), "", 0, "", "", AuthenticationNeededReason.None, "");
+        }
+
+        protected override ParseResult ParserContent(ParseConfig parseConfig)
+        {
+            string height = GetMeta(parseConfig.PageContent, "twitter:player:height");
+            List<VideoLink> links = new List<VideoLink>();
+            links.Add(new VideoLink(GetMeta(parseConfig.PageContent, "twitter:player:stream"), new FormatInfo("mp4", height == "" ? 360 : int.Parse(height), 128, false, false)));
+            string duration = GetMeta(parseConfig.PageContent, "video:duration");
+            return new VideoParseResult(null, links, GetSource(), GetMeta(parseConfig.PageContent, "og:title"), duration == "" ? 0 : int.Parse(duration), GetMeta(parseConfig.PageContent, "og:image"), "", AuthenticationNeededReason.None, parseConfig.Url);
+        }
+
+        /// <summary>
+        /// The content of the page's meta tag of that name or property, "" when there is none.
+        /// </summary>
+        private static string GetMeta(string pageContent, string name)
+        {
+            Match m = Regex.Match(pageContent, "<meta (name|property)=\"" + Regex.Escape(name) + "\" content=\"(?<content>[^\"]*)\"");
+            return WebUtility.HtmlDecode(m.Groups["content"].Value);
         }
     }
 }
