@@ -46,8 +46,7 @@ namespace Parser.Parsers
             string height = GetMeta(parseConfig.PageContent, "twitter:player:height");
             List<VideoLink> links = new List<VideoLink>();
             links.Add(new VideoLink(GetMeta(parseConfig.PageContent, "twitter:player:stream"), new FormatInfo("mp4", height == "" ? 360 : int.Parse(height), 128, false, false)));
-            string duration = GetMeta(parseConfig.PageContent, "video:duration");
-            return new VideoParseResult(null, links, GetSource(), GetMeta(parseConfig.PageContent, "og:title"), duration == "" ? 0 : int.Parse(duration), GetMeta(parseConfig.PageContent, "og:image"), "", AuthenticationNeededReason.None, parseConfig.Url);
+            return new VideoParseResult(null, links, GetSource(), GetMeta(parseConfig.PageContent, "og:title"), Utils.ParseInt(GetMeta(parseConfig.PageContent, "video:duration")), GetMeta(parseConfig.PageContent, "og:image"), "", AuthenticationNeededReason.None, parseConfig.Url);
         }
 
         /// <summary>
