@@ -108,12 +108,13 @@ namespace Parser.Parsers
 				System.IO.StreamReader reader = new System.IO.StreamReader(dataStream, encode);
 				string responseFromServer = reader.ReadToEnd();
 
+				Uri responseUri = webResponse.ResponseUri;
 				// Cleanup the streams and the response.
 				webResponse.Close();
 
-				if (webResponse.ResponseUri != null && webResponse.ResponseUri.ToString() != parseConfig.Url)
+				if (responseUri != null && responseUri.ToString() != parseConfig.Url)
 				{
-					string newPageUrl = webResponse.ResponseUri.ToString();
+					string newPageUrl = responseUri.ToString();
 
 					ParserBase newParser = m_ParentParserManager.GetParserForUrl(newPageUrl, null, false);
 

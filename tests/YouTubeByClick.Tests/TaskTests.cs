@@ -1,0 +1,276 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Configuration;
+using Parser.Parsers;
+using Parser.Tasks;
+using Parser.Tasks.Config;
+using Xunit;
+
+namespace YouTubeByClick.Tests
+{
+    public class TaskTests
+    {
+        private const string Page = "https://www.videosite.com/watch/clips.html";
+        private static readonly Lazy<byte[]> Media = new Lazy<byte[]>(MakeMedia);
+
+        /// <summary>
+        /// A short mp4 (picture and sound) made once per run by ffmpeg.
+        /// </summary>
+        private static byte[] MakeMedia()
+        {
+            string file = Path.Combine(TestEnvironment.ConfigHome, "media.mp4");
+            Process ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y -f lavfi -i testsrc=duration=2:size=640x480 -f lavfi -i sine=duration=2 -shortest -c:v mpeg4 -q:v 1 \"" + file + "\"") { UseShellExecute = false });
+            ffmpeg.WaitForExit();
+            return File.ReadAllBytes(file);
+        }
+
+        private static SiteProxy ProxyWithPage()
+        {
+            SiteProxy proxy = new SiteProxy();
+            proxy.Add(Page, "<html><head><title>Two Clips</title></head><body>"
+                + "<video><source src=\"https://cdn.videosite.com/one.mp4\" type=\"video/mp4\"></video>"
+                + "<video><source src=\"https://cdn.videosite.com/two.mp4\" type=\"video/mp4\"></video></body></html>");
+            proxy.Add("https://cdn.videosite.com/one.mp4", Media.Value, "video/mp4");
+            proxy.Add("https://cdn.videosite.com/two.mp4", Media.Value, "video/mp4");
+            return proxy;
+        }
+
+        /// <summary>
+        /// Creates and queues a task for the link as the window does; the manager is given back.
+        /// </summary>
+        private static Task Queue(TasksManager manager, ParserManager parsers, string link, TaskConfig config)
+        {
+            Task task = manager.CreateTask(parsers.GetParserForUrl(link, false), link, config);
+            manager.AddTaskToQueue(task);
+            return task;
+        }
+
+        private static bool WaitIdle(TasksManager manager)
+        {
+            ManualResetEventSlim idle = new ManualResetEventSlim();
+            manager.PropertyChanged += (sender, e) => { if (!manager.TaskInProgress()) idle.Set(); };
+            if (!manager.TaskInProgress())
+            {
+                idle.Set();
+            }
+            return idle.Wait(TimeSpan.FromSeconds(60));
+        }
+
+        [Fact]
+        public void PageWithTwoEmbeddedVideosDownloadsBoth()
+        {
+            using (ProxyWithPage())
+            {
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Task page = Queue(manager, parsers, Page, new VideoTaskConfig(folder, "mp4", VideoQuality.Q720));
+
+                Assert.True(WaitIdle(manager));
+                Assert.IsType<PlaylistTask>(page);
+                Assert.Equal(3, manager.Tasks.Count);
+                Assert.All(manager.Tasks, task => Assert.Equal(TaskStatus.Complete, task.TaskStatus));
+                Assert.Equal(2, manager.Tasks.OfType<VideoTask>().Count());
+                string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
+                Assert.Equal(new[] { "Two Clips(1).mp4", "Two Clips.mp4" }, files);
+                Assert.All(files, file => Assert.Equal(Media.Value, File.ReadAllBytes(Path.Combine(folder, file))));
+            }
+        }
+
+        [Fact]
+        public void SamePageAsMp3GivesMp3FilesConvertedByFfmpeg()
+        {
+            using (ProxyWithPage())
+            {
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Queue(manager, parsers, Page, new AudioTaskConfig(folder, "mp3", AudioQuality.Q128));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(2, manager.Tasks.OfType<AudioTask>().Count(task => task.TaskStatus == TaskStatus.Complete));
+                string[] files = Directory.GetFiles(folder);
+                Assert.Equal(2, files.Length);
+                Assert.All(files, file => Assert.EndsWith(".mp3", file));
+                Assert.All(files, file => Assert.Equal("ID3", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 3)));
+            }
+        }
+
+        [Fact]
+        public void LocalFileIsConvertedAndKept()
+        {
+            string source = Path.Combine(TestEnvironment.NewFolder(), "clip.mp4");
+            File.WriteAllBytes(source, Media.Value);
+            string folder = TestEnvironment.NewFolder();
+            TasksManager manager = new TasksManager(new ParserManager());
+
+            Task task = manager.CreateConversionTask(source, new VideoTaskConfig(folder, "mkv", VideoQuality.Q480));
+            manager.AddTaskToQueue(task);
+
+            Assert.True(WaitIdle(manager));
+            Assert.Equal(TaskStatus.Complete, task.TaskStatus);
+            string converted = Assert.Single(Directory.GetFiles(folder));
+            Assert.EndsWith(".mkv", converted);
+            Assert.Equal(new byte[] { 0x1A, 0x45, 0xDF, 0xA3 }, File.ReadAllBytes(converted).Take(4).ToArray());
+            Assert.Equal(Media.Value, File.ReadAllBytes(source));
+        }
+
+        [Fact]
+        public void PausedDownloadResumesFromItsPartialFile()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                string link = "https://cdn.videosite.com/clip.mp4";
+                proxy.Add(link, Media.Value, "video/mp4");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+                Task task = manager.CreateTask(parsers.GetParserForUrl(link, false), link, new VideoTaskConfig(folder, "mp4", VideoQuality.Q480));
+                ManualResetEventSlim paused = new ManualResetEventSlim();
+                ManualResetEventSlim complete = new ManualResetEventSlim();
+                int progress = 0;
+                task.ProgressChanged += (sender, e) => { if (e.ProgressState == ProgressState.Processing && Interlocked.Increment(ref progress) == 1) task.Pause(false); };
+                task.OnPause += (sender, e) => paused.Set();
+                task.Complete += (sender, e) => complete.Set();
+
+                manager.AddTaskToQueue(task);
+
+                Assert.True(paused.Wait(TimeSpan.FromSeconds(30)));
+                Assert.False(manager.TaskInProgress());
+                long partial = new FileInfo(Assert.Single(Directory.GetFiles(folder))).Length;
+                Assert.InRange(partial, 1, Media.Value.Length - 1);
+
+                task.Resume();
+
+                Assert.True(complete.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(Media.Value, File.ReadAllBytes(Path.Combine(folder, "Video.mp4")));
+                Assert.Single(Directory.GetFiles(folder));
+                Assert.Contains(proxy.Requests, request => request.Url == link && request.Headers.ContainsKey("Range") && request.Headers["Range"] == "bytes=" + partial + "-");
+            }
+        }
+
+        [Fact]
+        public void SavedUnfinishedTasksComeBackInANewManager()
+        {
+            ParserManager parsers = new ParserManager();
+            TasksManager manager = new TasksManager(parsers);
+            string folder = TestEnvironment.NewFolder();
+            manager.CreateTask(parsers.GetParserForUrl(Page, false), Page, new AudioTaskConfig(folder, "m4a", AudioQuality.Q192));
+            manager.CreateTask(parsers.GetParserForUrl("https://cdn.videosite.com/one.mp4", false), "https://cdn.videosite.com/one.mp4", new VideoTaskConfig(folder, "mkv", VideoQuality.Q1080));
+            manager.SaveAllTasks();
+
+            TasksManager restored = new TasksManager(parsers);
+            restored.LoadTasksFromXml(true);
+            Assert.Equal(2, restored.PreLoadCount);
+            Task[] tasks = restored.LoadTaskFromPreLoad().ToArray();
+
+            Assert.Equal(tasks, restored.Tasks);
+            PlaylistTask playlist = Assert.IsType<PlaylistTask>(tasks[0]);
+            AudioTaskConfig audio = Assert.IsType<AudioTaskConfig>(playlist.Config);
+            Assert.Equal(new object[] { Page, folder, "m4a", AudioQuality.Q192 }, new object[] { playlist.Url, audio.Dir, audio.Format, audio.AudioQuality });
+            VideoTask video = Assert.IsType<VideoTask>(tasks[1]);
+            VideoTaskConfig config = Assert.IsType<VideoTaskConfig>(video.Config);
+            Assert.Equal(new object[] { "https://cdn.videosite.com/one.mp4", folder, "mkv", VideoQuality.Q1080 }, new object[] { video.Url, config.Dir, config.Format, config.VideoQuality });
+        }
+
+        [Fact]
+        public void CompletedDownloadLandsInHistory()
+        {
+            using (ProxyWithPage())
+            {
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string link = "https://cdn.videosite.com/two.mp4|(*)|History Clip";
+
+                Queue(manager, parsers, link, new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
+
+                Assert.True(WaitIdle(manager));
+                string history = File.ReadAllText(History.History.Instance.HistoryPath);
+                Assert.Contains("History Clip", history);
+                Assert.Contains("360p", history);
+            }
+        }
+
+        [Fact]
+        public void InTrialTheThirdCompletedDownloadEndsTheTrial()
+        {
+            License licence = GlobalConfiguration.Instance.License;
+            try
+            {
+                using (ProxyWithPage())
+                {
+                    GlobalConfiguration.Instance.License = License.Trial;
+                    ParserManager parsers = new ParserManager();
+                    TasksManager manager = new TasksManager(parsers);
+                    string folder = TestEnvironment.NewFolder();
+
+                    Queue(manager, parsers, "https://cdn.videosite.com/one.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                    Queue(manager, parsers, "https://cdn.videosite.com/two.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                    Assert.True(WaitIdle(manager));
+                    Assert.Equal(License.Trial, GlobalConfiguration.Instance.License);
+                    Assert.False(ConfigurationManager.Instance.DefaultBB);
+
+                    Queue(manager, parsers, "https://cdn.videosite.com/one.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                    Assert.True(WaitIdle(manager));
+                    Assert.Equal(License.TrialEnded, GlobalConfiguration.Instance.License);
+                    Assert.True(ConfigurationManager.Instance.DefaultBB);
+                    Assert.Equal(3, Directory.GetFiles(folder).Length);
+                }
+            }
+            finally
+            {
+                GlobalConfiguration.Instance.License = licence;
+                ConfigurationManager.Instance.DefaultBB = false;
+                ConfigurationManager.Instance.Save();
+            }
+        }
+
+        [Fact]
+        public void SubtitleTaskSavesTimedTextAsSrt()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                proxy.Add("https://www.youtube.com/api/timedtext?v=abc&name=&lang=en&type=track", "<?xml version=\"1.0\"?><transcript>"
+                    + "<text start=\"0\" dur=\"1.5\">Hello</text><text start=\"1.5\" dur=\"2.25\">Tom &amp;amp; Jerry</text></transcript>", "text/xml");
+                string file = Path.Combine(TestEnvironment.NewFolder(), "Clip");
+                ProgressState state = ProgressState.None;
+                SubtitleTask subtitles = new SubtitleTask(new SubtitleTrack("1", "", "en", "English", "", ""), "abc", file, "https://www.youtube.com/api/timedtext?v=abc&asrs=1&type=list&tlangs=1");
+                subtitles.OnComplete += (sender, e) => state = e.ProgressState;
+
+                subtitles.Download();
+
+                Assert.Equal(ProgressState.Complete, state);
+                Assert.Equal("1\n00:00:00,000 --> 00:00:01,500\nHello\n\n2\n00:00:01,500 --> 00:00:03,750\nTom & Jerry\n\n", File.ReadAllText(file + "(en).srt").Replace("\r\n", "\n"));
+            }
+        }
+
+        [Fact]
+        public void LinkAnswering404EndsInError()
+        {
+            using (new SiteProxy())
+            {
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+                Task task = manager.CreateTask(parsers.GetParserForUrl("https://cdn.videosite.com/gone.mp4", false), "https://cdn.videosite.com/gone.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                TaskErrors error = TaskErrors.None;
+                ManualResetEventSlim failed = new ManualResetEventSlim();
+                task.Error += (sender, e) => { error = e.Error; failed.Set(); };
+
+                manager.AddTaskToQueue(task);
+
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(TaskErrors.DownloadFailed, error);
+                Assert.Equal(TaskStatus.Failed, task.TaskStatus);
+                Assert.False(manager.TaskInProgress());
+                Assert.Empty(Directory.GetFiles(folder));
+            }
+        }
+    }
+}
