@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Configuration;
+using Parser.Parsers;
+using Parser.Parsers.Base;
+using Parser.Tasks;
+using Parser.Tasks.Config;
+
+namespace Download
+{
+    /// <summary>
+    /// Does what the window does for one link or local file:
+    /// Download &lt;link or local file&gt; &lt;folder&gt; &lt;format&gt; [quality]
+    /// </summary>
+    public static class Program
+    {
+        private static readonly string[] AudioFormats = { "mp3", "m4a", "aac", "wav" };
+
+        public static int Main(string[] args)
+        {
+            if (args.Length < 3 || string.IsNullOrWhiteSpace(args[0]))
+            {
+                Console.Error.WriteLine("No link given. Usage: Download <link or local file> <folder> <format> [quality, e.g. 720 or 128]");
+                return 2;
+            }
+            string link = args[0];
+            string folder = Path.GetFullPath(args[1]);
+            string format = args[2].ToLowerInvariant();
+            Directory.CreateDirectory(folder);
+
+            ManualResetEvent loaded = new ManualResetEvent(false);
+            GlobalConfiguration.Instance.OnConfigurationLoaded += (sender, e) => loaded.Set();
+            GlobalConfiguration.Instance.LoadConfigAsync();
+            loaded.WaitOne(TimeSpan.FromSeconds(30));
+
+            TaskConfig config;
+            if (AudioFormats.Contains(format))
+            {
+                config = new AudioTaskConfig(folder, format, (AudioQuality)Enum.Parse(typeof(AudioQuality), "Q" + (args.Length > 3 ? args[3] : "192")));
+            }
+            else
+            {
+                config = new VideoTaskConfig(folder, format, (VideoQuality)Enum.Parse(typeof(VideoQuality), "Q" + (args.Length > 3 ? args[3].ToUpperInvariant().TrimEnd('P') : "720")));
+            }
+
+            ParserManager parsers = new ParserManager();
+            TasksManager tasks = new TasksManager(parsers);
+            HashSet<string> before = new HashSet<string>(Directory.GetFiles(folder));
+            Task task;
+            if (File.Exists(link))
+            {
+                task = tasks.CreateConversionTask(Path.GetFullPath(link), config);
+            }
+            else
+            {
+                ParserBase parser = parsers.GetParserForUrl(link, false);
+                if (parser == null)
+                {
+                    Console.Error.WriteLine("Nothing can download this link: " + link);
+                    return 1;
+                }
+                task = tasks.CreateTask(parser, link, config);
+            }
+            tasks.AddTaskToQueue(task);
+
+            string last = "";
+            while (tasks.TaskInProgress())
+            {
+                string state = string.Join("  ", tasks.Tasks.ToArray().Select(t => t.TaskStatus + " " + t.GeneralPercentage.ToString("0") + "%"));
+                if (state != last)
+                {
+                    Console.WriteLine(state);
+                    last = state;
+                }
+                Thread.Sleep(500);
+            }
+
+            string[] made = Directory.GetFiles(folder).Where(file => !before.Contains(file)).ToArray();
+            foreach (string file in made)
+            {
+                Console.WriteLine("Made: " + file);
+            }
+            foreach (Task failed in tasks.Tasks.ToArray().Where(t => t.TaskStatus == TaskStatus.Failed))
+            {
+                Console.Error.WriteLine("Failed: " + failed.Url);
+            }
+            if (made.Length == 0)
+            {
+                Console.Error.WriteLine("No file was made from " + link);
+                return 1;
+            }
+            return tasks.Tasks.Any(t => t.TaskStatus == TaskStatus.Failed) ? 1 : 0;
+        }
+    }
+}
