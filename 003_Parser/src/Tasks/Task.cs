@@ -183,7 +183,7 @@ namespace Parser.Tasks
 
         private void StopWorker()
         {
-            m_Run++;
+            Interlocked.Increment(ref m_Run);
             try
             {
                 if (m_Process != null && !m_Process.HasExited)
@@ -205,7 +205,7 @@ namespace Parser.Tasks
         /// </summary>
         protected void Run(Action work)
         {
-            int run = ++m_Run;
+            int run = Interlocked.Increment(ref m_Run);
             new Thread(() =>
             {
                 lock (m_RunLock)
@@ -320,10 +320,16 @@ namespace Parser.Tasks
             {
                 return;
             }
-            File.Delete(m_FileName);
-            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(m_FileName), Path.GetFileName(m_FileName) + ".*"))
+            try
             {
-                File.Delete(file);
+                File.Delete(m_FileName);
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(m_FileName), Path.GetFileName(m_FileName) + ".*"))
+                {
+                    File.Delete(file);
+                }
+            }
+            catch (IOException)
+            {
             }
         }
 
