@@ -272,5 +272,28 @@ namespace YouTubeByClick.Tests
                 Assert.Empty(Directory.GetFiles(folder));
             }
         }
+
+        [Fact]
+        public void PageAskingForAnAccountRaisesAuthenticationNeeded()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                proxy.Add("https://members.videosite.com/clip", "<html><head><title>Sign in</title></head><body></body></html>");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                AuthenticationNeededEventArgs args = null;
+                ManualResetEventSlim asked = new ManualResetEventSlim();
+                Task task = manager.CreateTask(parsers.GetParserForUrl("https://members.videosite.com/clip", false), "https://members.videosite.com/clip", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
+                task.AuthenticationNeeded += (sender, e) => { args = e; asked.Set(); };
+
+                manager.AddTaskToQueue(task);
+
+                Assert.True(asked.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(AuthenticationManager.AuthenticationNeededReason.IncorrectCredentials, args.Reason);
+                Assert.Equal("members.videosite.com", args.Source);
+                Assert.Equal(AuthenticationManager.LoginStatus.NotLoggedIn, args.LoginResult.Result);
+                Assert.NotEqual(TaskStatus.Failed, task.TaskStatus);
+            }
+        }
     }
 }
