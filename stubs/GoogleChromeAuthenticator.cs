@@ -4,16 +4,8 @@ namespace AuthenticationManager
 {
     public class GoogleChromeAuthenticator : AuthenticatorBase
     {
-        private string m_Host;
-
         public GoogleChromeAuthenticator(string host)
         {
-            m_Host = host;
-        }
-
-        public string Host
-        {
-            get { return m_Host; }
         }
 
         public override LoginResult Login(string userName, string password, string continuation, string postParams, string pin)
