@@ -156,6 +156,42 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
+        public void PausingAndResumingADownloadThatWaitsForItsSlotKeepsTheQueueGoing()
+        {
+            int queueSize = ConfigurationManager.Instance.QueueSize;
+            try
+            {
+                using (SiteProxy proxy = new SiteProxy())
+                {
+                    ManualResetEventSlim gate = new ManualResetEventSlim();
+                    proxy.Add(request => request.Url == "https://cdn.videosite.com/slow.mp4" && gate.Wait(TimeSpan.FromSeconds(30)) ? new ProxyResponse { Body = Media.Value, ContentType = "video/mp4" } : null);
+                    proxy.Add("https://cdn.videosite.com/two.mp4", Media.Value, "video/mp4");
+                    ConfigurationManager.Instance.QueueSize = 1;
+                    ParserManager parsers = new ParserManager();
+                    TasksManager manager = new TasksManager(parsers);
+                    string folder = TestEnvironment.NewFolder();
+                    Queue(manager, parsers, "https://cdn.videosite.com/slow.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                    Task waiting = Queue(manager, parsers, "https://cdn.videosite.com/two.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+                    SpinWait.SpinUntil(() => waiting.TaskStatus == TaskStatus.Downloading, TimeSpan.FromSeconds(30));
+                    Thread.Sleep(300);
+                    Queue(manager, parsers, "https://cdn.videosite.com/two.mp4", new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+
+                    waiting.Pause(false);
+                    waiting.Resume();
+                    gate.Set();
+
+                    Assert.True(WaitIdle(manager));
+                    Assert.All(manager.Tasks, task => Assert.Equal(TaskStatus.Complete, task.TaskStatus));
+                    Assert.Equal(3, Directory.GetFiles(folder).Length);
+                }
+            }
+            finally
+            {
+                ConfigurationManager.Instance.QueueSize = queueSize;
+            }
+        }
+
+        [Fact]
         public void SavedUnfinishedTasksComeBackInANewManager()
         {
             ParserManager parsers = new ParserManager();

@@ -53,8 +53,8 @@ namespace Parser.Tasks
                     if (!downloadingWaitingQueue.Contains(task))
                     {
                         downloadingWaitingQueue.Enqueue(task);
-                        AddDownloadingQueueHandlers(task);
                     }
+                    AddDownloadingQueueHandlers(task);
                     StartDownloadingIfNeeded();
                 }
                 else if (task.TaskStatus == TaskStatus.Converting)
