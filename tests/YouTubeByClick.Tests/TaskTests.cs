@@ -191,6 +191,44 @@ namespace YouTubeByClick.Tests
             }
         }
 
+        /// <summary>
+        /// The list is saved (as any task's event saves it) once the partial file is reserved; the download is then
+        /// paused mid-way and the program closes with no later save.
+        /// </summary>
+        [Fact]
+        public void RestoredDownloadGoesOnFromItsPartialFile()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                string link = "https://cdn.videosite.com/restored.mp4";
+                proxy.Add(link, Media.Value, "video/mp4");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+                Task task = manager.CreateTask(parsers.GetParserForUrl(link, false), link, new VideoTaskConfig(folder, "mp4", VideoQuality.Q480));
+                ManualResetEventSlim paused = new ManualResetEventSlim();
+                int starts = 0;
+                task.ProgressChanged += (sender, e) =>
+                {
+                    if (e.ProgressState == ProgressState.Starting && Interlocked.Increment(ref starts) == 2) manager.SaveAllTasks();
+                    if (e.ProgressState == ProgressState.Processing && !task.IsPaused) task.Pause(false);
+                };
+                task.OnPause += (sender, e) => paused.Set();
+                manager.AddTaskToQueue(task);
+                Assert.True(paused.Wait(TimeSpan.FromSeconds(30)));
+                long partial = new FileInfo(Assert.Single(Directory.GetFiles(folder))).Length;
+
+                TasksManager restored = new TasksManager(parsers);
+                restored.LoadTasksFromXml(false);
+                restored.AddTaskToQueue(Assert.Single(restored.Tasks));
+
+                Assert.True(WaitIdle(restored));
+                Assert.Equal(TaskStatus.Complete, restored.Tasks[0].TaskStatus);
+                Assert.Equal(Media.Value, File.ReadAllBytes(Path.Combine(folder, "Video.mp4")));
+                Assert.Contains(proxy.Requests, request => request.Url == link && request.Headers.ContainsKey("Range") && request.Headers["Range"] == "bytes=" + partial + "-");
+            }
+        }
+
         [Fact]
         public void SavedUnfinishedTasksComeBackInANewManager()
         {

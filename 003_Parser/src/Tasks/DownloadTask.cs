@@ -108,7 +108,11 @@ namespace Parser.Tasks
             }
             else
             {
-                m_FileName = m_FileName ?? ReserveFileName(extension);
+                if (m_FileName == null)
+                {
+                    m_PartStart = 0;
+                    m_FileName = ReserveFileName(extension);
+                }
                 string audioFile = m_Link.Audio != null ? m_FileName + ".audio." + (m_Link.Audio.FormatInfo != null ? m_Link.Audio.FormatInfo.Format : "m4a") : null;
                 List<string[]> parts = m_Link.Url.Select(url => new[] { url, m_FileName, m_Link.Referrer }).ToList();
                 if (m_Link.Audio != null)
