@@ -230,6 +230,41 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
+        public void YouKuStreamOfTwoWholeFileSegmentsGivesBothSegments()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                string link = "https://v.youku.com/v_show/id_XMTIzNDU2.html";
+                proxy.Add(link, "<html><title>Cat—优酷网</title></html>");
+                proxy.Add(request => request.Url == "https://log.mmstat.com/eg.js" ? new ProxyResponse { Headers = { ["ETag"] = "\"cna\"" } } : null);
+                proxy.Add(request => request.Url.StartsWith("https://ups.youku.com/ups/get.json?vid=XMTIzNDU2&") ? ProxyResponse.Text("{\"data\":{\"video\":{\"title\":\"Cat\",\"seconds\":\"4\",\"logo\":\"\",\"username\":\"u\"},"
+                    + "\"stream\":[{\"stream_type\":\"mp4hd\",\"height\":480,\"segs\":[{\"cdn_url\":\"https://cdn.youku.com/1.mp4\"},{\"cdn_url\":\"https://cdn.youku.com/2.mp4\"}]}]}}", "application/json") : null);
+                proxy.Add("https://cdn.youku.com/1.mp4", Media.Value, "video/mp4");
+                proxy.Add("https://cdn.youku.com/2.mp4", Media.Value, "video/mp4");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Task task = Queue(manager, parsers, link, new VideoTaskConfig(folder, "mp4", VideoQuality.Q480));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(TaskStatus.Complete, task.TaskStatus);
+                Assert.InRange(Duration(Assert.Single(Directory.GetFiles(folder))), 3.9, 4.1);
+            }
+        }
+
+        /// <summary>
+        /// The length in seconds ffprobe reads of a media file.
+        /// </summary>
+        private static double Duration(string file)
+        {
+            Process ffprobe = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string duration = ffprobe.StandardOutput.ReadToEnd();
+            ffprobe.WaitForExit();
+            return double.Parse(duration, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
         public void SavedUnfinishedTasksComeBackInANewManager()
         {
             ParserManager parsers = new ParserManager();

@@ -114,7 +114,9 @@ namespace Parser.Tasks
                     m_FileName = ReserveFileName(extension);
                 }
                 string audioFile = m_Link.Audio != null ? m_FileName + ".audio." + (m_Link.Audio.FormatInfo != null ? m_Link.Audio.FormatInfo.Format : "m4a") : null;
-                List<string[]> parts = m_Link.Url.Select(url => new[] { url, m_FileName, m_Link.Referrer }).ToList();
+                // Parts that are whole files each (not BinaryMerge) get a file of their own, joined by ffmpeg.
+                bool segments = !m_Link.BinaryMerge && m_Link.Url.Count > 1;
+                List<string[]> parts = m_Link.Url.Select((url, i) => new[] { url, segments ? m_FileName + "." + i + "." + extension : m_FileName, m_Link.Referrer }).ToList();
                 if (m_Link.Audio != null)
                 {
                     parts.AddRange(m_Link.Audio.Url.Select(url => new[] { url, audioFile, m_Link.Audio.Referrer }));
@@ -129,17 +131,22 @@ namespace Parser.Tasks
                     }
                 }
                 m_DownloadedFile = m_FileName;
+                if (segments)
+                {
+                    File.WriteAllLines(m_FileName + ".list.txt", parts.Take(m_Link.Url.Count).Select(part => "file '" + Path.GetFileName(part[1]).Replace("'", "'\\''") + "'"));
+                }
                 if (audioFile != null)
                 {
                     m_DownloadedFile = m_FileName + ".merged." + extension;
-                    if (!RunFfmpeg("-i \"" + m_FileName + "\" -i \"" + audioFile + "\" -map 0:v -map 1:a -c copy -y \"" + m_DownloadedFile + "\""))
+                }
+                if ((segments && !RunFfmpeg("-f concat -safe 0 -i \"" + m_FileName + ".list.txt\" -c copy -y \"" + m_FileName + "\""))
+                    || (audioFile != null && !RunFfmpeg("-i \"" + m_FileName + "\" -i \"" + audioFile + "\" -map 0:v -map 1:a -c copy -y \"" + m_DownloadedFile + "\"")))
+                {
+                    if (!Stopped)
                     {
-                        if (!Stopped)
-                        {
-                            Fail(TaskErrors.ConversionFailed);
-                        }
-                        return;
+                        Fail(TaskErrors.ConversionFailed);
                     }
+                    return;
                 }
             }
             if (Stopped)
