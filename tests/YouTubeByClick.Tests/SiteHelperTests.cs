@@ -27,13 +27,13 @@ namespace YouTubeByClick.Tests
             return Parse(manager, link, parserType, new AudioTaskConfig(TestEnvironment.NewFolder(), "mp3", AudioQuality.Q128));
         }
 
-        private static string TwitterPost(string vmap)
+        internal static string TwitterPost(string vmap)
         {
             return "<html><title>NASA on X</title><script>{\"full_text\":\"Launch day https://t.co/a\",\"duration_millis\":12000," +
                 "\"binding_values\":{\"vmap\":{\"string_value\":\"" + vmap + "\"}}}</script></html>";
         }
 
-        private static string Vmap(string content)
+        internal static string Vmap(string content)
         {
             return "<vmap:VMAP xmlns:vmap=\"http://www.iab.net/videosuite/vmap\" version=\"1.0\"><vmap:Extensions><vmap:Extension>" +
                 "<tw:videoVariants xmlns:tw=\"http://twitter.com/schema/videoVMapV2.xsd\">" + content + "</tw:videoVariants></vmap:Extension></vmap:Extensions></vmap:VMAP>";

@@ -253,6 +253,35 @@ namespace YouTubeByClick.Tests
             }
         }
 
+        [Fact]
+        public void TwitterHlsOfTsSegmentsIsJoinedAndConvertedToMp4()
+        {
+            string hls = TestEnvironment.NewFolder();
+            File.WriteAllBytes(Path.Combine(hls, "media.mp4"), Media.Value);
+            Process.Start(new ProcessStartInfo("ffmpeg", "-v error -i media.mp4 -c:v libx264 -g 25 -c:a aac -f hls -hls_time 1 -hls_list_size 0 -hls_segment_filename s%d.ts v.m3u8") { UseShellExecute = false, WorkingDirectory = hls }).WaitForExit();
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                string pl = "https://video.twimg.com/ext_tw_video/4/pu/pl/";
+                proxy.Add("https://x.com/nasa/status/1790000000000000004", SiteHelperTests.TwitterPost("https://video.twimg.com/ext_tw_video/4/vmap/4.vmap"));
+                proxy.Add("https://video.twimg.com/ext_tw_video/4/vmap/4.vmap", SiteHelperTests.Vmap("<tw:videoVariant url=\"" + Uri.EscapeDataString(pl + "master.m3u8") + "\" content_type=\"application/x-mpegURL\"/>"));
+                proxy.Add(pl + "master.m3u8", "#EXTM3U\n#EXT-X-STREAM-INF:BANDWIDTH=950000,RESOLUTION=640x480\n640x480/v.m3u8\n");
+                proxy.Add(pl + "640x480/v.m3u8", File.ReadAllText(Path.Combine(hls, "v.m3u8")));
+                proxy.Add(request => request.Url.StartsWith(pl + "640x480/s") ? new ProxyResponse { Body = File.ReadAllBytes(Path.Combine(hls, request.Url.Substring(pl.Length + 8))), ContentType = "video/mp2t" } : null);
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Task task = Queue(manager, parsers, "https://x.com/nasa/status/1790000000000000004", new VideoTaskConfig(folder, "mp4", VideoQuality.Q480));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(TaskStatus.Complete, task.TaskStatus);
+                Assert.Contains(proxy.Requests, request => request.Url == pl + "640x480/s1.ts");
+                string file = Assert.Single(Directory.GetFiles(folder));
+                Assert.Equal("ftyp", Encoding.ASCII.GetString(File.ReadAllBytes(file), 4, 4));
+                Assert.InRange(Duration(file), 1.9, 2.1);
+            }
+        }
+
         /// <summary>
         /// The length in seconds ffprobe reads of a media file.
         /// </summary>

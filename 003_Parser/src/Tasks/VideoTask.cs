@@ -52,17 +52,17 @@ namespace Parser.Tasks
                 }
                 else if (m_Config.Format == "mp4")
                 {
-                    link = FindVideoByFormat(new string[] { "flv", "avi", "webm", "mkv" });
+                    link = FindVideoByFormat(new string[] { "flv", "avi", "webm", "mkv", "ts" });
                     m_ConversionNeeded = true;
                 }
                 else if (m_Config.Format == "mkv")
                 {
-                    link = FindVideoByFormat(new string[] { "mp4", "webm", "flv", "avi" });
+                    link = FindVideoByFormat(new string[] { "mp4", "webm", "flv", "avi", "ts" });
                     m_ConversionNeeded = true;
                 }
                 else
                 {
-                    link = FindVideoByFormat(new string[] { "mp4", "flv", "avi" });
+                    link = FindVideoByFormat(new string[] { "mp4", "flv", "avi", "ts" });
                     m_ConversionNeeded = true;
                 }
             }
