@@ -412,6 +412,27 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
+        public void NameWithNoSearchResultEndsInErrorWithoutAskingForAnAccount()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                proxy.Add("https://www.youtube.com/results?search_query=nothing", "<html><script>var ytInitialData = {\"contents\":{}};</script></html>");
+                TasksManager manager = new TasksManager(new ParserManager());
+                Task task = manager.CreateDownloadByNameTask("nothing", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
+                TaskErrors error = TaskErrors.None;
+                bool asked = false;
+                task.AuthenticationNeeded += (sender, e) => asked = true;
+                task.Error += (sender, e) => error = e.Error;
+
+                manager.AddTaskToQueue(task);
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(TaskErrors.ParseFailed, error);
+                Assert.False(asked);
+            }
+        }
+
+        [Fact]
         public void PageAskingForAnAccountRaisesAuthenticationNeeded()
         {
             using (SiteProxy proxy = new SiteProxy())

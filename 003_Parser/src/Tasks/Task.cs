@@ -256,6 +256,12 @@ namespace Parser.Tasks
             {
                 return false;
             }
+            if (result.Result == AuthenticationNeededReason.VideoNotFound || result.Result == AuthenticationNeededReason.ContentNotAvailable
+                || result.Result == AuthenticationNeededReason.ContentNotAvailableInThisCountry)
+            {
+                Fail(TaskErrors.ParseFailed);
+                return false;
+            }
             if (result.Result != AuthenticationNeededReason.None)
             {
                 if (AuthenticationNeeded == null)
