@@ -28,7 +28,7 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
-        public void GetParserForUrlPrefersSitesThenFallbackThenDefaultParser()
+        public void GetParserForUrlPrefersSitesThenDefaultParserThenFallback()
         {
             using (SiteProxy proxy = new SiteProxy())
             {
@@ -41,6 +41,8 @@ namespace YouTubeByClick.Tests
                 Assert.IsType<Parser.Parsers.YouTubeParser.YouTubeParser>(manager.GetParserForUrl("https://www.example.com/v", true));
                 Assert.Null(manager.GetParserForUrl("cats and dogs", false));
                 Assert.Same(manager.GetAutomaitcParser(), manager.GetParserForUrl("cats and dogs", manager.GetAutomaitcParser(), false));
+                Assert.IsType<DefaultParser>(manager.GetParserForUrl("https://www.example.com/page", manager.GetYouTubeSearchResultParser(), false));
+                Assert.Same(manager.GetYouTubeSearchResultParser(), manager.GetParserForUrl("cats and dogs", manager.GetYouTubeSearchResultParser(), false));
             }
         }
 

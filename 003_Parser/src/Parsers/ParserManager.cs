@@ -56,8 +56,8 @@ namespace Parser.Parsers
         }
 
         /// <summary>
-        /// The first parser that supports the link; else fallback; else, when blindGuess, the parser that
-        /// knows the page's title; else the DefaultParser when it supports the link; else null.
+        /// The first parser that supports the link; else, when blindGuess, the parser that knows the page's
+        /// title; else the DefaultParser when it supports the link; else fallback (a name or query).
         /// </summary>
         public ParserBase GetParserForUrl(string url, ParserBase fallback, bool blindGuess)
         {
@@ -67,10 +67,6 @@ namespace Parser.Parsers
                 {
                     return parser;
                 }
-            }
-            if (fallback != null)
-            {
-                return fallback;
             }
             if (blindGuess)
             {
@@ -90,7 +86,7 @@ namespace Parser.Parsers
             {
                 return m_DefaultParser;
             }
-            return null;
+            return fallback;
         }
 
         public ParserBase GetParserForUrl(string url, bool blindGuess)
