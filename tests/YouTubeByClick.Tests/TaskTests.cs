@@ -79,6 +79,10 @@ namespace YouTubeByClick.Tests
                 string[] files = Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
                 Assert.Equal(new[] { "Two Clips(1).mp4", "Two Clips.mp4" }, files);
                 Assert.All(files, file => Assert.Equal(Media.Value, File.ReadAllBytes(Path.Combine(folder, file))));
+
+                Queue(manager, parsers, Page, new VideoTaskConfig(folder, "mp4", VideoQuality.Q720));
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(2, manager.Tasks.OfType<VideoTask>().Count());
             }
         }
 
@@ -408,6 +412,26 @@ namespace YouTubeByClick.Tests
                 Assert.Equal(TaskStatus.Failed, task.TaskStatus);
                 Assert.False(manager.TaskInProgress());
                 Assert.Empty(Directory.GetFiles(folder));
+            }
+        }
+
+        [Fact]
+        public void PagesWithoutMediaLinkingToEachOtherEndWithoutCrawling()
+        {
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                string hours = "https://www.harbour-office.test/hours", contact = "https://www.harbour-office.test/contact";
+                proxy.Add(hours, "<html><title>Hours</title><body>Open 9 to 5. <a href=\"" + contact + "\">Contact</a></body></html>");
+                proxy.Add(contact, "<html><title>Contact</title><body>Call us. <a href=\"" + hours + "\">Hours</a></body></html>");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Queue(manager, parsers, hours, new VideoTaskConfig(folder, "mp4", VideoQuality.Q360));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Empty(Directory.GetFiles(folder));
+                Assert.All(proxy.Requests.GroupBy(request => request.Url), page => Assert.Single(page));
             }
         }
 
