@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using AuthenticationManager;
 using Configuration;
 using GUI.Messages;
@@ -28,6 +29,8 @@ namespace GUI
         private ParserManager parserManager;
         private TasksManager tasksManager;
         private HashSet<Task> shownTasks = new HashSet<Task>();
+        private System.Windows.Forms.NotifyIcon trayIcon;
+        private string lastClipboardText = "";
         #endregion
 
         #region Constructor
@@ -59,6 +62,12 @@ namespace GUI
             }
 
             this.ShowSearch();
+
+            this.trayIcon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = AppName, Visible = true };
+            this.trayIcon.Click += this.TrayIcon_Click;
+            DispatcherTimer clipboardTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            clipboardTimer.Tick += this.ClipboardTimer_Tick;
+            clipboardTimer.Start();
         }
         #endregion
 
@@ -123,15 +132,67 @@ namespace GUI
             return new VideoTaskConfig(this.folderTextBox.Text, this.videoFormatBox.Text, (VideoQuality)this.videoQualityBox.SelectedItem);
         }
 
+        /// <summary>
+        /// Queues the link of the link box; a path of an existing file restores a saved-tasks .xml file or converts the file.
+        /// </summary>
         private void DownloadLink(TaskConfig config)
         {
             string url = this.linkTextBox.Text.Trim();
-            ParserBase parser = url == "" ? null : this.parserManager.GetParserForUrl(url, false);
-            if (parser != null)
+            bool localFile = File.Exists(url);
+            ParserBase parser = url == "" || localFile ? null : this.parserManager.GetParserForUrl(url, false);
+            if ((parser == null && !localFile) || !this.MayStartDownload())
+            {
+                return;
+            }
+
+            if (localFile && Path.GetExtension(url).Equals(".xml", StringComparison.OrdinalIgnoreCase))
+            {
+                this.tasksManager.AddTaskToQueue(this.tasksManager.CreateRestoreTask(url, config));
+            }
+            else if (localFile && GlobalConfiguration.Instance.Limited)
+            {
+                this.ShowError(Messages.Messages.ConvertLocal);
+                return;
+            }
+            else if (localFile)
+            {
+                this.tasksManager.AddTaskToQueue(this.tasksManager.CreateConversionTask(url, config));
+            }
+            else
             {
                 this.tasksManager.AddTaskToQueue(this.tasksManager.CreateTask(parser, url, config));
-                this.linkTextBox.Text = "";
             }
+
+            this.linkTextBox.Text = "";
+        }
+
+        /// <summary>
+        /// False, after saying why, when the licence has expired or the trial has ended and blocks downloads.
+        /// </summary>
+        private bool MayStartDownload()
+        {
+            if (GlobalConfiguration.Instance.License == License.LicenseExpired)
+            {
+                this.ShowError(Messages.Messages.LicenseExpired);
+                return false;
+            }
+
+            if (GlobalConfiguration.Instance.License == License.TrialEnded && GlobalConfiguration.Instance.BlockAfterTrial)
+            {
+                this.ShowError(Messages.Messages.TrialEnded);
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Shows a tray balloon with the task's title, or its link while it has none.
+        /// </summary>
+        private void ShowBalloon(string titleKey, Task task)
+        {
+            string text = task.ParseResult != null && !string.IsNullOrEmpty(task.ParseResult.Title) ? task.ParseResult.Title : task.Url;
+            this.trayIcon.ShowBalloonTip(3000, this.FindResource(titleKey).ToString(), text, System.Windows.Forms.ToolTipIcon.Info);
         }
 
         /// <summary>
@@ -157,6 +218,7 @@ namespace GUI
             Button deleteButton = new Button { Content = "X" };
             Button subtitlesButton = new Button { Content = this.FindResource("Subtitles"), Visibility = Visibility.Collapsed };
             StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(5, 1, 5, 1) };
+            bool started = false;
             foreach (UIElement element in new UIElement[] { title, progressBar, status, pauseButton, deleteButton, subtitlesButton })
             {
                 row.Children.Add(element);
@@ -178,7 +240,19 @@ namespace GUI
             task.ProgressChanged += (s, e) => this.OnUi(() =>
             {
                 progressBar.SetProgress(e.Percantage, e.ProgressState);
-                status.Text = e.Speed;
+                if (e.ProgressState != ProgressState.Converting)
+                {
+                    status.Text = e.Speed;
+                }
+
+                if (e.ProgressState == ProgressState.Processing && !started)
+                {
+                    started = true;
+                    if (ConfigurationManager.Instance.DownloadStartedBalloon)
+                    {
+                        this.ShowBalloon("Download", task);
+                    }
+                }
             });
             task.OnConversionStarted += (s, e) => this.OnUi(() =>
             {
@@ -202,6 +276,11 @@ namespace GUI
                 {
                     subtitlesButton.Click += (s2, e2) => this.ShowSubtitles(downloadTask, e.FileName, subtitlesButton, status);
                     subtitlesButton.Visibility = Visibility.Visible;
+                }
+
+                if (ConfigurationManager.Instance.DownloadFinishedBalloon)
+                {
+                    this.ShowBalloon("Done", task);
                 }
 
                 if (ConfigurationManager.Instance.RemoveCompleted)
@@ -311,6 +390,11 @@ namespace GUI
 
         private void RestoreControl_OnRestore(object sender, EventArgs e)
         {
+            if (!this.MayStartDownload())
+            {
+                return;
+            }
+
             foreach (Task task in this.tasksManager.LoadTaskFromPreLoad())
             {
                 this.tasksManager.AddTaskToQueue(task);
@@ -325,7 +409,11 @@ namespace GUI
             TaskConfig config = this.GetVideoConfig();
             if (!e.ShowResults)
             {
-                this.tasksManager.AddTaskToQueue(this.tasksManager.CreateDownloadByNameTask(e.Query, config));
+                if (this.MayStartDownload())
+                {
+                    this.tasksManager.AddTaskToQueue(this.tasksManager.CreateDownloadByNameTask(e.Query, config));
+                }
+
                 return;
             }
 
@@ -346,7 +434,7 @@ namespace GUI
             }
 
             PlaylistScreen playlistScreen = new PlaylistScreen(query, result.Videos) { Owner = this };
-            if (playlistScreen.ShowDialog() != true)
+            if (playlistScreen.ShowDialog() != true || !this.MayStartDownload())
             {
                 return;
             }
@@ -363,9 +451,64 @@ namespace GUI
             }
         }
 
+        /// <summary>
+        /// Pauses and saves the unfinished downloads, so that the next start continues them from their partial files.
+        /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
+            this.trayIcon.Dispose();
+            this.tasksManager.PauseAll(true);
+            this.tasksManager.SaveAllTasks(false);
             Environment.Exit(0);
+        }
+
+        /// <summary>
+        /// With MinimizeToTray, minimizing hides the window behind the tray icon.
+        /// </summary>
+        private void Window_StateChanged(object sender, EventArgs e)
+        {
+            if (this.WindowState == WindowState.Minimized && ConfigurationManager.Instance.MinimizeToTray)
+            {
+                this.Hide();
+            }
+        }
+
+        /// <summary>
+        /// Brings the window back from the tray.
+        /// </summary>
+        private void TrayIcon_Click(object sender, EventArgs e)
+        {
+            this.Show();
+            this.WindowState = WindowState.Normal;
+            this.Activate();
+        }
+
+        /// <summary>
+        /// Puts a newly copied link into the link box when its parser allows that and the list does not hold it yet.
+        /// </summary>
+        private void ClipboardTimer_Tick(object sender, EventArgs e)
+        {
+            string text;
+            try
+            {
+                text = Clipboard.GetText().Trim();
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                return;
+            }
+
+            if (text == this.lastClipboardText)
+            {
+                return;
+            }
+
+            this.lastClipboardText = text;
+            ParserBase parser = text == "" ? null : this.parserManager.GetParserForUrl(text, false);
+            if (parser != null && parser.AllowClipboardAutoDetect() && !this.tasksManager.ContainsLink(text))
+            {
+                this.linkTextBox.Text = text;
+            }
         }
         #endregion
     }
