@@ -445,12 +445,13 @@ namespace YouTubeByClick.Tests
                 Task task = manager.CreateDownloadByNameTask("nothing", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
                 TaskErrors error = TaskErrors.None;
                 bool asked = false;
+                ManualResetEventSlim failed = new ManualResetEventSlim();
                 task.AuthenticationNeeded += (sender, e) => asked = true;
-                task.Error += (sender, e) => error = e.Error;
+                task.Error += (sender, e) => { error = e.Error; failed.Set(); };
 
                 manager.AddTaskToQueue(task);
 
-                Assert.True(WaitIdle(manager));
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(30)));
                 Assert.Equal(TaskErrors.ParseFailed, error);
                 Assert.False(asked);
             }
