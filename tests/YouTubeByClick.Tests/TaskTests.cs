@@ -61,7 +61,7 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
-        public void PageWithTwoEmbeddedVideosDownloadsBoth()
+        public void PageAsVideoThenAsAudioGivesTwoMp4AndTwoMp3Files()
         {
             using (ProxyWithPage())
             {
@@ -80,29 +80,13 @@ namespace YouTubeByClick.Tests
                 Assert.Equal(new[] { "Two Clips(1).mp4", "Two Clips.mp4" }, files);
                 Assert.All(files, file => Assert.Equal(Media.Value, File.ReadAllBytes(Path.Combine(folder, file))));
 
-                Queue(manager, parsers, Page, new VideoTaskConfig(folder, "mp4", VideoQuality.Q720));
-                Assert.True(WaitIdle(manager));
-                Assert.Equal(2, manager.Tasks.OfType<VideoTask>().Count());
-            }
-        }
-
-        [Fact]
-        public void SamePageAsMp3GivesMp3FilesConvertedByFfmpeg()
-        {
-            using (ProxyWithPage())
-            {
-                ParserManager parsers = new ParserManager();
-                TasksManager manager = new TasksManager(parsers);
-                string folder = TestEnvironment.NewFolder();
-
                 Queue(manager, parsers, Page, new AudioTaskConfig(folder, "mp3", AudioQuality.Q128));
 
                 Assert.True(WaitIdle(manager));
                 Assert.Equal(2, manager.Tasks.OfType<AudioTask>().Count(task => task.TaskStatus == TaskStatus.Complete));
-                string[] files = Directory.GetFiles(folder);
-                Assert.Equal(2, files.Length);
-                Assert.All(files, file => Assert.EndsWith(".mp3", file));
-                Assert.All(files, file => Assert.Equal("ID3", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 3)));
+                string[] mp3 = Directory.GetFiles(folder, "*.mp3");
+                Assert.Equal(2, mp3.Length);
+                Assert.All(mp3, file => Assert.Equal("ID3", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 3)));
             }
         }
 

@@ -32,8 +32,7 @@ namespace Parser.Tasks
         }
 
         /// <summary>
-        /// Parses the list, queues a task for each video with the parser that supports its link (unless the
-        /// task list holds the link already), then completes.
+        /// Parses the list, queues a task for each video with the parser that supports its link, then completes.
         /// </summary>
         public override void StartTask()
         {
@@ -53,7 +52,7 @@ namespace Parser.Tasks
                 {
                     // An item handed back to this list's own parser would start the same list again.
                     ParserBase parser = m_ParserManager.GetParserForUrl(video.VideoUrl, false);
-                    if (parser != null && parser != m_Parser && !Stopped && !m_TasksManager.ContainsLink(video.VideoUrl))
+                    if (parser != null && parser != m_Parser && !Stopped)
                     {
                         m_TasksManager.AddTaskToQueue(m_TasksManager.CreateTask(parser, video.VideoUrl, m_Config.Clone()));
                     }
