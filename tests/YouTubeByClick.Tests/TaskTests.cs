@@ -441,24 +441,26 @@ namespace YouTubeByClick.Tests
             }
         }
 
-        [Fact]
-        public void PageAskingForAnAccountRaisesAuthenticationNeeded()
+        [Theory]
+        [InlineData("https://members.videosite.com/clip", "<html><head><title>Sign in</title></head><body></body></html>", AuthenticationManager.AuthenticationNeededReason.IncorrectCredentials, "members.videosite.com")]
+        [InlineData("https://www.facebook.com/watch/?v=123", "<html><title>Facebook</title><body><div>You must log in to continue.</div></body></html>", AuthenticationManager.AuthenticationNeededReason.ContentNotAvailable, "Facebook")]
+        public void PageAskingForAnAccountRaisesAuthenticationNeeded(string link, string page, AuthenticationManager.AuthenticationNeededReason reason, string source)
         {
             using (SiteProxy proxy = new SiteProxy())
             {
-                proxy.Add("https://members.videosite.com/clip", "<html><head><title>Sign in</title></head><body></body></html>");
+                proxy.Add(link, page);
                 ParserManager parsers = new ParserManager();
                 TasksManager manager = new TasksManager(parsers);
                 AuthenticationNeededEventArgs args = null;
                 ManualResetEventSlim asked = new ManualResetEventSlim();
-                Task task = manager.CreateTask(parsers.GetParserForUrl("https://members.videosite.com/clip", false), "https://members.videosite.com/clip", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
+                Task task = manager.CreateTask(parsers.GetParserForUrl(link, false), link, new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q360));
                 task.AuthenticationNeeded += (sender, e) => { args = e; asked.Set(); };
 
                 manager.AddTaskToQueue(task);
 
                 Assert.True(asked.Wait(TimeSpan.FromSeconds(30)));
-                Assert.Equal(AuthenticationManager.AuthenticationNeededReason.IncorrectCredentials, args.Reason);
-                Assert.Equal("members.videosite.com", args.Source);
+                Assert.Equal(reason, args.Reason);
+                Assert.Equal(source, args.Source);
                 Assert.Equal(AuthenticationManager.LoginStatus.NotLoggedIn, args.LoginResult.Result);
                 Assert.NotEqual(TaskStatus.Failed, task.TaskStatus);
             }

@@ -256,8 +256,7 @@ namespace Parser.Tasks
             {
                 return false;
             }
-            if (result.Result == AuthenticationNeededReason.VideoNotFound || result.Result == AuthenticationNeededReason.ContentNotAvailable
-                || result.Result == AuthenticationNeededReason.ContentNotAvailableInThisCountry)
+            if (result.Result == AuthenticationNeededReason.VideoNotFound || result.Result == AuthenticationNeededReason.ContentNotAvailableInThisCountry)
             {
                 Fail(TaskErrors.ParseFailed);
                 return false;
