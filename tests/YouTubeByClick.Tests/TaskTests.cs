@@ -181,7 +181,8 @@ namespace YouTubeByClick.Tests
 
         /// <summary>
         /// The list is saved (as any task's event saves it) once the partial file is reserved; the download is then
-        /// paused mid-way and the program closes with no later save.
+        /// paused mid-way and the program closes with no later save. The next start closes at once, with the
+        /// restore bar unanswered; the start after that restores the download from the bar.
         /// </summary>
         [Fact]
         public void RestoredDownloadGoesOnFromItsPartialFile()
@@ -206,9 +207,13 @@ namespace YouTubeByClick.Tests
                 Assert.True(paused.Wait(TimeSpan.FromSeconds(30)));
                 long partial = new FileInfo(Assert.Single(Directory.GetFiles(folder))).Length;
 
+                TasksManager closedAtOnce = new TasksManager(parsers);
+                closedAtOnce.LoadTasksFromXml(true);
+                closedAtOnce.SaveAllTasks(false);
+
                 TasksManager restored = new TasksManager(parsers);
-                restored.LoadTasksFromXml(false);
-                restored.AddTaskToQueue(Assert.Single(restored.Tasks));
+                restored.LoadTasksFromXml(true);
+                restored.AddTaskToQueue(Assert.Single(restored.LoadTaskFromPreLoad()));
 
                 Assert.True(WaitIdle(restored));
                 Assert.Equal(TaskStatus.Complete, restored.Tasks[0].TaskStatus);

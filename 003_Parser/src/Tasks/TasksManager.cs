@@ -430,6 +430,11 @@ namespace Parser.Tasks
                 if (init)
                 {
                     init = AllowSaveAfterThisTime;
+                    // The closing save keeps the saved tasks that still wait on the restore bar.
+                    if (!AllowSaveAfterThisTime && preLoadedTasks.Count > 0)
+                    {
+                        return;
+                    }
                     XmlDocument doc = new XmlDocument();
                     System.Xml.XmlElement xml = doc.CreateElement("Tasks");
                     doc.AppendChild(xml);
