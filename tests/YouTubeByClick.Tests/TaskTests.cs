@@ -110,6 +110,25 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
+        public void SavedConversionIsRestoredAsAConversion()
+        {
+            string source = Path.Combine(TestEnvironment.NewFolder(), "clip.avi");
+            File.WriteAllBytes(source, Media.Value);
+            string folder = TestEnvironment.NewFolder();
+            ParserManager parsers = new ParserManager();
+            new TasksManager(parsers).CreateConversionTask(source, new VideoTaskConfig(folder, "mkv", VideoQuality.Q480));
+
+            TasksManager restored = new TasksManager(parsers);
+            restored.LoadTasksFromXml(false);
+            Task task = Assert.Single(restored.Tasks);
+            restored.AddTaskToQueue(task);
+
+            Assert.True(WaitIdle(restored));
+            Assert.Equal(TaskStatus.Complete, task.TaskStatus);
+            Assert.EndsWith(".mkv", Assert.Single(Directory.GetFiles(folder)));
+        }
+
+        [Fact]
         public void PausedDownloadResumesFromItsPartialFile()
         {
             using (SiteProxy proxy = new SiteProxy())

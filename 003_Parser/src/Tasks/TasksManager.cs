@@ -498,7 +498,7 @@ namespace Parser.Tasks
                     try
                     {
                         var url = GetUrl(t);
-                        var parser = _parser.GetParserForUrl(url, _parser.GetAutomaitcParser(), false);
+                        var parser = System.IO.File.Exists(url) ? _parser.GetConversionParser() : _parser.GetParserForUrl(url, _parser.GetAutomaitcParser(), false);
 
                         if (parser != null)
                         {
