@@ -28,10 +28,10 @@ namespace YouTubeByClick.Tests
             return File.ReadAllBytes(file);
         }
 
-        private static SiteProxy ProxyWithPage()
+        private static SiteProxy ProxyWithPage(string page = Page)
         {
             SiteProxy proxy = new SiteProxy();
-            proxy.Add(Page, "<html><head><title>Two Clips</title></head><body>"
+            proxy.Add(page, "<html><head><title>Two Clips</title></head><body>"
                 + "<video><source src=\"https://cdn.videosite.com/one.mp4\" type=\"video/mp4\"></video>"
                 + "<video><source src=\"https://cdn.videosite.com/two.mp4\" type=\"video/mp4\"></video></body></html>");
             proxy.Add("https://cdn.videosite.com/one.mp4", Media.Value, "video/mp4");
@@ -87,6 +87,22 @@ namespace YouTubeByClick.Tests
                 string[] mp3 = Directory.GetFiles(folder, "*.mp3");
                 Assert.Equal(2, mp3.Length);
                 Assert.All(mp3, file => Assert.Equal("ID3", Encoding.ASCII.GetString(File.ReadAllBytes(file), 0, 3)));
+            }
+        }
+
+        [Fact]
+        public void LinkTypedWithoutSchemeDownloadsThePageVideosOverHttp()
+        {
+            using (ProxyWithPage("http://www.videosite.com/watch/clips.html"))
+            {
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Queue(manager, parsers, "www.videosite.com/watch/clips.html", new VideoTaskConfig(folder, "mp4", VideoQuality.Q720));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(2, Directory.GetFiles(folder, "*.mp4").Length);
             }
         }
 

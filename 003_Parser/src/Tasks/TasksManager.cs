@@ -408,7 +408,8 @@ namespace Parser.Tasks
         public Task CreateTask(ParserBase parser, string Url, TaskConfig config)
         {
 
-            Task task = TaskFactory.CreateTask(parser, config, _parser, Url, this, null);
+            // A link typed without a scheme is requested over http, as ParserManager.RetrievePage does.
+            Task task = TaskFactory.CreateTask(parser, config, _parser, Url.StartsWith("http") ? Url : "http://" + Url, this, null);
             return CreateTask(task);
         }
         public Task CreateTask(Task task)
