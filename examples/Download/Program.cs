@@ -49,21 +49,36 @@ namespace Download
             ParserManager parsers = new ParserManager();
             TasksManager tasks = new TasksManager(parsers);
             HashSet<string> before = new HashSet<string>(Directory.GetFiles(folder));
-            Task task;
-            if (File.Exists(link))
+            bool localFile = File.Exists(link);
+            ParserBase parser = localFile ? null : parsers.GetParserForUrl(link, false);
+            if (parser == null && !localFile)
             {
-                task = tasks.CreateConversionTask(Path.GetFullPath(link), config);
+                Console.Error.WriteLine("Nothing can download this link: " + link);
+                return 1;
             }
-            else
+
+            // The window's checks before a start (MainWindow.MayStartDownload, then DownloadLink's local files),
+            // with the English texts of their messages.
+            string refused = null;
+            if (GlobalConfiguration.Instance.License == License.LicenseExpired)
             {
-                ParserBase parser = parsers.GetParserForUrl(link, false);
-                if (parser == null)
-                {
-                    Console.Error.WriteLine("Nothing can download this link: " + link);
-                    return 1;
-                }
-                task = tasks.CreateTask(parser, link, config);
+                refused = "Your licence has expired.";
             }
+            else if (GlobalConfiguration.Instance.License == License.TrialEnded && GlobalConfiguration.Instance.BlockAfterTrial)
+            {
+                refused = "The trial period has ended. Buy the full version to go on.";
+            }
+            else if (localFile && GlobalConfiguration.Instance.Limited)
+            {
+                refused = "Converting files of your computer needs the full version.";
+            }
+            if (refused != null)
+            {
+                Console.Error.WriteLine(refused);
+                return 1;
+            }
+
+            Task task = localFile ? tasks.CreateConversionTask(Path.GetFullPath(link), config) : tasks.CreateTask(parser, link, config);
             tasks.AddTaskToQueue(task);
 
             string last = "";

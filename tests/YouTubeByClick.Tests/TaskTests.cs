@@ -126,6 +126,34 @@ namespace YouTubeByClick.Tests
         }
 
         [Fact]
+        public void ExampleWithNoConfigurationAnswerRefusesLocalFileButDownloadsPageLink()
+        {
+            string source = Path.Combine(TestEnvironment.NewFolder(), "clip.mp4");
+            File.WriteAllBytes(source, Media.Value);
+            string folder = TestEnvironment.NewFolder();
+            TextWriter error = Console.Error;
+            StringWriter said = new StringWriter();
+            Console.SetError(said);
+            try
+            {
+                using (ProxyWithPage())
+                {
+                    Assert.Equal(1, Download.Program.Main(new[] { source, folder, "wmv" }));
+                    Assert.Equal(License.NoConnection, GlobalConfiguration.Instance.License);
+                    Assert.Contains("Converting files of your computer needs the full version.", said.ToString());
+                    Assert.Empty(Directory.GetFiles(folder));
+
+                    Assert.Equal(0, Download.Program.Main(new[] { Page, folder, "mp4" }));
+                    Assert.Equal(2, Directory.GetFiles(folder, "*.mp4").Length);
+                }
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+        }
+
+        [Fact]
         public void SavedConversionIsRestoredAsAConversion()
         {
             string source = Path.Combine(TestEnvironment.NewFolder(), "clip.avi");
