@@ -124,9 +124,9 @@ namespace GUI.Messages
         this.PasswordTextBox.Password = e.Password;
         this.ShowPinInput();
       }
-      this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
       if (!this.isChrome)
         return;
+      this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
       this.UserNameLabel.Visibility = Visibility.Hidden;
       this.UserNameTextBox.Visibility = Visibility.Hidden;
       this.PasswordLabel.Visibility = Visibility.Hidden;
@@ -320,6 +320,7 @@ namespace GUI.Messages
     {
       if (this.task != null)
       {
+        this.authenticator.OnLogingIn -= new EventHandler(this.authenticator_OnLogingIn);
         if (!this.loggedIn)
         {
           this.task.Stop(TaskErrors.NoGoogleAccess);

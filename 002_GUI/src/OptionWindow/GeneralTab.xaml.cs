@@ -203,9 +203,9 @@ namespace GUI.OptionWindow
 
         private int GetQueueSize()
         {
-            if (this.checkBox6.IsChecked == true && this.queueTextBox.Text != "" && int.Parse(this.queueTextBox.Text) > 0)
+            if (this.checkBox6.IsChecked == true && this.queueTextBox.Text != "" && int.TryParse(this.queueTextBox.Text, out int size) && size > 0)
             {
-                return int.Parse(this.queueTextBox.Text);
+                return size;
             }
 
             return int.MaxValue;
@@ -213,9 +213,9 @@ namespace GUI.OptionWindow
 
         private int GetConvertQueueSize()
         {
-            if (this.checkBox10.IsChecked == true && this.ConvertqueueTextBox.Text != "" && int.Parse(this.ConvertqueueTextBox.Text) > 0)
+            if (this.checkBox10.IsChecked == true && this.ConvertqueueTextBox.Text != "" && int.TryParse(this.ConvertqueueTextBox.Text, out int size) && size > 0)
             {
-                return int.Parse(this.ConvertqueueTextBox.Text);
+                return size;
             }
 
             return int.MaxValue;

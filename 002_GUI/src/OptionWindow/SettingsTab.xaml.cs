@@ -76,15 +76,8 @@ namespace GUI.OptionWindow
         {
             ConfigurationManager.Instance.UseDefaultProxy = this.checkBox3.IsChecked == true;
             ConfigurationManager.Instance.UseProxy = this.checkBox1.IsChecked == true;
-            if (this.LimitTextBox.Text != "")
-            {
-                ConfigurationManager.Instance.ProxyIP = this.LimitTextBox.Text;
-            }
-
-            if (this.portTextBox.Text != "")
-            {
-                ConfigurationManager.Instance.ProxyPort = int.Parse(this.portTextBox.Text);
-            }
+            ConfigurationManager.Instance.ProxyIP = this.LimitTextBox.Text;
+            ConfigurationManager.Instance.ProxyPort = this.portTextBox.Text != "" ? int.Parse(this.portTextBox.Text) : 0;
 
             if (this.checkBox4.IsChecked == true)
             {
@@ -169,7 +162,7 @@ namespace GUI.OptionWindow
         private void portTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             this.portTextBox.Text = Utils.RemoveAllButNumbers(this.portTextBox.Text);
-            if (this.portTextBox.Text != "" && int.Parse(this.portTextBox.Text) > 65535)
+            if (this.portTextBox.Text != "" && (!int.TryParse(this.portTextBox.Text, out int port) || port > 65535))
             {
                 this.portTextBox.Text = "65535";
             }
