@@ -108,6 +108,8 @@ namespace YouTubeByClick.Tests
             Assert.Equal("mp4", result.VideoLinks[0].FormatInfo.Format);
             Assert.Equal(480, result.VideoLinks[0].FormatInfo.Height);
             Assert.Equal(128, result.VideoLinks[0].FormatInfo.AudioQuality);
+            // A picture keeps its own format, not a video's.
+            Assert.Equal("jpg", ((VideoParseResult)Parse("https://66.media.tumblr.com/tumblr_abc.jpg", typeof(EmbeddedParser))).VideoLinks.Single().FormatInfo.Format);
         }
 
         [Fact]

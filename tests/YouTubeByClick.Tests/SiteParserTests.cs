@@ -78,6 +78,8 @@ namespace YouTubeByClick.Tests
                     "{\"image_versions2\":{\"candidates\":[{\"height\":1920,\"url\":\"https://scontent.cdninstagram.com/big.jpg\"},{\"height\":320,\"url\":\"https://scontent.cdninstagram.com/small.jpg\"}]}," +
                     "\"video_versions\":[{\"height\":640,\"url\":\"https://scontent.cdninstagram.com/low.mp4\"},{\"height\":1280,\"url\":\"https://scontent.cdninstagram.com/v.mp4\"}]}]}]}", "application/json");
                 ParserBase parser = new ParserManager().GetParserForUrl(link, false);
+                // Not signed in (no csrftoken): the story asks for an account.
+                Assert.Equal(AuthenticationManager.AuthenticationNeededReason.MustLogin, parser.ParseUrl(ParserTests.Config(link)).Result);
                 // The session's csrftoken, as the authenticator would read it from the browser's cookies.
                 parser.Authenticator.GetCookieContainer().Add(new Cookie("csrftoken", "tok", "/", "www.instagram.com"));
 

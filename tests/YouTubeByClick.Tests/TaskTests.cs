@@ -338,6 +338,36 @@ namespace YouTubeByClick.Tests
             }
         }
 
+        [Fact]
+        public void DashOnlyYouTubeVideoIsDownloadedWithItsAudio()
+        {
+            const string media = "https://rr1---sn-a.googlevideo.com/videoplayback/itag/";
+            using (SiteProxy proxy = new SiteProxy())
+            {
+                proxy.Add(YouTubeTests.Watch, YouTubeTests.WatchPage(",\"streamingData\":{\"dashManifestUrl\":\"https://manifest.googlevideo.com/api/manifest/dash/id/1\"}"));
+                // The video in two segments (its first checked with HEAD), an audio stream without segments and one with.
+                proxy.Add("https://manifest.googlevideo.com/api/manifest/dash/id/1", "<MPD><Period><AdaptationSet>"
+                    + "<Representation id=\"137\"><BaseURL>" + media + "137/</BaseURL><SegmentList><Initialization sourceURL=\"sq/0\"/><SegmentURL media=\"sq/1\"/></SegmentList></Representation>"
+                    + "<Representation id=\"139\"><BaseURL>" + media + "139/</BaseURL></Representation>"
+                    + "<Representation id=\"140\"><BaseURL>" + media + "140/</BaseURL><SegmentList><Initialization sourceURL=\"sq/0\"/></SegmentList></Representation>"
+                    + "</AdaptationSet></Period></MPD>", "application/dash+xml");
+                int half = Media.Value.Length / 2;
+                proxy.Add(media + "137/sq/0", Media.Value.Take(half).ToArray(), "video/mp4");
+                proxy.Add(media + "137/sq/1", Media.Value.Skip(half).ToArray(), "video/mp4");
+                proxy.Add(media + "140/sq/0", Media.Value, "audio/mp4");
+                ParserManager parsers = new ParserManager();
+                TasksManager manager = new TasksManager(parsers);
+                string folder = TestEnvironment.NewFolder();
+
+                Task task = Queue(manager, parsers, YouTubeTests.Watch, new VideoTaskConfig(folder, "mp4", VideoQuality.Q720));
+
+                Assert.True(WaitIdle(manager));
+                Assert.Equal(TaskStatus.Complete, task.TaskStatus);
+                Assert.Contains(proxy.Requests, request => request.Method == "HEAD" && request.Url == media + "137/sq/0");
+                Assert.Equal("Test song.mp4", Path.GetFileName(Assert.Single(Directory.GetFiles(folder))));
+            }
+        }
+
         /// <summary>
         /// The length in seconds ffprobe reads of a media file.
         /// </summary>
@@ -512,6 +542,7 @@ namespace YouTubeByClick.Tests
         [Theory]
         [InlineData("https://members.videosite.com/clip", "<html><head><title>Sign in</title></head><body></body></html>", AuthenticationManager.AuthenticationNeededReason.IncorrectCredentials, "members.videosite.com")]
         [InlineData("https://www.facebook.com/watch/?v=123", "<html><title>Facebook</title><body><div>You must log in to continue.</div></body></html>", AuthenticationManager.AuthenticationNeededReason.ContentNotAvailable, "Facebook")]
+        [InlineData("https://www.facebook.com/watch/?v=124", "<html><title>Facebook</title><body><div>Clip</div></body></html>", AuthenticationManager.AuthenticationNeededReason.ContentNotAvailable, "Facebook")]
         public void PageAskingForAnAccountRaisesAuthenticationNeeded(string link, string page, AuthenticationManager.AuthenticationNeededReason reason, string source)
         {
             using (SiteProxy proxy = new SiteProxy())

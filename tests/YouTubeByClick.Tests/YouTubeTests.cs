@@ -11,11 +11,11 @@ namespace YouTubeByClick.Tests
     public class YouTubeTests
     {
         private const string Id = "dQw4w9WgXcQ";
-        private const string Watch = "https://www.youtube.com/watch?v=" + Id;
+        internal const string Watch = "https://www.youtube.com/watch?v=" + Id;
         private const string Player = "https://www.youtube.com/youtubei/v1/player?prettyPrint=false";
         private const string Media = "https://rr1---sn-a.googlevideo.com/videoplayback";
 
-        private static string WatchPage(string extra = "")
+        internal static string WatchPage(string extra = "")
         {
             return "<html><script>var ytInitialPlayerResponse = {\"videoDetails\":{\"videoId\":\"" + Id + "\",\"title\":\"Test song\",\"lengthSeconds\":\"212\"}" + extra + "};var meta = 1;</script></html>";
         }

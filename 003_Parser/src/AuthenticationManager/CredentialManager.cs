@@ -1,12 +1,16 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml;
 using Configuration;
 
 namespace AuthenticationManager
 {
     /// <summary>
-    /// User names and passwords per source, kept in credentials.xml in the program's data folder.
+    /// User names and passwords per source, kept in credentials.xml in the program's data folder,
+    /// each password encrypted for the Windows user (DPAPI).
     /// </summary>
     public class CredentialManager
     {
@@ -55,7 +59,12 @@ namespace AuthenticationManager
                 {
                     return new KeyValuePair<string, string>("", "");
                 }
-                return new KeyValuePair<string, string>(element.GetAttribute("UserName"), element.GetAttribute("Password"));
+                string password = element.GetAttribute("Password");
+                if (element.HasAttribute("ProtectedPassword"))
+                {
+                    password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(element.GetAttribute("ProtectedPassword")), null, DataProtectionScope.CurrentUser));
+                }
+                return new KeyValuePair<string, string>(element.GetAttribute("UserName"), password);
             }
         }
 
@@ -72,7 +81,8 @@ namespace AuthenticationManager
                     doc.DocumentElement.AppendChild(element);
                 }
                 element.SetAttribute("UserName", userName);
-                element.SetAttribute("Password", password);
+                element.RemoveAttribute("Password");
+                element.SetAttribute("ProtectedPassword", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser)));
                 Directory.CreateDirectory(Path.GetDirectoryName(m_Path));
                 doc.Save(m_Path);
             }

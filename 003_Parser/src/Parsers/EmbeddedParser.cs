@@ -61,6 +61,10 @@ namespace Parser.Parsers
 			{
 				ext = "gif";
 			}
+			else if (dataSplit[0].EndsWith(".jpg"))
+			{
+				ext = "jpg";
+			}
 			else if (dataSplit[0].Contains(".mp3"))
 			{
 				ext = "mp3";

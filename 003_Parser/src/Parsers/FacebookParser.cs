@@ -317,7 +317,7 @@ namespace Parser.Parsers
                 string storyId = GetStoryId(parseConfig.PageContent);
                 string spin_t = GetSpinT(parseConfig.PageContent);
                 string token = HttpUtility.UrlEncode(GetToken(parseConfig.PageContent));
-                if (token != "")
+                if (!string.IsNullOrEmpty(token))
                 {
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.facebook.com/video/tahoe/async/" + GetId(parseConfig.Url) + "/?originalmediaid=" + GetId(parseConfig.Url) + "&playerorigin=permalink&playersuborigin=tahoe&ispermalink=true&numcopyrightmatchedvideoplayedconsecutively=0&payloadtype=all&storyidentifier=" +
                         storyId + "&dpr=1.5");
@@ -344,7 +344,7 @@ namespace Parser.Parsers
                         httpWebRequest.Abort();
                         throw ex2;
                     }
-                    Stream stream2 = response.GetResponseStream();
+                    using Stream stream2 = response.GetResponseStream();
                     Encoding encoding = GetEncoding();
                     string text = new StreamReader(stream2, encoding).ReadToEnd();
                     response.Close();
@@ -374,7 +374,12 @@ namespace Parser.Parsers
             if (nameMatch.Success)
             {
                 postTitle = System.Web.HttpUtility.HtmlDecode(nameMatch.Groups["name"].Value);
-                Match imageMatch = Regex.Match(parseConfig.PageContent.Substring(nameMatch.Index, parseConfig.PageContent.IndexOf("</a>", nameMatch.Index) - nameMatch.Index), "<img [^>]*src=\"(?<image>[^\"]*)\"");
+                int anchorEnd = parseConfig.PageContent.IndexOf("</a>", nameMatch.Index);
+                if (anchorEnd < 0)
+                {
+                    anchorEnd = parseConfig.PageContent.Length;
+                }
+                Match imageMatch = Regex.Match(parseConfig.PageContent.Substring(nameMatch.Index, anchorEnd - nameMatch.Index), "<img [^>]*src=\"(?<image>[^\"]*)\"");
                 if (imageMatch.Success)
                 {
                     postImageUrl = System.Web.HttpUtility.HtmlDecode(imageMatch.Groups["image"].Value);

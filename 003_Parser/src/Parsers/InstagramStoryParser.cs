@@ -87,7 +87,7 @@ namespace Parser.Parsers
 
         string GetStoryId(string html)
         {
-            Match m = Regex.Match(html, @"/stories/.*/(?<storyId>\d+)[/|$]");
+            Match m = Regex.Match(html, @"/stories/.*/(?<storyId>\d+)(/|$)");
 
             if (m.Success)
             {
@@ -132,6 +132,7 @@ namespace Parser.Parsers
                 {
                     return new PlaylistParserResult(null, "", GetSource(), "", AuthenticationManager.AuthenticationNeededReason.storyPrivate, "", true, "");
                 }
+                return new PlaylistParserResult(null, "", GetSource(), "", AuthenticationManager.AuthenticationNeededReason.MustLogin, parseConfig.Url, true, "");
             }
 
             JObject jsonItem = (JObject)JsonConvert.DeserializeObject(responseText);

@@ -120,8 +120,9 @@ namespace Parser.Tasks
                 var request = WebRequest.Create(url) as HttpWebRequest;
                 request.Method = "HEAD";
                 var response = request.GetResponse() as HttpWebResponse;
+                var statusCode = response.StatusCode;
                 response.Close();
-                return response.StatusCode == HttpStatusCode.OK;
+                return statusCode == HttpStatusCode.OK;
             }
             catch
             {
@@ -264,12 +265,12 @@ namespace Parser.Tasks
                     continue;
                 }
                 var heightDif = Math.Abs(audioQuality - formatInfo.AudioQuality);
-                if (heightDif < minSize && link.Url[0] != null)
+                if (heightDif < minSize && link.Url.Count > 0 && link.Url[0] != null)
                 {
                     minSize = heightDif;
                     ret = link;
                 }
-                else if (heightDif == minSize && link.Url[0] != null && ret.Itag == link.Itag && !ret.IsOriginalAudio && link.IsOriginalAudio)
+                else if (heightDif == minSize && link.Url.Count > 0 && link.Url[0] != null && ret.Itag == link.Itag && !ret.IsOriginalAudio && link.IsOriginalAudio)
                 {
                     ret = link;
                 }
