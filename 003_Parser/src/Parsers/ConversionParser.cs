@@ -20,7 +20,10 @@ namespace Parser.Parsers
             videoLinks.Add(new VideoLink("file:" + parseConfig.Url, new FormatInfo(parseConfig.Url.Substring(parseConfig.Url.LastIndexOf('.') + 1).ToLower(), 480, 256)));
 
             var title = parseConfig.Url.Substring(parseConfig.Url.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
-            title = title.Substring(0, title.LastIndexOf('.'));
+            if (title.LastIndexOf('.') >= 0)
+            {
+                title = title.Substring(0, title.LastIndexOf('.'));
+            }
             return new VideoParseResult(null, videoLinks, GetSource(), title, 0, "", "", AuthenticationNeededReason.NotNeeded, parseConfig.Url, "", "");
         }
         public override bool IsUrlSupported(string Url)

@@ -101,7 +101,7 @@ namespace Parser.Parsers
 				}
 
 				// Get the stream containing content returned by the server.
-				System.IO.Stream dataStream = webResponse.GetResponseStream();
+				using System.IO.Stream dataStream = webResponse.GetResponseStream();
 
 				// Open the stream using a StreamReader for easy access.
 				System.Text.Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
@@ -367,11 +367,12 @@ namespace Parser.Parsers
 				if (ytLink != null)
 				{
 					Match duration = Regex.Match(m.ToString(), "\"duration\":(?<duration>\\d+)");
+					string length = "";
 					if (duration.Success)
 					{
-						Utils.SecondsToString(int.Parse(duration.Groups["duration"].ToString()));
+						length = Utils.SecondsToString(int.Parse(duration.Groups["duration"].ToString()));
 					}
-					playlistVideos.Add(new PlaylistVideo("Video " + ytNum.ToString(), ytLink, "", "", ""));
+					playlistVideos.Add(new PlaylistVideo("Video " + ytNum.ToString(), ytLink, length, "", ""));
 					ytNum++;
 				}
 			}
@@ -454,7 +455,7 @@ namespace Parser.Parsers
 						}
 
 						// Get the stream containing content returned by the server.
-						System.IO.Stream dataStream = webResponse.GetResponseStream();
+						using System.IO.Stream dataStream = webResponse.GetResponseStream();
 
 						// Open the stream using a StreamReader for easy access.
 						System.Text.Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
@@ -534,7 +535,7 @@ namespace Parser.Parsers
 				}
 				return new PlaylistParserResult(playlistVideos, title, source, playlistVideos[0].Image, AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url, false, "", false);
 			}
-			else if (m_Authenticator.LoggedInState != LoginStatus.Success)
+			else if (m_Authenticator != null && m_Authenticator.LoggedInState != LoginStatus.Success)
 			{
 				string host = new Uri(parseConfig.Url).Host;
 				return new VideoParseResult(null, null, host, "", 0, "", "", AuthenticationNeededReason.IncorrectCredentials, parseConfig.Url, "", "");
@@ -567,6 +568,10 @@ namespace Parser.Parsers
 					if (parser != null && !(parser is DefaultParser) && !parser.IsPlaylist(link))
 					{
 						int endIndex = parseConfig.PageContent.IndexOf("</a>", m.Index);
+						if (endIndex < 0)
+						{
+							endIndex = parseConfig.PageContent.Length;
+						}
 						string title = parseConfig.PageContent.Substring(m.Index, endIndex - m.Index).Split('>').Last().Trim();
 						res.Add(new PlaylistVideo(title, link, "", "", ""));
 						alreadyTestedAndApruved.Add(link);

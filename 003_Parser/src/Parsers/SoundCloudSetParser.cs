@@ -60,14 +60,27 @@ namespace Parser.Parsers
             }
             int num = 1;
             int num2 = parseConfig.PageContent.IndexOf("\"tracks\":[") + 10;
+            if (num2 < 10)
+            {
+                return EmptyParseResult();
+            }
             int num3 = num2;
+            bool inString = false;
             while (num > 0)
             {
-                if (parseConfig.PageContent[num3] == '[')
+                if (inString && parseConfig.PageContent[num3] == '\\')
+                {
+                    num3++;
+                }
+                else if (parseConfig.PageContent[num3] == '"')
+                {
+                    inString = !inString;
+                }
+                else if (!inString && parseConfig.PageContent[num3] == '[')
                 {
                     num++;
                 }
-                if (parseConfig.PageContent[num3] == ']')
+                else if (!inString && parseConfig.PageContent[num3] == ']')
                 {
                     num--;
                 }

@@ -181,7 +181,7 @@ namespace Parser.Parsers
                         throw e;
                     }
 
-                    System.IO.Stream resStream = res.GetResponseStream();
+                    using System.IO.Stream resStream = res.GetResponseStream();
                     Encoding encode = GetEncoding();
                     System.IO.StreamReader readStream = new System.IO.StreamReader(resStream, encode);
 
@@ -316,14 +316,14 @@ namespace Parser.Parsers
             string name = "Twitter";
             if (m.Success)
             {
-                name = Utils.ParseJsonString(m.Groups["name"].Value.Replace("\\/", "/")).Split(new string[] { "http" }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                name = (Utils.ParseJsonString(m.Groups["name"].Value.Replace("\\/", "/")).Split(new string[] { "http" }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "").Trim();
             }
             else
             {
                 m = Regex.Match(pageContent, "\"full_text\"\\s*:\\s*\"(?<name>[^\"]*)\"");
                 if (m.Success)
                 {
-                    name = Utils.ParseJsonString(m.Groups["name"].Value.Replace("\\/", "/").Split(new string[] { "http" }, StringSplitOptions.RemoveEmptyEntries)[0]).Trim();
+                    name = Utils.ParseJsonString(m.Groups["name"].Value.Replace("\\/", "/").Split(new string[] { "http" }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "").Trim();
                 }
             }
             name = Utils.RemoveEverythingButSymbols(name);
@@ -377,7 +377,10 @@ namespace Parser.Parsers
                 {
                     string url = m.Groups["link"].Value.Replace("\\/", "/");
                     if (!foundUrls.Contains(url))
+                    {
+                        foundUrls.Add(url);
                         videos.Add(new VideoLink(url, new FormatInfo("mp4", 480, 128, false, false)));
+                    }
                 }
             }
             if (videos.Count == 0)

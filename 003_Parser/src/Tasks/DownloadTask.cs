@@ -202,9 +202,12 @@ namespace Parser.Tasks
                     }
                     catch (WebException e)
                     {
-                        if (position > 0 && e.Response != null && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                        using (e.Response)
                         {
-                            return true;
+                            if (position > 0 && e.Response != null && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                            {
+                                return true;
+                            }
                         }
                         throw;
                     }

@@ -43,19 +43,19 @@ namespace Parser.Tasks
                         auto = "&kind=" + _track.Kind;
                     }
                     Link = _subtitleListLink.Replace("&asrs=1&type=list&tlangs=1", "");
-                    Link = Link + "&name=" + _track.Name + "&lang=" + _track.LangCode + auto + "&type=track";
+                    Link = Link + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&lang=" + _track.LangCode + auto + "&type=track";
                 }
                 else
                 {
                     Link = "https://video.google.com/timedtext?hl=" + _track.LangCode +
-                            "&lang=" + _track.LangCode + "&name=" + _track.Name + "&v=" + _url;
+                            "&lang=" + _track.LangCode + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&v=" + _url;
                 }
 
 
                 var req = WebRequest.Create(Link);
-                var res = (HttpWebResponse)req.GetResponse();
+                using var res = (HttpWebResponse)req.GetResponse();
 
-                var writer = new StreamWriter(FileUtils.GetAvailableFileName(_fileName + "(" + _track.LangCode + ")", "srt"), false);        
+                using var writer = new StreamWriter(FileUtils.GetAvailableFileName(_fileName + "(" + _track.LangCode + ")", "srt"), false);        
 
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
@@ -108,6 +108,7 @@ namespace Parser.Tasks
                             }
                         }
 
+                        int number = 1;
                         for (int i = 0; i < node.Count; i++)
                         {
                             var node2 = node[i];
@@ -129,7 +130,7 @@ namespace Parser.Tasks
                                 var fs = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", s.Hours, s.Minutes, s.Seconds, s.Milliseconds);
                                 var fe = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", e.Hours, e.Minutes, e.Seconds, e.Milliseconds);
 
-                                writer.WriteLine(i+1);
+                                writer.WriteLine(number++);
                                 writer.WriteLine(fs + " --> " + fe);
                                 writer.WriteLine(decodedText);
                                 writer.WriteLine("");

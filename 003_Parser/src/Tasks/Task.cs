@@ -244,7 +244,10 @@ namespace Parser.Tasks
             ParseResult result = m_Parser.ParseUrl(new ParseConfig(m_Url, m_Config, null, null, 0, referrer));
             if (result == null)
             {
-                Fail(TaskErrors.ParseFailed);
+                if (!Stopped)
+                {
+                    Fail(TaskErrors.ParseFailed);
+                }
                 return false;
             }
             m_ParseResult = result;

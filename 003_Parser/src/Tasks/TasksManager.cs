@@ -225,6 +225,7 @@ namespace Parser.Tasks
 
         private void AddDownloadingQueueHandlers(Task task)
         {
+            RemoveDownloadingQueueHandlers(task);// a task queued again keeps one set
             task.Error += new ErrorEventHandler(task_DownloadingQueueError);
             task.Complete += new CompleteEventHandler(task_DownloadingQueueComplete);
             task.OnDelete += new EventHandler(task_DownloadingQueueOnDelete);

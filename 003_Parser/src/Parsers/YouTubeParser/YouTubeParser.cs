@@ -1131,7 +1131,7 @@ namespace Parser.Parsers.YouTubeParser
 				}
 				HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 				httpWebRequest.CookieContainer = base.Authenticator.GetCookieContainer();
-				Stream responseStream = httpWebResponse.GetResponseStream();
+				using Stream responseStream = httpWebResponse.GetResponseStream();
 				Encoding encoding = ParserBase.GetEncoding();
 				string text = new StreamReader(responseStream, encoding).ReadToEnd();
 				httpWebResponse.Close();
