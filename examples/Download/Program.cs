@@ -37,13 +37,21 @@ namespace Download
             loaded.WaitOne(TimeSpan.FromSeconds(30));
 
             TaskConfig config;
-            if (AudioFormats.Contains(format))
+            try
             {
-                config = new AudioTaskConfig(folder, format, (AudioQuality)Enum.Parse(typeof(AudioQuality), "Q" + (args.Length > 3 ? args[3] : "192")));
+                if (AudioFormats.Contains(format))
+                {
+                    config = new AudioTaskConfig(folder, format, (AudioQuality)Enum.Parse(typeof(AudioQuality), "Q" + (args.Length > 3 ? args[3] : "192")));
+                }
+                else
+                {
+                    config = new VideoTaskConfig(folder, format, (VideoQuality)Enum.Parse(typeof(VideoQuality), "Q" + (args.Length > 3 ? args[3].ToUpperInvariant().TrimEnd('P') : "720")));
+                }
             }
-            else
+            catch (ArgumentException)
             {
-                config = new VideoTaskConfig(folder, format, (VideoQuality)Enum.Parse(typeof(VideoQuality), "Q" + (args.Length > 3 ? args[3].ToUpperInvariant().TrimEnd('P') : "720")));
+                Console.Error.WriteLine("Unknown quality: " + args[3] + ". Usage: Download <link or local file> <folder> <format> [quality, e.g. 720 or 128]");
+                return 2;
             }
 
             ParserManager parsers = new ParserManager();
