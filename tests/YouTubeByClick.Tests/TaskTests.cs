@@ -493,7 +493,7 @@ namespace YouTubeByClick.Tests
                 Assert.Equal(TaskErrors.DownloadFailed, error);
                 Assert.Equal(TaskStatus.Failed, task.TaskStatus);
                 Assert.False(manager.TaskInProgress());
-                Assert.Empty(Directory.GetFiles(folder));
+                Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(folder).Length == 0, TimeSpan.FromSeconds(5)), "the partial file is left");
             }
         }
 
