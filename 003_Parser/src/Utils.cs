@@ -32,7 +32,8 @@ namespace Parser
         }
 
         /// <summary>
-        /// The number the digits of the text make, 0 when there are none.
+        /// The number the digits of the text make, 0 when there are none or they pass an int's range
+        /// (the parsers' lengths then stay unknown).
         /// </summary>
         public static int ParseInt(string s)
         {
