@@ -239,7 +239,7 @@ namespace GUI
             });
             task.ProgressChanged += (s, e) => this.OnUi(() =>
             {
-                progressBar.SetProgress(e.Percantage, e.ProgressState);
+                progressBar.SetProgress(e.Percentage, e.ProgressState);
                 if (e.ProgressState != ProgressState.Converting)
                 {
                     status.Text = e.Speed;

@@ -74,7 +74,7 @@ namespace GUI
         private static ICredentials GetProxyCredentials()
         {
 
-            KeyValuePair<string, string> credentials = CredentialManager.Instance.GetCredentioal("Proxy");
+            KeyValuePair<string, string> credentials = CredentialManager.Instance.GetCredential("Proxy");
             if (credentials.Key == "")
             {
                 return CredentialCache.DefaultNetworkCredentials;

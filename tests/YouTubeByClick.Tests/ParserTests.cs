@@ -40,7 +40,7 @@ namespace YouTubeByClick.Tests
                 Assert.IsType<DefaultParser>(manager.GetParserForUrl("https://www.example.com/page", false));
                 Assert.IsType<Parser.Parsers.YouTubeParser.YouTubeParser>(manager.GetParserForUrl("https://www.example.com/v", true));
                 Assert.Null(manager.GetParserForUrl("cats and dogs", false));
-                Assert.Same(manager.GetAutomaitcParser(), manager.GetParserForUrl("cats and dogs", manager.GetAutomaitcParser(), false));
+                Assert.Same(manager.GetAutomaticParser(), manager.GetParserForUrl("cats and dogs", manager.GetAutomaticParser(), false));
                 Assert.IsType<DefaultParser>(manager.GetParserForUrl("https://www.example.com/page", manager.GetYouTubeSearchResultParser(), false));
                 Assert.Same(manager.GetYouTubeSearchResultParser(), manager.GetParserForUrl("cats and dogs", manager.GetYouTubeSearchResultParser(), false));
             }

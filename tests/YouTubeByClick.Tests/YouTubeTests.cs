@@ -163,7 +163,7 @@ namespace YouTubeByClick.Tests
             {
                 AddSearch(proxy);
                 proxy.Add("https://www.youtube.com/results?search_query=nothing", "<html><script>var ytInitialData = {\"contents\":{}};</script></html>");
-                ParserBase parser = new ParserManager().GetAutomaitcParser();
+                ParserBase parser = new ParserManager().GetAutomaticParser();
 
                 VideoParseResult result = (VideoParseResult)parser.ParseUrl(new ParseConfig("test song", new VideoTaskConfig(TestEnvironment.NewFolder(), "mp4", VideoQuality.Q720), 0));
 

@@ -39,7 +39,7 @@ namespace GUI.Messages
       this.source = e.Source;
       this.afterAuthenticate = AfterAuthenticate;
       if (this.task != null)
-        e.Authenticator.OnLogingIn += new EventHandler(authenticator_OnLogingIn);
+        e.Authenticator.OnLoggingIn += new EventHandler(authenticator_OnLoggingIn);
       InitializeComponent();
       LanguageManager.Instance.SetLanguage(this.Resources);
       if (this.source == "YouTube")
@@ -100,8 +100,8 @@ namespace GUI.Messages
           this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
         else
           this.TitleLabel.Content = (object) (this.FindResource((object) "Please_enter_your").ToString() + " " + this.source.ToLower() + " " + this.FindResource((object) "credential").ToString());
-        this.UserNameTextBox.Text = CredentialManager.Instance.GetCredentioal(e.Source).Key;
-        this.PasswordTextBox.Password = CredentialManager.Instance.GetCredentioal(e.Source).Value;
+        this.UserNameTextBox.Text = CredentialManager.Instance.GetCredential(e.Source).Key;
+        this.PasswordTextBox.Password = CredentialManager.Instance.GetCredential(e.Source).Value;
         this.activeLoginButton.Content = (object) this.FindResource((object) "Save").ToString();
         this.RememberCheckBox.Visibility = Visibility.Hidden;
       }
@@ -154,9 +154,9 @@ namespace GUI.Messages
       this.activeTryAgainButton.Width = 150.0;
     }
 
-    private void authenticator_OnLogingIn(object A_0, EventArgs A_1)
+    private void authenticator_OnLoggingIn(object A_0, EventArgs A_1)
     {
-      this.authenticator.OnLogingIn -= new EventHandler(this.authenticator_OnLogingIn);
+      this.authenticator.OnLoggingIn -= new EventHandler(this.authenticator_OnLoggingIn);
       this.loggedIn = true;
       if (this.task == null)
         return;
@@ -168,7 +168,7 @@ namespace GUI.Messages
 
     private void StartLogin()
     {
-      this.authenticator.OnLogingIn -= new EventHandler(this.authenticator_OnLogingIn);
+      this.authenticator.OnLoggingIn -= new EventHandler(this.authenticator_OnLoggingIn);
       this.IsEnabled = false;
       this.PasswordTextBox.IsEnabled = true;
       this.UserNameTextBox.IsEnabled = true;
@@ -199,7 +199,7 @@ namespace GUI.Messages
       if (this.loginResult.Result == LoginStatus.Success)
       {
         if (this.saveCredential)
-          CredentialManager.Instance.AddCredentioal(this.userName, this.password, this.source);
+          CredentialManager.Instance.AddCredential(this.userName, this.password, this.source);
         this.loggedIn = true;
         if (this.task != null)
           this.tasksManager.AddTaskToQueue(this.task);
@@ -320,7 +320,7 @@ namespace GUI.Messages
     {
       if (this.task != null)
       {
-        this.authenticator.OnLogingIn -= new EventHandler(this.authenticator_OnLogingIn);
+        this.authenticator.OnLoggingIn -= new EventHandler(this.authenticator_OnLoggingIn);
         if (!this.loggedIn)
         {
           this.task.Stop(TaskErrors.NoGoogleAccess);

@@ -49,17 +49,17 @@ namespace GUI.OptionWindow
                 {
                     if (!(ConfigurationManager.Instance.ProxyIP != this.LimitTextBox.Text) && !(port != this.portTextBox.Text))
                     {
-                        if (CredentialManager.Instance.GetCredentioal("Proxy").Key != this.UserNameTextBox.Text)
+                        if (CredentialManager.Instance.GetCredential("Proxy").Key != this.UserNameTextBox.Text)
                         {
                             return true;
                         }
 
-                        if (CredentialManager.Instance.GetCredentioal("Proxy").Value != this.Passwordbox.Password)
+                        if (CredentialManager.Instance.GetCredential("Proxy").Value != this.Passwordbox.Password)
                         {
                             return true;
                         }
 
-                        if (CredentialManager.Instance.GetCredentioal("Proxy").Key != "")
+                        if (CredentialManager.Instance.GetCredential("Proxy").Key != "")
                         {
                             return this.checkBox4.IsChecked == false;
                         }
@@ -81,11 +81,11 @@ namespace GUI.OptionWindow
 
             if (this.checkBox4.IsChecked == true)
             {
-                CredentialManager.Instance.AddCredentioal(this.UserNameTextBox.Text, this.Passwordbox.Password, "Proxy");
+                CredentialManager.Instance.AddCredential(this.UserNameTextBox.Text, this.Passwordbox.Password, "Proxy");
             }
             else
             {
-                CredentialManager.Instance.AddCredentioal("", "", "Proxy");
+                CredentialManager.Instance.AddCredential("", "", "Proxy");
             }
             ConfigurationManager.Instance.Save();
 
@@ -106,7 +106,7 @@ namespace GUI.OptionWindow
                 this.portTextBox.Text = ConfigurationManager.Instance.ProxyPort.ToString();
             }
 
-            KeyValuePair<string, string> credential = CredentialManager.Instance.GetCredentioal("Proxy");
+            KeyValuePair<string, string> credential = CredentialManager.Instance.GetCredential("Proxy");
             if (credential.Key != "")
             {
                 this.checkBox4.IsChecked = true;

@@ -50,7 +50,7 @@ namespace AuthenticationManager
             return null;
         }
 
-        public KeyValuePair<string, string> GetCredentioal(string source)
+        public KeyValuePair<string, string> GetCredential(string source)
         {
             lock (syncRoot)
             {
@@ -68,7 +68,7 @@ namespace AuthenticationManager
             }
         }
 
-        public void AddCredentioal(string userName, string password, string source)
+        public void AddCredential(string userName, string password, string source)
         {
             lock (syncRoot)
             {

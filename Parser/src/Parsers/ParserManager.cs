@@ -123,7 +123,7 @@ namespace Parser.Parsers
             return m_YouTubeSearchResultParser;
         }
 
-        public ParserBase GetAutomaitcParser()
+        public ParserBase GetAutomaticParser()
         {
             return m_AutomaticParser;
         }

@@ -50,7 +50,7 @@ namespace Parser.Parsers
                     try
                     {
                         string kind = "";
-                        list.Add(new SubtitleTrack(item["baseUrl"].ToString(), item["name"]["simpleText"].ToString(), item["languageCode"].ToString(), item["name"]["simpleText"].ToString(), kind, item["baseUrl"].ToString(), forceDownloadFromLinke: true));
+                        list.Add(new SubtitleTrack(item["baseUrl"].ToString(), item["name"]["simpleText"].ToString(), item["languageCode"].ToString(), item["name"]["simpleText"].ToString(), kind, item["baseUrl"].ToString(), forceDownloadFromLink: true));
                     }
                     catch
                     {

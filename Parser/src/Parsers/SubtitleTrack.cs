@@ -66,7 +66,7 @@ namespace Parser.Parsers
             }
         }
 
-        public SubtitleTrack(string id, string name, string code, string original, string kind, string url, bool forceDownloadFromLinke = false)
+        public SubtitleTrack(string id, string name, string code, string original, string kind, string url, bool forceDownloadFromLink = false)
         {
             m_ID = id;
             m_Name = name;
@@ -74,7 +74,7 @@ namespace Parser.Parsers
             m_LangOriginal = original;
             m_Kind = kind;
             m_Url = url;
-            m_ForceDownloadFromLink = forceDownloadFromLinke;
+            m_ForceDownloadFromLink = forceDownloadFromLink;
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Parser.Tasks
     public class ProgressChangedEventArgs : EventArgs
     {
         private ProgressState _progressState;
-        private Double _percantage;
+        private Double _percentage;
         private string _speed;
         private long _totalFileSize;
 
@@ -17,9 +17,9 @@ namespace Parser.Tasks
             }
         }
 
-        public Double Percantage
+        public Double Percentage
         {
-            get { return _percantage; }
+            get { return _percentage; }
         }
         public long TotalFileSize
         {
@@ -31,10 +31,10 @@ namespace Parser.Tasks
             get { return _speed; }
         }
 
-        public ProgressChangedEventArgs(ProgressState state, Double percantage, string speed, long totalFileSize)
+        public ProgressChangedEventArgs(ProgressState state, Double percentage, string speed, long totalFileSize)
         {
             _progressState = state;
-            _percantage = percantage;
+            _percentage = percentage;
             _speed = speed;
             _totalFileSize = totalFileSize;
         }

@@ -272,7 +272,7 @@ namespace Parser.Tasks
                     return false;
                 }
                 AuthenticatorBase authenticator = m_Parser.Authenticator;
-                KeyValuePair<string, string> credential = CredentialManager.Instance.GetCredentioal(result.Source);
+                KeyValuePair<string, string> credential = CredentialManager.Instance.GetCredential(result.Source);
                 LoginResult login = new LoginResult(authenticator != null ? authenticator.LoggedInState : LoginStatus.NotLoggedIn);
                 AuthenticationNeeded(this, new AuthenticationNeededEventArgs(authenticator, login, result.Source, result.Result, credential.Key, credential.Value));
                 return false;

@@ -500,7 +500,7 @@ namespace Parser.Tasks
                     try
                     {
                         var url = GetUrl(t);
-                        var parser = System.IO.File.Exists(url) ? _parser.GetConversionParser() : _parser.GetParserForUrl(url, _parser.GetAutomaitcParser(), false);
+                        var parser = System.IO.File.Exists(url) ? _parser.GetConversionParser() : _parser.GetParserForUrl(url, _parser.GetAutomaticParser(), false);
 
                         if (parser != null)
                         {
@@ -821,7 +821,7 @@ namespace Parser.Tasks
 
         public Task CreateDownloadByNameTask(string query, TaskConfig taskConfig)
         {
-            var task = TaskFactory.CreateTask(_parser.GetAutomaitcParser(), taskConfig, _parser, query, this, null);
+            var task = TaskFactory.CreateTask(_parser.GetAutomaticParser(), taskConfig, _parser, query, this, null);
             return CreateTask(task);
         }
 
