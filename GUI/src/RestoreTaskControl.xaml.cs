@@ -34,8 +34,7 @@ namespace GUI
 
             try
             {
-                Uri temp = MainWindow.getRestoredPath();
-                imgSource.Source = new System.Windows.Media.Imaging.BitmapImage(temp);
+                imgSource.Source = new System.Windows.Media.Imaging.BitmapImage(MainWindow.getRestoredPath());
             }
             catch { }
 

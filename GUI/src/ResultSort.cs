@@ -6,34 +6,34 @@ namespace GUI
 {
     class ResultSort : IComparer
     {
-        private ListSortDirection lsd;
-        public ResultSort(ListSortDirection lsd)
+        private ListSortDirection sortDirection;
+        public ResultSort(ListSortDirection sortDirection)
         {
-            this.lsd = lsd;
+            this.sortDirection = sortDirection;
         }
         public int Compare(object x, object y)
         {
-            PlaylistScreen.OptionalVideo a1 = (PlaylistScreen.OptionalVideo)x;
-            PlaylistScreen.OptionalVideo a2 = (PlaylistScreen.OptionalVideo)y;
+            PlaylistScreen.OptionalVideo first = (PlaylistScreen.OptionalVideo)x;
+            PlaylistScreen.OptionalVideo second = (PlaylistScreen.OptionalVideo)y;
 
-            int num = 0;
-            if(a1.Length.Length != a2.Length.Length)
+            int comparison = 0;
+            if(first.Length.Length != second.Length.Length)
             {
-                num = a1.Length.Length - a2.Length.Length;
+                comparison = first.Length.Length - second.Length.Length;
             }
             else
             {
-                num = a1.Length.CompareTo(a2.Length);
+                comparison = first.Length.CompareTo(second.Length);
             }
 
             
-            if (this.lsd == ListSortDirection.Ascending)
+            if (this.sortDirection == ListSortDirection.Ascending)
             {
-                return num;
+                return comparison;
             }
             else
             {
-                return -num;
+                return -comparison;
             }
         }
     }

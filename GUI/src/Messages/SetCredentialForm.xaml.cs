@@ -44,79 +44,79 @@ namespace GUI.Messages
       LanguageManager.Instance.SetLanguage(this.Resources);
       if (this.source == "YouTube")
       {
-        this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/youtube.png", UriKind.Relative));
+        this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/youtube.png", UriKind.Relative));
         this.activeLoginButton = this.LoginYouTubeButton;
         this.activeTryAgainButton = this.TryAgainYouTubeButton;
       }
       else if (this.source == "Facebook")
       {
-        this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/facebook.png", UriKind.Relative));
+        this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/facebook.png", UriKind.Relative));
         this.activeLoginButton = this.LoginButton;
         this.activeTryAgainButton = this.TryAgainButton;
         this.LoginButton.Visibility = Visibility.Visible;
         BrushConverter brushConverter = new BrushConverter();
-        this.TitleLabel.Foreground = (Brush) brushConverter.ConvertFrom((object) "#FF3B5997");
+        this.TitleLabel.Foreground = (Brush) brushConverter.ConvertFrom("#FF3B5997");
       }
       else
       {
         if (this.source == "Niconico")
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/niconico.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/niconico.png", UriKind.Relative));
         else if (this.source == "Vimeo")
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/vimeo.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/vimeo.png", UriKind.Relative));
         else if (this.source == "Instagram")
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/instagram.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/instagram.png", UriKind.Relative));
         else if (this.source == "VK")
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/vk.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/vk.png", UriKind.Relative));
         else if (this.source == "TikTok")
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/tiktok.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/tiktok.png", UriKind.Relative));
         else
-          this.SourceImage.Source = (ImageSource) new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/facebook.png", UriKind.Relative));
+          this.SourceImage.Source = new BitmapImage(new Uri("/GUI;component/Images/Screens/Credential/facebook.png", UriKind.Relative));
         this.activeLoginButton = this.LoginButton;
         this.activeTryAgainButton = this.TryAgainButton;
         this.LoginButton.Visibility = Visibility.Visible;
         BrushConverter brushConverter = new BrushConverter();
-        this.TitleLabel.Foreground = (Brush) brushConverter.ConvertFrom((object) "#FF3B5997");
+        this.TitleLabel.Foreground = (Brush) brushConverter.ConvertFrom("#FF3B5997");
       }
       if (this.authenticator.PasswordMode())
       {
         this.RememberCheckBox.Visibility = Visibility.Hidden;
-        this.RememberCheckBox.IsChecked = new bool?(false);
-        this.UserNameLabel.Content = (object) "Video";
+        this.RememberCheckBox.IsChecked = false;
+        this.UserNameLabel.Content = "Video";
         this.UserNameTextBox.Visibility = Visibility.Hidden;
       }
-      this.ExplanationTextBlock.Text = this.FindResource((object) "Requries_Chrome_Explanation").ToString().Replace("XXX", this.source);
+      this.ExplanationTextBlock.Text = this.FindResource("Requries_Chrome_Explanation").ToString().Replace("XXX", this.source);
       if (e.Reason == AuthenticationNeededReason.ForceAuthenticate)
       {
         if (this.isChrome)
-          this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
+          this.TitleLabel.Content = this.FindResource("Access_chrome").ToString();
         else
-          this.TitleLabel.Content = (object) (this.FindResource((object) "Please_enter_your").ToString() + " " + this.source.ToLower() + " " + this.FindResource((object) "credential").ToString());
-        this.activeLoginButton.Content = (object) this.FindResource((object) "Add").ToString();
+          this.TitleLabel.Content = this.FindResource("Please_enter_your").ToString() + " " + this.source.ToLower() + " " + this.FindResource("credential").ToString();
+        this.activeLoginButton.Content = this.FindResource("Add").ToString();
         this.RememberCheckBox.Visibility = Visibility.Hidden;
       }
       else if (e.Reason == AuthenticationNeededReason.AskForAuthenticate)
       {
         if (this.isChrome)
-          this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
+          this.TitleLabel.Content = this.FindResource("Access_chrome").ToString();
         else
-          this.TitleLabel.Content = (object) (this.FindResource((object) "Please_enter_your").ToString() + " " + this.source.ToLower() + " " + this.FindResource((object) "credential").ToString());
+          this.TitleLabel.Content = this.FindResource("Please_enter_your").ToString() + " " + this.source.ToLower() + " " + this.FindResource("credential").ToString();
         this.UserNameTextBox.Text = CredentialManager.Instance.GetCredential(e.Source).Key;
         this.PasswordTextBox.Password = CredentialManager.Instance.GetCredential(e.Source).Value;
-        this.activeLoginButton.Content = (object) this.FindResource((object) "Save").ToString();
+        this.activeLoginButton.Content = this.FindResource("Save").ToString();
         this.RememberCheckBox.Visibility = Visibility.Hidden;
       }
       else if (e.Reason == AuthenticationNeededReason.MustLogin)
       {
-        this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
-        this.ExplanationTextBlock.Text = this.FindResource((object) "Requries_Chrome_Explanation2").ToString();
+        this.TitleLabel.Content = this.FindResource("Access_chrome").ToString();
+        this.ExplanationTextBlock.Text = this.FindResource("Requries_Chrome_Explanation2").ToString();
       }
       this.activeLoginButton.Visibility = Visibility.Visible;
       if (this.UserNameLabel.Content.ToString().Length > 10)
       {
-        double num = (((double) this.UserNameLabel.Content.ToString().Length - 8.0) / 2.0 + 10.0) / 10.0;
-        this.Width *= num;
-        this.MainGrid.Width *= num;
-        this.TitleBar.Width *= num;
+        double widthScale = ((this.UserNameLabel.Content.ToString().Length - 8.0) / 2.0 + 10.0) / 10.0;
+        this.Width *= widthScale;
+        this.MainGrid.Width *= widthScale;
+        this.TitleBar.Width *= widthScale;
       }
       if (e.LoginResult.Result == LoginStatus.Confirmation)
       {
@@ -126,7 +126,7 @@ namespace GUI.Messages
       }
       if (!this.isChrome)
         return;
-      this.TitleLabel.Content = (object) this.FindResource((object) "Access_chrome").ToString();
+      this.TitleLabel.Content = this.FindResource("Access_chrome").ToString();
       this.UserNameLabel.Visibility = Visibility.Hidden;
       this.UserNameTextBox.Visibility = Visibility.Hidden;
       this.PasswordLabel.Visibility = Visibility.Hidden;
@@ -142,19 +142,19 @@ namespace GUI.Messages
       this.ButtonRow.Height = new GridLength(45.0);
       this.LeftColumn.Width = new GridLength(30.0);
       this.ContentTopRow.Height = new GridLength(41.0);
-      this.activeLoginButton.Content = (object) this.FindResource((object) "Allow_access").ToString();
+      this.activeLoginButton.Content = this.FindResource("Allow_access").ToString();
       this.activeLoginButton.Width = 150.0;
       this.ErrorTextBlock.Margin = new Thickness(75.0, 23.0, 0.0, 0.0);
       this.ErrorTextBlock.Height = 67.0;
       this.activeLoginButton.Tag = this.LoginButton.Tag;
-      this.activeLoginButton.SetValue(Grid.ColumnProperty, (object) 3);
-      this.activeLoginButton.SetValue(Grid.ColumnSpanProperty, (object) 3);
-      this.activeTryAgainButton.SetValue(Grid.ColumnProperty, (object) 3);
-      this.activeTryAgainButton.SetValue(Grid.ColumnSpanProperty, (object) 3);
+      this.activeLoginButton.SetValue(Grid.ColumnProperty, 3);
+      this.activeLoginButton.SetValue(Grid.ColumnSpanProperty, 3);
+      this.activeTryAgainButton.SetValue(Grid.ColumnProperty, 3);
+      this.activeTryAgainButton.SetValue(Grid.ColumnSpanProperty, 3);
       this.activeTryAgainButton.Width = 150.0;
     }
 
-    private void authenticator_OnLoggingIn(object A_0, EventArgs A_1)
+    private void authenticator_OnLoggingIn(object sender, EventArgs e)
     {
       this.authenticator.OnLoggingIn -= new EventHandler(this.authenticator_OnLoggingIn);
       this.loggedIn = true;
@@ -195,7 +195,7 @@ namespace GUI.Messages
       if (this.loginResult.Result == LoginStatus.Confirmation)
         this.loginResult = this.authenticator.Login(this.userName, this.password, this.loginResult.Continuation, this.loginResult.PostParams, this.pin);
       else
-        this.loginResult = this.authenticator.Login(this.userName, this.password, (string) null, (string) null, (string) null);
+        this.loginResult = this.authenticator.Login(this.userName, this.password, null, null, null);
       if (this.loginResult.Result == LoginStatus.Success)
       {
         if (this.saveCredential)
@@ -218,7 +218,7 @@ namespace GUI.Messages
     private void OnChromeMustClose()
     {
       if (!this.Dispatcher.CheckAccess())
-        this.Dispatcher.Invoke((Delegate) new SetCredentialForm.EmptyDelegate(this.ShowCloseChromeMessage));
+        this.Dispatcher.Invoke(new SetCredentialForm.EmptyDelegate(this.ShowCloseChromeMessage));
       else
         this.ShowCloseChromeMessage();
     }
@@ -226,15 +226,15 @@ namespace GUI.Messages
     private void ShowCloseChromeMessage()
     {
       this.IsEnabled = true;
-      this.TitleLabel.Content = (object) this.FindResource((object) "close_chrome_title").ToString();
-      this.ExplanationTextBlock.Text = this.FindResource((object) "close_chrome_content").ToString();
-      this.activeLoginButton.Content = (object) this.FindResource((object) "Try_again").ToString();
+      this.TitleLabel.Content = this.FindResource("close_chrome_title").ToString();
+      this.ExplanationTextBlock.Text = this.FindResource("close_chrome_content").ToString();
+      this.activeLoginButton.Content = this.FindResource("Try_again").ToString();
     }
 
     private void OnConfirmationNeeded()
     {
       if (!this.Dispatcher.CheckAccess())
-        this.Dispatcher.Invoke((Delegate) new SetCredentialForm.EmptyDelegate(this.OnConfirmationNeeded));
+        this.Dispatcher.Invoke(new SetCredentialForm.EmptyDelegate(this.OnConfirmationNeeded));
       else
         this.ShowPinInput();
     }
@@ -252,7 +252,7 @@ namespace GUI.Messages
     private void ShowLoginFailed()
     {
       if (!this.Dispatcher.CheckAccess())
-        this.Dispatcher.Invoke((Delegate) new SetCredentialForm.EmptyDelegate(this.ShowLoginFailed));
+        this.Dispatcher.Invoke(new SetCredentialForm.EmptyDelegate(this.ShowLoginFailed));
       else
       {
         this.IsEnabled = true;
@@ -265,7 +265,7 @@ namespace GUI.Messages
         this.activeLoginButton.Visibility = Visibility.Hidden;
         this.ExplanationTextBlock.Visibility = Visibility.Hidden;
         this.activeTryAgainButton.Visibility = Visibility.Visible;
-        this.ErrorTextBlock.Text = !this.isChrome ? this.FindResource((object) "Cant_login_to").ToString() + " " + this.source + Environment.NewLine + this.FindResource((object) "Incorrect_username_or_password").ToString() : this.FindResource((object) "Cant_read_chorome").ToString() + Environment.NewLine + this.FindResource((object) "chrome_make_sure").ToString().Replace("XXX", this.source);
+        this.ErrorTextBlock.Text = !this.isChrome ? this.FindResource("Cant_login_to").ToString() + " " + this.source + Environment.NewLine + this.FindResource("Incorrect_username_or_password").ToString() : this.FindResource("Cant_read_chorome").ToString() + Environment.NewLine + this.FindResource("chrome_make_sure").ToString().Replace("XXX", this.source);
         this.ErrorTextBlock.Visibility = Visibility.Visible;
       }
     }
@@ -273,28 +273,28 @@ namespace GUI.Messages
     private void CloseWindow()
     {
       if (!this.Dispatcher.CheckAccess())
-        this.Dispatcher.Invoke((Delegate) new SetCredentialForm.EmptyDelegate(this.CloseWindow));
+        this.Dispatcher.Invoke(new SetCredentialForm.EmptyDelegate(this.CloseWindow));
       else
         this.Close();
     }
 
-    private void PasswordTextBox_KeyDown_1(object A_0, KeyEventArgs A_1)
+    private void PasswordTextBox_KeyDown_1(object sender, KeyEventArgs e)
     {
-      if (A_1.Key != Key.Return)
+      if (e.Key != Key.Return)
         return;
       this.StartLogin();
     }
 
-    private void PinTextBox_KeyDown(object A_0, KeyEventArgs A_1)
+    private void PinTextBox_KeyDown(object sender, KeyEventArgs e)
     {
-      if (A_1.Key != Key.Return)
+      if (e.Key != Key.Return)
         return;
       this.StartLogin();
     }
 
-    private void button1_Click(object A_0, RoutedEventArgs A_1) => this.StartLogin();
+    private void button1_Click(object sender, RoutedEventArgs e) => this.StartLogin();
 
-    private void buttonTryAgainYouTube_Click(object A_0, RoutedEventArgs A_1)
+    private void buttonTryAgainYouTube_Click(object sender, RoutedEventArgs e)
     {
       if (this.isChrome)
       {
@@ -316,7 +316,7 @@ namespace GUI.Messages
       this.ErrorTextBlock.Visibility = Visibility.Hidden;
     }
 
-    private void Window_Closing(object A_0, System.ComponentModel.CancelEventArgs A_1)
+    private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
     {
       if (this.task != null)
       {
@@ -331,10 +331,7 @@ namespace GUI.Messages
       }
       else
         CoreManager.Instance.AddAuth(this.source, UseCase.Subscription, !this.loggedIn, true);
-      Action action = this.afterAuthenticate;
-      if (action == null)
-        return;
-      action();
+      this.afterAuthenticate?.Invoke();
     }
 
     public delegate void EmptyDelegate();

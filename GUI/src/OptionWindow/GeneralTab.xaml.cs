@@ -167,8 +167,8 @@ namespace GUI.OptionWindow
         /// </summary>
         public void SaveChanges()
         {
-            bool downSizeQueue = this.GetQueueSize() > ConfigurationManager.Instance.QueueSize;
-            bool downSizeConvertQueue = this.GetConvertQueueSize() > ConfigurationManager.Instance.ConvertQueueSize;
+            bool queueGrew = this.GetQueueSize() > ConfigurationManager.Instance.QueueSize;
+            bool convertQueueGrew = this.GetConvertQueueSize() > ConfigurationManager.Instance.ConvertQueueSize;
 
             ConfigurationManager.Instance.DownloadStartedBalloon = this.checkBox1.IsChecked == true;
             ConfigurationManager.Instance.DownloadFinishedBalloon = this.checkBox2.IsChecked == true;
@@ -186,13 +186,13 @@ namespace GUI.OptionWindow
             ConfigurationManager.Instance.PreferredLanguage = ((ComboBoxItem)this.FFmpegLangscomboBox.SelectedValue).Tag.ToString();
             ConfigurationManager.Instance.Save();
 
-            if (downSizeQueue || downSizeConvertQueue)
+            if (queueGrew || convertQueueGrew)
             {
                 this.tasksManager.RefreshQueueSize();
             }
         }
 
-        internal void Setter(TasksManager tasksManager)
+        internal void SetTasksManager(TasksManager tasksManager)
         {
             this.tasksManager = tasksManager;
         }

@@ -12,7 +12,7 @@ namespace GUI.OptionWindow
         {
             InitializeComponent();
             LanguageManager.Instance.SetLanguage(this.Resources);
-            this.generalTab.Setter(tasksManager);
+            this.generalTab.SetTasksManager(tasksManager);
         }
 
         /// <summary>

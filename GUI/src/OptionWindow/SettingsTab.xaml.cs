@@ -162,9 +162,9 @@ namespace GUI.OptionWindow
         private void portTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             this.portTextBox.Text = Utils.RemoveAllButNumbers(this.portTextBox.Text);
-            if (this.portTextBox.Text != "" && (!int.TryParse(this.portTextBox.Text, out int port) || port > 65535))
+            if (this.portTextBox.Text != "" && (!int.TryParse(this.portTextBox.Text, out int port) || port > System.Net.IPEndPoint.MaxPort))
             {
-                this.portTextBox.Text = "65535";
+                this.portTextBox.Text = System.Net.IPEndPoint.MaxPort.ToString();
             }
         }
 
