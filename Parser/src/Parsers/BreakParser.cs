@@ -17,11 +17,11 @@ namespace Parser.Parsers
 {
     public class BreakParser : ParserBase
     {
-        private YouTubeParser.YouTubeParser YouTubeParser;
-        public BreakParser(YouTubeParser.YouTubeParser YouTubeParser, AuthenticatorBase authenticator)
+        private YouTubeParser.YouTubeParser m_YouTubeParser;
+        public BreakParser(YouTubeParser.YouTubeParser youTubeParser, AuthenticatorBase authenticator)
             : base(authenticator)
         {
-            this.YouTubeParser = YouTubeParser;
+            this.m_YouTubeParser = youTubeParser;
         }
 
         public override bool IsUrlSupported(string Url)
@@ -60,7 +60,7 @@ namespace Parser.Parsers
             if (matchYouTube.Success)
             {
                 ParseConfig pc = new ParseConfig("https://www.youtube.com/watch?v=" + matchYouTube.Groups["id"].Value, parseConfig.Config, parseConfig.Depth + 1);
-                return YouTubeParser.ParseUrl(pc);
+                return m_YouTubeParser.ParseUrl(pc);
             }
 	        return EmptyParseResult();
         }

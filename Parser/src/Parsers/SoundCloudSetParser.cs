@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 using Parser.Parsers.Base;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Web;
 
@@ -58,81 +57,81 @@ namespace Parser.Parsers
                     return EmptyParseResult();
                 }
             }
-            int num = 1;
-            int num2 = parseConfig.PageContent.IndexOf("\"tracks\":[") + 10;
-            if (num2 < 10)
+            int bracketDepth = 1;
+            int tracksStart = parseConfig.PageContent.IndexOf("\"tracks\":[") + 10;
+            if (tracksStart < 10)
             {
                 return EmptyParseResult();
             }
-            int num3 = num2;
+            int pos = tracksStart;
             bool inString = false;
-            while (num > 0)
+            while (bracketDepth > 0)
             {
-                if (inString && parseConfig.PageContent[num3] == '\\')
+                if (inString && parseConfig.PageContent[pos] == '\\')
                 {
-                    num3++;
+                    pos++;
                 }
-                else if (parseConfig.PageContent[num3] == '"')
+                else if (parseConfig.PageContent[pos] == '"')
                 {
                     inString = !inString;
                 }
-                else if (!inString && parseConfig.PageContent[num3] == '[')
+                else if (!inString && parseConfig.PageContent[pos] == '[')
                 {
-                    num++;
+                    bracketDepth++;
                 }
-                else if (!inString && parseConfig.PageContent[num3] == ']')
+                else if (!inString && parseConfig.PageContent[pos] == ']')
                 {
-                    num--;
+                    bracketDepth--;
                 }
-                num3++;
+                pos++;
             }
-            JContainer jContainer = JsonConvert.DeserializeObject("[" + parseConfig.PageContent.Substring(num2, num3 - num2)) as JContainer;
+            JContainer tracks = JsonConvert.DeserializeObject("[" + parseConfig.PageContent.Substring(tracksStart, pos - tracksStart)) as JContainer;
 
-            List<PlaylistVideo> list = new List<PlaylistVideo>();
-            List<string> list2 = new List<string>();
-            foreach (JToken item in jContainer)
+            List<PlaylistVideo> videos = new List<PlaylistVideo>();
+            List<string> trackIds = new List<string>();
+            foreach (JToken item in tracks)
             {
                 if (item["kind"] != null && item["kind"].ToString() == "track")
                 {
-                    list2.Add(item["id"].ToString());
-                    if (list2.Count % 50 == 0)
+                    trackIds.Add(item["id"].ToString());
+                    if (trackIds.Count % 50 == 0)
                     {
-                        list.AddRange(GetTracks(list2));
-                        list2.Clear();
+                        videos.AddRange(GetTracks(trackIds));
+                        trackIds.Clear();
                     }
                 }
             }
-            if (list2.Count > 0)
+            if (trackIds.Count > 0)
             {
-                list.AddRange(GetTracks(list2));
+                videos.AddRange(GetTracks(trackIds));
             }
             string title = FixTitle(DefaultParser.GetTitle(parseConfig.PageContent));
             string image = FindStringBetween(parseConfig.PageContent, "og:image\" content=\"", "\"");
-            if (string.IsNullOrEmpty(image) && list.Count > 0)
+            if (string.IsNullOrEmpty(image) && videos.Count > 0)
             {
-                image = list[0].Image;
+                image = videos[0].Image;
             }
-            return new PlaylistParserResult(list, title, GetSource(), image, AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url);
+            return new PlaylistParserResult(videos, title, GetSource(), image, AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url);
         }
 
         private List<PlaylistVideo> GetTracks(List<string> ids)
         {
-            string value = string.Join(",", ids.Select((string id) => id.ToString()).ToArray());
-            string json = RetrieveURL($"https://api-v2.soundcloud.com/tracks?ids={HttpUtility.UrlEncode(value)}&client_id={soundCloudParser.GetClientId()}&%5Bobject%20Object%5D=&app_version=1584522397&app_locale=en");
-            List<PlaylistVideo> list = new List<PlaylistVideo>();
-            JContainer jContainer = JsonConvert.DeserializeObject(json) as JContainer;
-            foreach (string item in ids)
+            string joinedIds = string.Join(",", ids);
+            string json = RetrieveURL($"https://api-v2.soundcloud.com/tracks?ids={HttpUtility.UrlEncode(joinedIds)}&client_id={soundCloudParser.GetClientId()}&%5Bobject%20Object%5D=&app_version=1584522397&app_locale=en");
+            List<PlaylistVideo> videos = new List<PlaylistVideo>();
+            JContainer tracks = JsonConvert.DeserializeObject(json) as JContainer;
+            foreach (string id in ids)
             {
-                foreach (JToken item2 in jContainer)
+                foreach (JToken track in tracks)
                 {
-                    if (item2["permalink_url"] != null && item2["id"].ToString() == item)
+                    if (track["permalink_url"] != null && track["id"].ToString() == id)
                     {
-                        list.Add(new PlaylistVideo(item2["title"].ToString(), item2["permalink_url"].ToString(), "", item2["artwork_url"].ToString(), item2["user"]["username"].ToString()));
+                        videos.Add(new PlaylistVideo(track["title"].ToString(), track["permalink_url"].ToString(), "", track["artwork_url"].ToString(), track["user"]["username"].ToString()));
                         break;
                     }
                 }
             }
-            return list;
+            return videos;
         }
 
         protected override void AddSourceSpecificHeaders(HttpWebRequest req)

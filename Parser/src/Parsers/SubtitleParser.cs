@@ -26,23 +26,23 @@ namespace Parser.Parsers
 
         public override ParseResult ParseUrl(ParseConfig parseConfig)
         {
-            string text = "";
-            string url;
+            string listUrl = "";
+            string videoId;
             if (parseConfig.Url.StartsWith("http"))
             {
                 if (parseConfig.Url.Contains("timedtext?"))
                 {
-                    text = parseConfig.Url.Replace("\\/", "/").Replace("\\u0026", "&") + "&asrs=1&type=list&tlangs=1";
+                    listUrl = parseConfig.Url.Replace("\\/", "/").Replace("\\u0026", "&") + "&asrs=1&type=list&tlangs=1";
                 }
                 else
                 {
-                    url = GetVideoId(parseConfig.Url);
-                    text = "https://video.google.com/timedtext?hl=en&v=" + url + "&type=list";
+                    videoId = GetVideoId(parseConfig.Url);
+                    listUrl = "https://video.google.com/timedtext?hl=en&v=" + videoId + "&type=list";
                 }
-                parseConfig.Url = text;
+                parseConfig.Url = listUrl;
                 return base.ParseUrl(parseConfig);
             }
-            List<SubtitleTrack> list = new List<SubtitleTrack>();
+            List<SubtitleTrack> tracks = new List<SubtitleTrack>();
             try
             {
                 foreach (JToken item in ((JArray)JsonConvert.DeserializeObject(parseConfig.Url)))
@@ -50,7 +50,7 @@ namespace Parser.Parsers
                     try
                     {
                         string kind = "";
-                        list.Add(new SubtitleTrack(item["baseUrl"].ToString(), item["name"]["simpleText"].ToString(), item["languageCode"].ToString(), item["name"]["simpleText"].ToString(), kind, item["baseUrl"].ToString(), forceDownloadFromLink: true));
+                        tracks.Add(new SubtitleTrack(item["baseUrl"].ToString(), item["name"]["simpleText"].ToString(), item["languageCode"].ToString(), item["name"]["simpleText"].ToString(), kind, item["baseUrl"].ToString(), forceDownloadFromLink: true));
                     }
                     catch
                     {
@@ -60,7 +60,7 @@ namespace Parser.Parsers
             catch
             {
             }
-            return new SubtitleParseResult(list, GetVideoId(parseConfig.Url), GetSource(), AuthenticationManager.AuthenticationNeededReason.None, "", "", parseConfig.Url);
+            return new SubtitleParseResult(tracks, GetVideoId(parseConfig.Url), GetSource(), AuthenticationManager.AuthenticationNeededReason.None, "", "", parseConfig.Url);
         }
 
         private string GetVideoId(string url)
@@ -83,9 +83,9 @@ namespace Parser.Parsers
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.XmlResolver = null;
             xmlDocument.LoadXml(parseConfig.PageContent);
-            XmlNodeList elementsByTagName = xmlDocument.DocumentElement.GetElementsByTagName("track");
-            List<SubtitleTrack> list = new List<SubtitleTrack>();
-            foreach (XmlNode item in elementsByTagName)
+            XmlNodeList trackNodes = xmlDocument.DocumentElement.GetElementsByTagName("track");
+            List<SubtitleTrack> tracks = new List<SubtitleTrack>();
+            foreach (XmlNode item in trackNodes)
             {
                 try
                 {
@@ -94,13 +94,13 @@ namespace Parser.Parsers
                     {
                         kind = item.Attributes["kind"].Value;
                     }
-                    list.Add(new SubtitleTrack(item.Attributes["id"].Value, item.Attributes["name"].Value, item.Attributes["lang_code"].Value, item.Attributes["lang_original"].Value, kind, parseConfig.Url));
+                    tracks.Add(new SubtitleTrack(item.Attributes["id"].Value, item.Attributes["name"].Value, item.Attributes["lang_code"].Value, item.Attributes["lang_original"].Value, kind, parseConfig.Url));
                 }
                 catch
                 {
                 }
             }
-            return new SubtitleParseResult(list, GetVideoId(parseConfig.Url), GetSource(), AuthenticationManager.AuthenticationNeededReason.None, "", "", parseConfig.Url);
+            return new SubtitleParseResult(tracks, GetVideoId(parseConfig.Url), GetSource(), AuthenticationManager.AuthenticationNeededReason.None, "", "", parseConfig.Url);
         }
 
         public override string GetSource()

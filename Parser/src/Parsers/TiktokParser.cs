@@ -73,10 +73,10 @@ namespace Parser.Parsers
         protected override ParseResult ParserContent(ParseConfig parseConfig)
         {
             Match match = Regex.Match(parseConfig.PageContent, "<script[^>]*id=\"(__NEXT_DATA__|SIGI_STATE|__UNIVERSAL_DATA_FOR_REHYDRATION__)\"[^>]*>\\s*(?<json>\\{.*?\\})\\s*<\\/script>");
-            JObject jObject;
+            JObject pageData;
             if (match.Success)
             {
-                jObject = (JsonConvert.DeserializeObject(match.Groups["json"].Value) as JObject);
+                pageData = (JsonConvert.DeserializeObject(match.Groups["json"].Value) as JObject);
             }
             else
             {
@@ -85,31 +85,31 @@ namespace Parser.Parsers
                 {
                     return new PlaylistParserResult(null, "", GetSource(), "", AuthenticationManager.AuthenticationNeededReason.Private, parseConfig.Url);
                 }
-                jObject = (JsonConvert.DeserializeObject(match.Groups["json"].Value) as JObject);
+                pageData = (JsonConvert.DeserializeObject(match.Groups["json"].Value) as JObject);
             }
-            JObject obj;
+            JObject itemStruct;
 
-            if (jObject["props"] != null)
+            if (pageData["props"] != null)
             {
-                obj = (jObject["props"]["pageProps"]["itemInfo"]["itemStruct"] as JObject);
+                itemStruct = (pageData["props"]["pageProps"]["itemInfo"]["itemStruct"] as JObject);
             }
-            else if (jObject["ItemModule"] != null)
+            else if (pageData["ItemModule"] != null)
             {
-                obj = (jObject["ItemModule"][GetId(parseConfig.ActualUrl)] as JObject);
+                itemStruct = (pageData["ItemModule"][GetId(parseConfig.ActualUrl)] as JObject);
             } else
             {
-                obj = (jObject["__DEFAULT_SCOPE__"]["webapp.video-detail"]["itemInfo"]["itemStruct"] as JObject);
+                itemStruct = (pageData["__DEFAULT_SCOPE__"]["webapp.video-detail"]["itemInfo"]["itemStruct"] as JObject);
             }
-            JObject jObject2 = obj["video"] as JObject;
-            int height = int.Parse(jObject2["height"].ToString());
-            int width = int.Parse(jObject2["width"].ToString());
-            int min = Math.Min(height, width);
-            string image = jObject2["cover"].ToString();
-            int dur = int.Parse(jObject2["duration"].ToString());
-            string title = obj["desc"].ToString();
+            JObject video = itemStruct["video"] as JObject;
+            int height = int.Parse(video["height"].ToString());
+            int width = int.Parse(video["width"].ToString());
+            int shortSide = Math.Min(height, width);
+            string image = video["cover"].ToString();
+            int dur = int.Parse(video["duration"].ToString());
+            string title = itemStruct["desc"].ToString();
             List<VideoLink> list = new List<VideoLink>
             {
-                new VideoLink(jObject2["downloadAddr"].ToString(), new FormatInfo("mp4", min, 128, false, false), 0, "https://www.tiktok.com/")
+                new VideoLink(video["downloadAddr"].ToString(), new FormatInfo("mp4", shortSide, 128, false, false), 0, "https://www.tiktok.com/")
             };
             return new VideoParseResult(null, list, GetSource(), title, dur, image, "", AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url);
         }

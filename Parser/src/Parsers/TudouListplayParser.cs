@@ -56,32 +56,31 @@ namespace Parser.Parsers
 		protected override ParseResult ParserContent(ParseConfig parseConfig)
 		{
 			string urlid = GetUrlID(parseConfig.Url);
-			Match match = Regex.Match(parseConfig.PageContent, "[^a-zA-Z]lid:\\s*(?<albumId>\\d+)[^\\d]");
 
 			string response = RetrieveURL("http://www.tudou.com/tvp/getMultiTvcCodeByAreaCode.action?jsoncallback=page_play_model_pListModelList__getTvp&type=2&codes=" + urlid + "&app=2&areaCode=900000");
 			MatchCollection matchCollection = Regex.Matches(response, "\\{(?<item>[^\\}]*)\\}");
-			List<PlaylistVideo> list = new List<PlaylistVideo>();
-			int num = 1;
+			List<PlaylistVideo> videos = new List<PlaylistVideo>();
+			int trackNumber = 1;
 			foreach (Match item in matchCollection)
 			{
-				string text = GetConfigurationValue(item.Groups["item"].Value, "itemCode");
-				if (text != null)
+				string videoUrl = GetConfigurationValue(item.Groups["item"].Value, "itemCode");
+				if (videoUrl != null)
 				{
-					text = "http://www.tudou.com/programs/view/" + text;
+					videoUrl = "http://www.tudou.com/programs/view/" + videoUrl;
 					string image = "";
 					string dur = Utils.SecondsToString(GetConfigurationValue(item.Groups["item"].Value, "totalTime", 0) / 1000);
-					string title = GetConfigurationValue(item.Groups["item"].Value, "title", "track " + num.ToString());
-					list.Add(new PlaylistVideo(title, text, dur, image));
-					num++;
+					string title = GetConfigurationValue(item.Groups["item"].Value, "title", "track " + trackNumber.ToString());
+					videos.Add(new PlaylistVideo(title, videoUrl, dur, image));
+					trackNumber++;
 				}
 			}
-			string image2 = "";
-			match = Regex.Match(parseConfig.PageContent, "\\,pic\\s*:\\s*'(?<image>[^']*)'");
+			string listImage = "";
+			Match match = Regex.Match(parseConfig.PageContent, "\\,pic\\s*:\\s*'(?<image>[^']*)'");
 			if (match.Success)
 			{
-				image2 = match.Groups["image"].Value;
+				listImage = match.Groups["image"].Value;
 			}
-			return new PlaylistParserResult(list, GetTitle(parseConfig.PageContent), GetSource(), image2, AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url);
+			return new PlaylistParserResult(videos, GetTitle(parseConfig.PageContent), GetSource(), listImage, AuthenticationManager.AuthenticationNeededReason.None, parseConfig.Url);
 		}
 
         private string GetTitle(string pageContent)

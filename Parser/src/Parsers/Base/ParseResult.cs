@@ -89,7 +89,7 @@ namespace Parser.Parsers.Base
 			}
 		}
 
-        public ParseResult(string source, AuthenticationManager.AuthenticationNeededReason result, string title, string imgae, string url)
+        public ParseResult(string source, AuthenticationManager.AuthenticationNeededReason result, string title, string image, string url)
         {
             m_Result = result;
             m_Source = source;
@@ -101,7 +101,7 @@ namespace Parser.Parsers.Base
             {
                 m_Title = null;
             }
-            m_Image = imgae;
+            m_Image = image;
             m_Url = url;
         }
 
@@ -119,20 +119,20 @@ namespace Parser.Parsers.Base
 
 		internal virtual XmlElement GetData(XmlDocument doc)
 		{
-			XmlElement xmlElement = doc.CreateElement("ParseResult");
-			XmlElement xmlElement2 = doc.CreateElement("Title");
-			xmlElement2.InnerText = Title;
-			XmlElement xmlElement3 = doc.CreateElement("Source");
-			xmlElement3.InnerText = Source;
-			XmlElement xmlElement4 = doc.CreateElement("Image");
-			xmlElement4.InnerText = Image;
-			XmlElement xmlElement5 = doc.CreateElement("Url");
-			xmlElement5.InnerText = Url;
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement.AppendChild(xmlElement3);
-			xmlElement.AppendChild(xmlElement4);
-			xmlElement.AppendChild(xmlElement5);
-			return xmlElement;
+			XmlElement element = doc.CreateElement("ParseResult");
+			XmlElement titleElement = doc.CreateElement("Title");
+			titleElement.InnerText = Title;
+			XmlElement sourceElement = doc.CreateElement("Source");
+			sourceElement.InnerText = Source;
+			XmlElement imageElement = doc.CreateElement("Image");
+			imageElement.InnerText = Image;
+			XmlElement urlElement = doc.CreateElement("Url");
+			urlElement.InnerText = Url;
+			element.AppendChild(titleElement);
+			element.AppendChild(sourceElement);
+			element.AppendChild(imageElement);
+			element.AppendChild(urlElement);
+			return element;
 		}
 	}
 }
