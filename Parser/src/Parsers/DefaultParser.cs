@@ -23,7 +23,7 @@ namespace Parser.Parsers
 		{
 		}
 
-		public DefaultParser(ParserManager parserManager, ZapkolikParser zapkolikParser) : this((AuthenticatorBase)null)
+		public DefaultParser(ParserManager parserManager, ZapkolikParser zapkolikParser) : this(null)
 		{
 			m_ParentParserManager = parserManager;
 			m_ZapkolikParser = zapkolikParser;
@@ -218,30 +218,30 @@ namespace Parser.Parsers
 								maxOtherParsers--;
 								string pageContent = RetrieveURL(pageUrl, 2500);
 
-								PlaylistParserResult t = ParserContent(new ParseConfig(pageUrl, parseConfig.Config, null, pageContent, parseConfig.Depth + 1, null), depth - 1) as PlaylistParserResult;
-								if (t != null && t.Videos != null && t.Videos.Count > 0)
+								PlaylistParserResult nestedResult = ParserContent(new ParseConfig(pageUrl, parseConfig.Config, null, pageContent, parseConfig.Depth + 1, null), depth - 1) as PlaylistParserResult;
+								if (nestedResult != null && nestedResult.Videos != null && nestedResult.Videos.Count > 0)
 								{
-									return t;
+									return nestedResult;
 								}
 							}
 						}
 					}
 					else
 					{
-						VideoParseResult r = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, null, null, parseConfig.Depth + 1, parseConfig.Url)) as VideoParseResult;
+						VideoParseResult videoResult = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, null, null, parseConfig.Depth + 1, parseConfig.Url)) as VideoParseResult;
 
-						if (r == null || r.VideoLinks == null || r.VideoLinks.Count == 0)
+						if (videoResult == null || videoResult.VideoLinks == null || videoResult.VideoLinks.Count == 0)
 						{
 							if (pageUrl.StartsWith("https://"))
 							{
 								pageUrl = pageUrl.Replace("https://", "http://");
-								r = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, parseConfig.Depth + 1)) as VideoParseResult;
+								videoResult = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, parseConfig.Depth + 1)) as VideoParseResult;
 							}
 						}
 
-						if (r != null && r.VideoLinks != null && r.VideoLinks.Count > 0)
+						if (videoResult != null && videoResult.VideoLinks != null && videoResult.VideoLinks.Count > 0)
 						{
-							playlistVideos.Add(new PlaylistVideo(r.Title, pageUrl, Utils.SecondsToString(r.Length), r.Image, ""));
+							playlistVideos.Add(new PlaylistVideo(videoResult.Title, pageUrl, Utils.SecondsToString(videoResult.Length), videoResult.Image, ""));
 							source = parser.GetSource();
 						}
 					}
@@ -266,11 +266,11 @@ namespace Parser.Parsers
 					}
 					else
 					{
-						VideoParseResult r = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, parseConfig.Depth + 1)) as VideoParseResult;
+						VideoParseResult videoResult = parser.ParseUrl(new ParseConfig(pageUrl, parseConfig.Config, parseConfig.Depth + 1)) as VideoParseResult;
 
-						if (r != null && r.VideoLinks != null && r.VideoLinks.Count > 0)
+						if (videoResult != null && videoResult.VideoLinks != null && videoResult.VideoLinks.Count > 0)
 						{
-							playlistVideos.Add(new PlaylistVideo(r.Title, pageUrl, Utils.SecondsToString(r.Length), r.Image, ""));
+							playlistVideos.Add(new PlaylistVideo(videoResult.Title, pageUrl, Utils.SecondsToString(videoResult.Length), videoResult.Image, ""));
 							source = parser.GetSource();
 						}
 					}
@@ -281,19 +281,19 @@ namespace Parser.Parsers
 			}
 
 			MatchCollection zapkolikIframes = Regex.Matches(parseConfig.PageContent, "<iframe [^>]*src=['\"][^'\"]*zapkolik\\.com\\/api\\/embed\\/(?<id>[^'\"]*)['\"][^>]*>");
-			foreach (Match zki in zapkolikIframes)
+			foreach (Match zapkolikMatch in zapkolikIframes)
 			{
 				try
 				{
-					string id = zki.Groups["id"].Value.Split('?')[0];
+					string id = zapkolikMatch.Groups["id"].Value.Split('?')[0];
 
-					var fullUrl = Regex.Match(parseConfig.PageContent, "\"(?<link>[^\"]*-" + id + ")\"");
+					var fullUrlMatch = Regex.Match(parseConfig.PageContent, "\"(?<link>[^\"]*-" + id + ")\"");
 
-					if (fullUrl.Success)
+					if (fullUrlMatch.Success)
 					{
-						VideoParseResult adf = (VideoParseResult)m_ZapkolikParser.ParseUrl(new ParseConfig(fullUrl.Groups["link"].Value, parseConfig.Config, parseConfig.Depth + 1));
+						VideoParseResult zapkolikResult = (VideoParseResult)m_ZapkolikParser.ParseUrl(new ParseConfig(fullUrlMatch.Groups["link"].Value, parseConfig.Config, parseConfig.Depth + 1));
 
-						playlistVideos.Add(new PlaylistVideo(adf.Title, fullUrl.Groups["link"].Value, Utils.SecondsToString(adf.Length), adf.Image, ""));
+						playlistVideos.Add(new PlaylistVideo(zapkolikResult.Title, fullUrlMatch.Groups["link"].Value, Utils.SecondsToString(zapkolikResult.Length), zapkolikResult.Image, ""));
 						source = m_ZapkolikParser.GetSource();
 					}
 				}
@@ -302,21 +302,21 @@ namespace Parser.Parsers
 				}
 			}
 
-			string[] test = parseConfig.PageContent.Split(new string[] { "<video" }, StringSplitOptions.RemoveEmptyEntries);
+			string[] videoTagParts = parseConfig.PageContent.Split(new string[] { "<video" }, StringSplitOptions.RemoveEmptyEntries);
 
 			string title = GetTitle(parseConfig.PageContent);
 
-			for (int i = 1; i < test.Length; i++)
+			for (int i = 1; i < videoTagParts.Length; i++)
 			{
-				string vData = test[i].Split(new string[] { "</video>" }, StringSplitOptions.RemoveEmptyEntries)[0];
+				string videoTagContent = videoTagParts[i].Split(new string[] { "</video>" }, StringSplitOptions.RemoveEmptyEntries)[0];
 
-				string imageUrl = FindStringBetween(vData, "poster=\"", '"');
+				string imageUrl = FindStringBetween(videoTagContent, "poster=\"", '"');
 
 				if (imageUrl == null)
 				{
 					imageUrl = "";
 				}
-				MatchCollection links = Regex.Matches(vData, "<source(?<allData>[^>]*src=[\"'](?<link>[^\"']+)[\"'][^>]*)>");
+				MatchCollection links = Regex.Matches(videoTagContent, "<source(?<allData>[^>]*src=[\"'](?<link>[^\"']+)[\"'][^>]*)>");
 
 				foreach (Match m in links)
 				{
@@ -328,20 +328,20 @@ namespace Parser.Parsers
 							{
 								string resolution = FindStringBetween(m.Groups["allData"].Value, "data-res=\"", '"');
 
-								string rezLink = title;
+								string videoTitle = title;
 
 								if (resolution != null)
 								{
-									rezLink = "[" + resolution + "p] " + rezLink;
+									videoTitle = "[" + resolution + "p] " + videoTitle;
 								}
 
-								string link = m.Groups["link"].Value + "|(*)|" + rezLink;
+								string link = m.Groups["link"].Value + "|(*)|" + videoTitle;
 
 								if (link.StartsWith("//"))
 								{
 									link = "http:" + link;
 								}
-								playlistVideos.Add(new PlaylistVideo(rezLink, link, "", imageUrl, ""));
+								playlistVideos.Add(new PlaylistVideo(videoTitle, link, "", imageUrl, ""));
 							}
 						}
 					}
@@ -351,20 +351,20 @@ namespace Parser.Parsers
 				}
 			}
 
-			MatchCollection youtubeIds = Regex.Matches(parseConfig.PageContent, "\\{[^\\}]*\"videoId\":\"(?<videoId>[^\"]+)\"[^\\}]*\\}");
-			int ytNum = 1;
-			foreach (Match m in youtubeIds)
+			MatchCollection videoIdMatches = Regex.Matches(parseConfig.PageContent, "\\{[^\\}]*\"videoId\":\"(?<videoId>[^\"]+)\"[^\\}]*\\}");
+			int videoNum = 1;
+			foreach (Match m in videoIdMatches)
 			{
-				string ytLink = null;
+				string videoLink = null;
 				if (m.ToString().Contains("\"type\":\"vimeo\""))
 				{
-					ytLink = "https://player.vimeo.com/video/" + m.Groups["videoId"].ToString();
+					videoLink = "https://player.vimeo.com/video/" + m.Groups["videoId"].ToString();
 				}
 				else if (m.ToString().Contains("\"type\":\"youtube\""))
 				{
-					ytLink = "https://www.youtube.com/watch?v=" + m.Groups["videoId"].ToString();
+					videoLink = "https://www.youtube.com/watch?v=" + m.Groups["videoId"].ToString();
 				}
-				if (ytLink != null)
+				if (videoLink != null)
 				{
 					Match duration = Regex.Match(m.ToString(), "\"duration\":(?<duration>\\d+)");
 					string length = "";
@@ -372,8 +372,8 @@ namespace Parser.Parsers
 					{
 						length = Utils.SecondsToString(int.Parse(duration.Groups["duration"].ToString()));
 					}
-					playlistVideos.Add(new PlaylistVideo("Video " + ytNum.ToString(), ytLink, length, "", ""));
-					ytNum++;
+					playlistVideos.Add(new PlaylistVideo("Video " + videoNum.ToString(), videoLink, length, "", ""));
+					videoNum++;
 				}
 			}
 
@@ -381,16 +381,16 @@ namespace Parser.Parsers
 			int vimNum = 1;
 			foreach (Match m in vimeos)
 			{
-				string vL = m.Groups["videoUrl"].ToString().Replace("\\/", "/");
+				string vimeoUrl = m.Groups["videoUrl"].ToString().Replace("\\/", "/");
 
-				Match vimeoMatch = Regex.Match(vL, "https://vimeo.com/(?<vimeoId>[\\d]+)$");
+				Match vimeoMatch = Regex.Match(vimeoUrl, "https://vimeo.com/(?<vimeoId>[\\d]+)$");
 
 				if (vimeoMatch.Success)
 				{
-					vL = "https://player.vimeo.com/video/" + vimeoMatch.Groups["vimeoId"].ToString();
+					vimeoUrl = "https://player.vimeo.com/video/" + vimeoMatch.Groups["vimeoId"].ToString();
 				}
 				
-				playlistVideos.Add(new PlaylistVideo("Video " + vimNum.ToString(), vL, "", "", ""));
+				playlistVideos.Add(new PlaylistVideo("Video " + vimNum.ToString(), vimeoUrl, "", "", ""));
 				vimNum++;
 			}
 
@@ -418,7 +418,7 @@ namespace Parser.Parsers
 					if (say_responseFromServer.Contains("I agree"))
 					{
 						string fc2cntstr = FindStringBetween(say_responseFromServer, "http://counter1.fc2.com/counter.php?id=", '"');
-						Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+						Int32 unixTimestamp = (Int32)(DateTime.UtcNow.Subtract(DateTime.UnixEpoch)).TotalSeconds;
 
 						HttpWebRequest req = (HttpWebRequest)System.Net.WebRequest.Create("http://say-move.org/a/attention.php");
 						AddSourceSpecificHeaders(req);
@@ -548,7 +548,7 @@ namespace Parser.Parsers
 		{
 			List<PlaylistVideo> res = new List<PlaylistVideo>();
 			
-			List<string> alreadyTestedAndApruved = new List<string>();
+			List<string> alreadyTestedAndApproved = new List<string>();
 
 			MatchCollection links = Regex.Matches(parseConfig.PageContent, "<a[^>]*href=[\"'](?<link>https?://[^\"']*)[\"'][^>]*>");
 
@@ -556,7 +556,7 @@ namespace Parser.Parsers
 			{
 				string link = m.Groups["link"].Value;
 
-				if (link.EndsWith(".jpg") || link.EndsWith(".gif") || alreadyTestedAndApruved.Contains(link))
+				if (link.EndsWith(".jpg") || link.EndsWith(".gif") || alreadyTestedAndApproved.Contains(link))
 				{
 					continue;
 				}
@@ -574,7 +574,7 @@ namespace Parser.Parsers
 						}
 						string title = parseConfig.PageContent.Substring(m.Index, endIndex - m.Index).Split('>').Last().Trim();
 						res.Add(new PlaylistVideo(title, link, "", "", ""));
-						alreadyTestedAndApruved.Add(link);
+						alreadyTestedAndApproved.Add(link);
 					}
 				}
 			}

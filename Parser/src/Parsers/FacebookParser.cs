@@ -247,8 +247,8 @@ namespace Parser.Parsers
             }
             if (parseConfig.Url.Contains("/posts/"))
             {
-                string videoId2 = FindPostsVideoId(parseConfig.PageContent, parseConfig.Url);
-                if (videoId2 == null)
+                string postVideoId = FindPostsVideoId(parseConfig.PageContent, parseConfig.Url);
+                if (postVideoId == null)
                 {
                     if (parseConfig.Depth == 0)
                     {
@@ -256,7 +256,7 @@ namespace Parser.Parsers
                     }
                     return EmptyParseResult();
                 }
-                return ParseUrl(new ParseConfig("https://www.facebook.com/video.php?v=" + videoId2, parseConfig.Config, parseConfig.Depth + 1));
+                return ParseUrl(new ParseConfig("https://www.facebook.com/video.php?v=" + postVideoId, parseConfig.Config, parseConfig.Depth + 1));
             }
             MatchCollection matches = Regex.Matches(parseConfig.PageContent, "\\[\\[\"params\"\\,\"(?<data>[^\"]*)\"");
             string data;
@@ -279,18 +279,18 @@ namespace Parser.Parsers
                 matches = Regex.Matches(parseConfig.PageContent, "\\[\\[\\\"params\\\"\\,\\\"(?<data>[^\"]*)\\\"");
                 if (matches.Count > 1)
                 {
-                    List<string> datas2 = new List<string>();
-                    foreach (Match match2 in matches)
+                    List<string> datas = new List<string>();
+                    foreach (Match match in matches)
                     {
-                        string tmpData2 = match2.Groups["data"].Value;
-                        tmpData2 = tmpData2.Replace("\\\"", "\"");
-                        tmpData2 = tmpData2.Replace("\\\\", "\\");
-                        tmpData2 = tmpData2.Split(new string[] { "\"" }, StringSplitOptions.RemoveEmptyEntries)[0];
-                        tmpData2 = tmpData2.Replace("\\u0025", "%");
-                        tmpData2 = HttpUtility.UrlDecode(tmpData2);
-                        datas2.Add(tmpData2);
+                        string tmpData = match.Groups["data"].Value;
+                        tmpData = tmpData.Replace("\\\"", "\"");
+                        tmpData = tmpData.Replace("\\\\", "\\");
+                        tmpData = tmpData.Split(new string[] { "\"" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                        tmpData = tmpData.Replace("\\u0025", "%");
+                        tmpData = HttpUtility.UrlDecode(tmpData);
+                        datas.Add(tmpData);
                     }
-                    data = GetData(datas2, parseConfig.Url);
+                    data = GetData(datas, parseConfig.Url);
                 }
                 else
                 {
@@ -339,14 +339,14 @@ namespace Parser.Parsers
                     {
                         response = (HttpWebResponse)httpWebRequest.GetResponse();
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         httpWebRequest.Abort();
-                        throw ex2;
+                        throw ex;
                     }
-                    using Stream stream2 = response.GetResponseStream();
+                    using Stream responseStream = response.GetResponseStream();
                     Encoding encoding = GetEncoding();
-                    string text = new StreamReader(stream2, encoding).ReadToEnd();
+                    string text = new StreamReader(responseStream, encoding).ReadToEnd();
                     response.Close();
                     videoLinks = GetVideoLinks(text, GetId(parseConfig.Url));
                 }
@@ -357,15 +357,15 @@ namespace Parser.Parsers
             }
             if (videoLinks.Count == 0 && parseConfig.FromFile == null)
             {
-                Match match3 = Regex.Match(parseConfig.PageContent, "<META[^>]*http-equiv=['\"]refresh['\"][^>]*content=['\"]\\d*;\\s*URL=(?<link>[^'\"]*)['\"][^>]*>", RegexOptions.IgnoreCase);
-                if (match3.Success && !match3.Groups["link"].Value.StartsWith("http"))
+                Match redirectMatch = Regex.Match(parseConfig.PageContent, "<META[^>]*http-equiv=['\"]refresh['\"][^>]*content=['\"]\\d*;\\s*URL=(?<link>[^'\"]*)['\"][^>]*>", RegexOptions.IgnoreCase);
+                if (redirectMatch.Success && !redirectMatch.Groups["link"].Value.StartsWith("http"))
                 {
-                    return ParseUrl(new ParseConfig("https://www.facebook.com" + WebUtility.HtmlDecode(match3.Groups["link"].Value), parseConfig.Config, parseConfig.Depth + 1));
+                    return ParseUrl(new ParseConfig("https://www.facebook.com" + WebUtility.HtmlDecode(redirectMatch.Groups["link"].Value), parseConfig.Config, parseConfig.Depth + 1));
                 }
-                match3 = Regex.Match(parseConfig.PageContent, "<script[^>]*>\\s*window\\.location\\.href=\"(?<link>[^\"]*)\";\\s*</script>");
-                if (match3.Success && match3.Groups["link"].Value.StartsWith("http"))
+                redirectMatch = Regex.Match(parseConfig.PageContent, "<script[^>]*>\\s*window\\.location\\.href=\"(?<link>[^\"]*)\";\\s*</script>");
+                if (redirectMatch.Success && redirectMatch.Groups["link"].Value.StartsWith("http"))
                 {
-                    return ParseUrl(new ParseConfig(match3.Groups["link"].Value.Replace("\\/", "/"), parseConfig.Config, parseConfig.Depth + 1));
+                    return ParseUrl(new ParseConfig(redirectMatch.Groups["link"].Value.Replace("\\/", "/"), parseConfig.Config, parseConfig.Depth + 1));
                 }
             }
             string postTitle = null;
@@ -413,13 +413,13 @@ namespace Parser.Parsers
             return postTitle == null || postTitle.StartsWith("Video") || postTitle == "Use Facebook in another language." || postTitle == "Share" || postTitle == "Watch - Discover";
         }
 
-        private string FindMVideoId(string response)
+        private string FindMVideoId(string pageContent)
         {
-            Match storeMatch = Regex.Match(response, "data-store=\"(?<store>[^\"]*videoID[^\"]*)\"");
+            Match storeMatch = Regex.Match(pageContent, "data-store=\"(?<store>[^\"]*videoID[^\"]*)\"");
             if (!storeMatch.Success)
             {
-                response = response.Replace("\\\"", "\"");
-                storeMatch = Regex.Match(response, "data-store=\"(?<store>[^\"]*videoID[^\"]*)\"");
+                pageContent = pageContent.Replace("\\\"", "\"");
+                storeMatch = Regex.Match(pageContent, "data-store=\"(?<store>[^\"]*videoID[^\"]*)\"");
             }
             if (storeMatch.Success)
             {
@@ -458,12 +458,12 @@ namespace Parser.Parsers
                 if (id == null)
                 {
                     int pos = int.MaxValue;
-                    foreach (string currId2 in ids)
+                    foreach (string currId in ids)
                     {
-                        Match hrefMatch = Regex.Match(pageContent, "href=\"[^\"]*/videos/" + currId2 + @"[^\d]");
+                        Match hrefMatch = Regex.Match(pageContent, "href=\"[^\"]*/videos/" + currId + @"[^\d]");
                         if (hrefMatch.Success && hrefMatch.Index < pos)
                         {
-                            id = currId2;
+                            id = currId;
                             pos = hrefMatch.Index;
                         }
                     }
@@ -504,8 +504,7 @@ namespace Parser.Parsers
                     int startPos = pageContent.LastIndexOf("<", match.Index - 1);
                     if (!pageContent.Substring(startPos, match.Index - startPos).Contains("title=\"Profile\""))
                     {
-                        string image = HttpUtility.HtmlDecode(match.Groups["image"].Value);
-                        return image;
+                        return HttpUtility.HtmlDecode(match.Groups["image"].Value);
                     }
                 }
                 Match ogImageMatch = Regex.Match(pageContent, "<meta[^>]*property=\"og:image\"[^>]*content=\"(?<image>[^\"]*)\"");
@@ -513,10 +512,10 @@ namespace Parser.Parsers
                 {
                     return HttpUtility.HtmlDecode(ogImageMatch.Groups["image"].Value);
                 }
-                Match imageMatch2 = Regex.Match(data, "<link\\s+rel=\"preload\"\\s+href=\"(?<image>[^\"]+\\.jpg[^\"]*)\"[^>]*as=\"image\"");
-                if (imageMatch2.Success)
+                Match preloadImageMatch = Regex.Match(data, "<link\\s+rel=\"preload\"\\s+href=\"(?<image>[^\"]+\\.jpg[^\"]*)\"[^>]*as=\"image\"");
+                if (preloadImageMatch.Success)
                 {
-                    return HttpUtility.HtmlDecode(imageMatch2.Groups["image"].Value);
+                    return HttpUtility.HtmlDecode(preloadImageMatch.Groups["image"].Value);
                 }
                 return "";
             }
@@ -592,10 +591,10 @@ namespace Parser.Parsers
                         }
                         pos++;
                     }
-                    string temp = responseString.Substring(startPos, pos - startPos);
-                    if (temp.Contains(id) && temp.Length > 400)
+                    string bracketedArray = responseString.Substring(startPos, pos - startPos);
+                    if (bracketedArray.Contains(id) && bracketedArray.Length > 400)
                     {
-                        responseString = temp;
+                        responseString = bracketedArray;
                         break;
                     }
                 }
@@ -711,9 +710,9 @@ namespace Parser.Parsers
             Match dashMatch = Regex.Match(responseString, "\"?dash_manifest\"?:(?<json>\".+?[^\\\\]\")\\,");
             if (dashMatch.Success)
             {
-                object dynObj = JsonConvert.DeserializeObject("{\"dash_manifest\":" + dashMatch.Groups["json"].Value.Replace("\\x", "\\u00") + "}");
+                object manifestJson = JsonConvert.DeserializeObject("{\"dash_manifest\":" + dashMatch.Groups["json"].Value.Replace("\\x", "\\u00") + "}");
                 XmlDocument doc = new XmlDocument();
-                string dash = ((JObject)dynObj)["dash_manifest"].ToString();
+                string dash = ((JObject)manifestJson)["dash_manifest"].ToString();
                 if (!string.IsNullOrEmpty(dash))
                 {
                     doc.LoadXml(dash);
@@ -798,26 +797,25 @@ namespace Parser.Parsers
         private List<VideoLink> GetOlderVideoLinks(string responseString)
         {
             List<VideoLink> videoLinks = new List<VideoLink>();
-            Match sdMatch = Regex.Match(responseString, "(\\{|\\,)SD:\"(?<link>http[^\"]+)\"");
-            if (sdMatch.Success)
+            Match linkMatch = Regex.Match(responseString, "(\\{|\\,)SD:\"(?<link>http[^\"]+)\"");
+            if (linkMatch.Success)
             {
-                videoLinks.Add(new VideoLink(sdMatch.Groups["link"].Value, new FormatInfo("mp4", 360, 94, false, false)));
+                videoLinks.Add(new VideoLink(linkMatch.Groups["link"].Value, new FormatInfo("mp4", 360, 94, false, false)));
             }
-            sdMatch = Regex.Match(responseString, "(\\{|\\,)HD:\"(?<link>http[^\"]+)\"");
-            if (sdMatch.Success)
+            linkMatch = Regex.Match(responseString, "(\\{|\\,)HD:\"(?<link>http[^\"]+)\"");
+            if (linkMatch.Success)
             {
-                videoLinks.Add(new VideoLink(sdMatch.Groups["link"].Value, new FormatInfo("mp4", 720, 150, false, false)));
+                videoLinks.Add(new VideoLink(linkMatch.Groups["link"].Value, new FormatInfo("mp4", 720, 150, false, false)));
             }
             return videoLinks;
         }
 
         private string GetBetween(string responseString, string start)
         {
-            string[] hdSrcParts = responseString.Split(new string[] { start }, StringSplitOptions.RemoveEmptyEntries);
-            if (hdSrcParts.Length > 1)
+            string[] parts = responseString.Split(new string[] { start }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length > 1)
             {
-                string hd = HttpUtility.HtmlDecode(hdSrcParts[1].Split(new char[] { '"' })[0].Replace("\\/", "/").Replace("\\u0025", "%"));
-                return hd;
+                return HttpUtility.HtmlDecode(parts[1].Split(new char[] { '"' })[0].Replace("\\/", "/").Replace("\\u0025", "%"));
             }
             return "null";
         }

@@ -137,12 +137,12 @@ namespace Parser.Parsers
 
             JObject jsonItem = (JObject)JsonConvert.DeserializeObject(responseText);
             JArray reels_media = (jsonItem["reels_media"] as JArray);
-            JArray mediaArray1 = null;
+            JArray storyItems = null;
             List<PlaylistVideo> videos = null;
 
             if (reels_media != null && reels_media.Count > 0)
             {
-                mediaArray1 = (jsonItem["reels_media"][0]["items"] as JArray);
+                storyItems = (jsonItem["reels_media"][0]["items"] as JArray);
                 videos = new List<PlaylistVideo>();
                 string payload = "";
                 JToken user = jsonItem["reels"].First().First()["user"];
@@ -157,23 +157,23 @@ namespace Parser.Parsers
                     fullName = user["username"].ToString();
                 }
 
-                string but1 = fullName + "s story";
-                string id = "";
+                string storyTitle = fullName + "s story";
+                string playlistImageUrl = "";
 
-                foreach (JToken itemObj in mediaArray1)
+                foreach (JToken itemObj in storyItems)
                 {
-                    string content = but1;
+                    string content = storyTitle;
                     if (itemObj["accessibility_caption"] != null)
                     {
                         content = itemObj["accessibility_caption"].ToString();
                     }
 
                     JArray videoVersions = itemObj["video_versions"] as JArray;
-                    string video_url = GetImageUrl((itemObj["image_versions2"]["candidates"] as JArray));
+                    string thumbnailUrl = GetImageUrl((itemObj["image_versions2"]["candidates"] as JArray));
 
-                    if(id == "")
+                    if(playlistImageUrl == "")
                     {
-                        id = video_url;
+                        playlistImageUrl = thumbnailUrl;
                     }
 
                     if (videoVersions == null && !onlineMode)
@@ -209,18 +209,18 @@ namespace Parser.Parsers
 
                         downloadUrl += "|(*)|" + content;
 
-                        videos.Add(new PlaylistVideo(type, content, downloadUrl, "", video_url, ""));
+                        videos.Add(new PlaylistVideo(type, content, downloadUrl, "", thumbnailUrl, ""));
                     }
                 }
 
                 if (payload != "")
                 {
-                    string theTitle = but1 + " (photos)";
+                    string theTitle = storyTitle + " (photos)";
                     payload = theTitle + payload;
                     videos.Insert(0, new PlaylistVideo(theTitle, payload, "", "", ""));
                 }
 
-                return new PlaylistParserResult(videos, but1, GetSource(), id, AuthenticationManager.AuthenticationNeededReason.none, parseConfig.Url, true, fullName);
+                return new PlaylistParserResult(videos, storyTitle, GetSource(), playlistImageUrl, AuthenticationManager.AuthenticationNeededReason.none, parseConfig.Url, true, fullName);
             }
 
             return new PlaylistParserResult(null, "", GetSource(), "", AuthenticationManager.AuthenticationNeededReason.storyPrivate, "", true, "");
@@ -263,16 +263,16 @@ namespace Parser.Parsers
 
         string GetHighestQualityUrl(JArray candidates)
         {
-            int qualityValue = 0;
+            int maxHeight = 0;
             string downloadUrl = "";
 
-            foreach (JToken obj in candidates)
+            foreach (JToken candidate in candidates)
             {
-                int height = int.Parse(obj["height"].ToString());
-                if (height > qualityValue)
+                int height = int.Parse(candidate["height"].ToString());
+                if (height > maxHeight)
                 {
-                    downloadUrl = obj["url"].ToString();
-                    qualityValue = height;
+                    downloadUrl = candidate["url"].ToString();
+                    maxHeight = height;
                 }
             }
 
@@ -281,16 +281,16 @@ namespace Parser.Parsers
 
         string GetImageUrl(JArray candidates)
         {
-            int typeValue = Int32.MaxValue;
+            int minHeight = Int32.MaxValue;
             string url = "";
 
-            foreach (JToken obj in candidates)
+            foreach (JToken candidate in candidates)
             {
-                int height = int.Parse(obj["height"].ToString());
-                if (height < typeValue)
+                int height = int.Parse(candidate["height"].ToString());
+                if (height < minHeight)
                 {
-                    url = obj["url"].ToString();
-                    typeValue = height;
+                    url = candidate["url"].ToString();
+                    minHeight = height;
                 }
             }
 

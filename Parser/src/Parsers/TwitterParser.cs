@@ -108,10 +108,10 @@ namespace Parser.Parsers
                 //Twitter Photo
                 if (parseConfig.Url.Contains("pic.twitter.com") || parseConfig.Url.Contains("/photo/") || parseConfig.Url.EndsWith("/video/1"))
                 {
-                    Match refreshMatch = Regex.Match(parseConfig.PageContent, @"<META[^>]*content=""0;\s*URL=(?<url>(http|/)[^""]*)""[^>]*>", RegexOptions.IgnoreCase);
-                    if (refreshMatch.Success && refreshMatch.Value.Contains("http-equiv=\"refresh\""))
+                    Match metaMatch = Regex.Match(parseConfig.PageContent, @"<META[^>]*content=""0;\s*URL=(?<url>(http|/)[^""]*)""[^>]*>", RegexOptions.IgnoreCase);
+                    if (metaMatch.Success && metaMatch.Value.Contains("http-equiv=\"refresh\""))
                     {
-                        string url = WebUtility.HtmlDecode(refreshMatch.Groups["url"].Value);
+                        string url = WebUtility.HtmlDecode(metaMatch.Groups["url"].Value);
                         if (url.StartsWith("http"))
                         {
                             if (url.StartsWith("https://mobile.twitter.com/i/nojs_router?path="))
@@ -133,10 +133,10 @@ namespace Parser.Parsers
                     }
                     else
                     {
-                        refreshMatch = Regex.Match(parseConfig.PageContent, @"<meta[^>]*property[^>]*=[^>]*""og:image""[^>]*content=""(?<image>[^""]*)""");
-                        if (refreshMatch.Success)
+                        metaMatch = Regex.Match(parseConfig.PageContent, @"<meta[^>]*property[^>]*=[^>]*""og:image""[^>]*content=""(?<image>[^""]*)""");
+                        if (metaMatch.Success)
                         {
-                            string image = HttpUtility.HtmlDecode(refreshMatch.Groups["image"].Value).Replace(":large", "");
+                            string image = HttpUtility.HtmlDecode(metaMatch.Groups["image"].Value).Replace(":large", "");
                             string format = image.Substring(image.LastIndexOf('.') + 1);
                             List<VideoLink> videos = new List<VideoLink>();
                             videos.Add(new VideoLink(image, new FormatInfo(format, 480, 128, false, false)));
@@ -151,10 +151,10 @@ namespace Parser.Parsers
                 {
                     string newPageContent = RetrieveURL(m.Groups["url"].Value);
                     string postUrl = Regex.Match(newPageContent, "<form action=\"([^\"]*)\"").Groups[1].Value;
-                    List<string> retFields = new List<string>();
-                    foreach (Match m1 in Regex.Matches(newPageContent, "<input type=\"hidden\" name=\"([^\"]*)\" value=\"([^\"]*)\""))
-                        retFields.Add(m1.Groups[1].Value + "=" + HttpUtility.UrlEncode(m1.Groups[2].Value));
-                    string postData = String.Join("&", retFields);
+                    List<string> formFields = new List<string>();
+                    foreach (Match inputMatch in Regex.Matches(newPageContent, "<input type=\"hidden\" name=\"([^\"]*)\" value=\"([^\"]*)\""))
+                        formFields.Add(inputMatch.Groups[1].Value + "=" + HttpUtility.UrlEncode(inputMatch.Groups[2].Value));
+                    string postData = String.Join("&", formFields);
 
                     HttpWebRequest postReq = (HttpWebRequest)WebRequest.Create(postUrl);
                     postReq.CookieContainer = m_Authenticator.GetCookieContainer();
@@ -204,21 +204,21 @@ namespace Parser.Parsers
             return new VideoParseResult(null, null, GetSource(), "", 0, "", "", AuthenticationNeededReason.ContentNotAvailableInThisCountry, parseConfig.Url);
         }
 
-        private string GetBaseRawUrl(string a)
+        private string GetBaseRawUrl(string url)
         {
             // Find the position where the domain starts (after //)
-            int domainStart = a.IndexOf("://");
+            int domainStart = url.IndexOf("://");
             if (domainStart == -1)
                 throw new ArgumentException("Invalid URL format");
 
             // Find the position where the domain ends (before the next /)
             int domainEnd = domainStart + 3; // Skip past "://"
-            int nextSlash = a.IndexOf('/', domainEnd);
+            int nextSlash = url.IndexOf('/', domainEnd);
             if (nextSlash == -1)
-                nextSlash = a.Length;  // If no more slashes, go to end of string
+                nextSlash = url.Length;  // If no more slashes, go to end of string
 
             // Return everything up to that point
-            return a.Substring(0, nextSlash);
+            return url.Substring(0, nextSlash);
         }
 
         private ParseResult OldTwitterWay(ParseConfig parseConfig)
@@ -254,11 +254,11 @@ namespace Parser.Parsers
 
                 if (guestToken == null)
                 {
-                    HttpWebRequest r = (HttpWebRequest)WebRequest.Create("https://api.twitter.com/1.1/guest/activate.json");
-                    r.CookieContainer = req.CookieContainer;
-                    r.Headers.Add("authorization: Bearer " + m_bearerToken);
-                    r.Method = "POST";
-                    string response = GetResponse(r);
+                    HttpWebRequest activateReq = (HttpWebRequest)WebRequest.Create("https://api.twitter.com/1.1/guest/activate.json");
+                    activateReq.CookieContainer = req.CookieContainer;
+                    activateReq.Headers.Add("authorization: Bearer " + m_bearerToken);
+                    activateReq.Method = "POST";
+                    string response = GetResponse(activateReq);
                     string token = FindStringBetween(response, "\"guest_token\":\"", "\"");
                     guestToken = token;
                     if (!string.IsNullOrEmpty(token))
@@ -282,7 +282,7 @@ namespace Parser.Parsers
                 {
                     string expandedUrl = expandedUrlMatch.Groups["link"].Value.Replace("\\/", "/");
                     expandedUrl = expandedUrl.Replace("http://", "https://");
-                    if (!ExpUrl(expandedUrl, parseConfig.Url))
+                    if (!IsSameUrlIgnoringMobile(expandedUrl, parseConfig.Url))
                     {
                         VideoParseResult ret = ParseEmbeddedVideo(new ParseConfig(expandedUrl, parseConfig.Config, parseConfig.Depth));
                         if (ret != null)
@@ -395,12 +395,12 @@ namespace Parser.Parsers
             return videos;
         }
 
-        private bool ExpUrl(string extendedUrl, string url)
+        private bool IsSameUrlIgnoringMobile(string extendedUrl, string url)
         {
             return extendedUrl.Replace("://mobile.", "://") == url.Replace("://mobile.", "://");
         }
 
-        private bool IsM(string nextPageContent, string url)
+        private bool RefreshesToSameUrl(string nextPageContent, string url)
         {
             Match refreshMatch = Regex.Match(nextPageContent, @"<META[^>]*content=""0;\s*URL=(?<url>[^""]*)""[^>]*>", RegexOptions.IgnoreCase);
             if (refreshMatch.Success && refreshMatch.Value.Contains("http-equiv=\"refresh\""))
@@ -432,7 +432,7 @@ namespace Parser.Parsers
                     PlaylistParserResult playlistRet = parser.ParseUrl(new ParseConfig(parseConfig.Url, parseConfig.Config, parseConfig.Depth + 1)) as PlaylistParserResult;
                     if (playlistRet != null && playlistRet.Videos != null && playlistRet.Videos.Count > 0)
                     {
-                        if (!ExpUrl(playlistRet.Videos[0].VideoUrl, parseConfig.Url)) 
+                        if (!IsSameUrlIgnoringMobile(playlistRet.Videos[0].VideoUrl, parseConfig.Url)) 
                             return ParseEmbeddedVideo(new ParseConfig(playlistRet.Videos[0].VideoUrl, parseConfig.Config, parseConfig.Depth + 1));
                     }
                 }
@@ -472,23 +472,23 @@ namespace Parser.Parsers
                         return ret;
                     return EmptyParseResult();
                 }
-                foreach (Match m1 in Regex.Matches(nextPageContent, @"\{""url"":""(?<url>http[^""]*)"",""contentType"":""video\\/(?<format>[^""]*)"",""bitRate"":(?<bitrate>\d+)\}"))
+                foreach (Match variantMatch in Regex.Matches(nextPageContent, @"\{""url"":""(?<url>http[^""]*)"",""contentType"":""video\\/(?<format>[^""]*)"",""bitRate"":(?<bitrate>\d+)\}"))
                 {
-                    string videoUrl = m1.Groups["url"].Value.Replace("\\/", "/");
-                    videos.Add(new VideoLink(videoUrl, new FormatInfo(m1.Groups["format"].Value, GetHeightFromUrl(videoUrl), int.Parse(m1.Groups["bitrate"].Value) / 10000, false, false)));
+                    string videoUrl = variantMatch.Groups["url"].Value.Replace("\\/", "/");
+                    videos.Add(new VideoLink(videoUrl, new FormatInfo(variantMatch.Groups["format"].Value, GetHeightFromUrl(videoUrl), int.Parse(variantMatch.Groups["bitrate"].Value) / 10000, false, false)));
                 }
                 if (videos.Count == 0 && !Parser.Parsers.Base.ParserBase.Online)//Video
                 {
-                    foreach (Match m1 in Regex.Matches(nextPageContent, @"[\{\,]""video_url"":""(?<url>http[^""]*)"","))
+                    foreach (Match videoUrlMatch in Regex.Matches(nextPageContent, @"[\{\,]""video_url"":""(?<url>http[^""]*)"","))
                     {
-                        string videoUrl = m1.Groups["url"].Value.Replace("\\/", "/");
+                        string videoUrl = videoUrlMatch.Groups["url"].Value.Replace("\\/", "/");
                         if (videoUrl.Contains(".m3u8"))
                         {
                             videos = m_twitterWimgParser.TwitterM3U8ToVideoLinks(videoUrl);
                         }
                         else
                         {
-                            string format = FindStringBetween(nextPageContent.Substring(m1.Index), "\"content_type\":\"video\\/", "\"");
+                            string format = FindStringBetween(nextPageContent.Substring(videoUrlMatch.Index), "\"content_type\":\"video\\/", "\"");
                             int height = GetHeightFromUrl(videoUrl);
                             videos.Add(new VideoLink(videoUrl, new FormatInfo(format, height, GetAbrFromHeight(height), false, false)));
                         }
@@ -561,10 +561,10 @@ namespace Parser.Parsers
             if (!string.IsNullOrEmpty(titleString))
             {
                 title = WebUtility.HtmlDecode(titleString);
-                string[] tmp = title.Split(new string[] { "on Twitter:" }, StringSplitOptions.RemoveEmptyEntries);
-                if (tmp.Length > 1)
+                string[] titleParts = title.Split(new string[] { "on Twitter:" }, StringSplitOptions.RemoveEmptyEntries);
+                if (titleParts.Length > 1)
                 {
-                    title = tmp[1].Trim();
+                    title = titleParts[1].Trim();
                 }
                 title = title.Split(new string[] { " - http" }, StringSplitOptions.RemoveEmptyEntries)[0];
                 title = title.Split(new string[] { " http" }, StringSplitOptions.RemoveEmptyEntries)[0];
