@@ -22,32 +22,32 @@ namespace Parser.Tasks
 
         private Dictionary<string, int> GetFormatPriorities(AudioTaskConfig config)
         {
-            var dictionary = new Dictionary<string, int>();
+            var priorities = new Dictionary<string, int>();
             if (config.Format == "m4a" || config.Format == "aac" || config.Format == "wav")
             {
-                dictionary.Add("m4a", 3);
-                dictionary.Add("webm", 2);
-                dictionary.Add("mp4", 1);
+                priorities.Add("m4a", 3);
+                priorities.Add("webm", 2);
+                priorities.Add("mp4", 1);
             }
             else
             {
-                dictionary.Add("m4a", 1);
-                dictionary.Add("webm", 2);
-                dictionary.Add("mp4", 3);
+                priorities.Add("m4a", 1);
+                priorities.Add("webm", 2);
+                priorities.Add("mp4", 3);
             }
-            return dictionary;
+            return priorities;
         }
 
         public override VideoLink FindBestVideoLinkAccordingToConfiguration()
         {
-            var videoLink = base.FindBestVideoLinkAccordingToConfiguration();
-            if (videoLink != null)
+            var liveLink = base.FindBestVideoLinkAccordingToConfiguration();
+            if (liveLink != null)
             {
-                return videoLink;
+                return liveLink;
             }
-            var num = int.Parse(((AudioTaskConfig)m_Config).AudioQuality.ToString().Substring(1));
-            var lastFormats = GetFormatPriorities((AudioTaskConfig)m_Config);
-            VidParseResult.VideoLinks.Sort(new AudioLinkComparer(num, lastFormats));
+            var targetQuality = int.Parse(((AudioTaskConfig)m_Config).AudioQuality.ToString().Substring(1));
+            var formatPriorities = GetFormatPriorities((AudioTaskConfig)m_Config);
+            VidParseResult.VideoLinks.Sort(new AudioLinkComparer(targetQuality, formatPriorities));
             var preferred = VidParseResult.VideoLinks.Last();
             if (preferred.FormatInfo == null)
             {
@@ -59,41 +59,41 @@ namespace Parser.Tasks
 
         public override string GetConversionParams(string originalFile, string convertedFilePath)
         {
-            var text = originalFile.Substring(originalFile.LastIndexOf('.') + 1);
-            var num = int.Parse(((AudioTaskConfig)m_Config).AudioQuality.ToString().Substring(1));
+            var originalFormat = originalFile.Substring(originalFile.LastIndexOf('.') + 1);
+            var bitrateKbps = int.Parse(((AudioTaskConfig)m_Config).AudioQuality.ToString().Substring(1));
             if (m_Config.Format == "wav")
             {
                 return "-i \"" + originalFile + "\" -y \"" + convertedFilePath + "\"";
             }
             if (m_Config.Format == "m4a")
             {
-                if (text == "mp3")
+                if (originalFormat == "mp3")
                 {
-                    return "-i \"" + originalFile + "\" -c:a aac -b:a " + num + "k -strict -2 \"" + convertedFilePath + "\"";
+                    return "-i \"" + originalFile + "\" -c:a aac -b:a " + bitrateKbps + "k -strict -2 \"" + convertedFilePath + "\"";
                 }
-                if (text == "m4a")
+                if (originalFormat == "m4a")
                 {
                     return "-i \"" + originalFile + "\" -vn -c:a copy \"" + convertedFilePath + "\"";
                 }
-                if (text == "webm")
+                if (originalFormat == "webm")
                 {
-                    return "-i \"" + originalFile + "\" -vn -ab " + num + "k -strict -2 -y \"" + convertedFilePath + "\"";
+                    return "-i \"" + originalFile + "\" -vn -ab " + bitrateKbps + "k -strict -2 -y \"" + convertedFilePath + "\"";
                 }
                 return "-i \"" + originalFile + "\" -vn -c:a copy \"" + convertedFilePath + "\"";
             }
             if (m_Config.Format == "aac")
             {
-                if (text == "webm")
+                if (originalFormat == "webm")
                 {
-                    return "-i \"" + originalFile + "\" -vn -ab " + num + "k -strict -2 -y \"" + convertedFilePath + "\"";
+                    return "-i \"" + originalFile + "\" -vn -ab " + bitrateKbps + "k -strict -2 -y \"" + convertedFilePath + "\"";
                 }
-                if (text == "mp3")
+                if (originalFormat == "mp3")
                 {
-                    return "-i \"" + originalFile + "\" -strict experimental -c:a aac -b:a " + num + "k \"" + convertedFilePath + "\"";
+                    return "-i \"" + originalFile + "\" -strict experimental -c:a aac -b:a " + bitrateKbps + "k \"" + convertedFilePath + "\"";
                 }
                 return "-i \"" + originalFile + "\" -acodec copy \"" + convertedFilePath + "\"";
             }
-            return "-i \"" + originalFile + "\" -y -acodec libmp3lame -ab " + num + "k  \"" + convertedFilePath + "\"";
+            return "-i \"" + originalFile + "\" -y -acodec libmp3lame -ab " + bitrateKbps + "k  \"" + convertedFilePath + "\"";
         }
 
         private class AudioLinkComparer : IComparer<VideoLink>
@@ -110,8 +110,8 @@ namespace Parser.Tasks
 
             public int Compare(VideoLink x, VideoLink y)
             {
-                var formatInfo = x.FormatInfo;
-                var formatInfo2 = y.FormatInfo;
+                var xFormat = x.FormatInfo;
+                var yFormat = y.FormatInfo;
                 if (x.Itag == y.Itag)
                 {
                     if (ConfigurationManager.Instance.PreferredLanguage != "auto")
@@ -134,16 +134,16 @@ namespace Parser.Tasks
                         return -1;
                     }
                 }
-                var num = CompareQuality(formatInfo, formatInfo2);
-                if (num == 0 && formatInfo != null && formatInfo2 != null)
+                var result = CompareQuality(xFormat, yFormat);
+                if (result == 0 && xFormat != null && yFormat != null)
                 {
-                    num = CompareQualityAndHeight(formatInfo, formatInfo2);
+                    result = CompareQualityAndHeight(xFormat, yFormat);
                 }
-                if (num == 0 && formatInfo != null && formatInfo2 != null)
+                if (result == 0 && xFormat != null && yFormat != null)
                 {
-                    num = CompareFormatPriority(formatInfo, formatInfo2);
+                    result = CompareFormatPriority(xFormat, yFormat);
                 }
-                return num;
+                return result;
             }
 
             private int CompareQuality(FormatInfo first, FormatInfo second)
@@ -177,8 +177,8 @@ namespace Parser.Tasks
 
             private int CompareQualityAndHeight(FormatInfo first, FormatInfo second)
             {
-                var num = first.AudioQuality + first.Height;
-                return second.AudioQuality + second.Height - num;
+                var firstSum = first.AudioQuality + first.Height;
+                return second.AudioQuality + second.Height - firstSum;
             }
 
             private int CompareFormatPriority(FormatInfo first, FormatInfo second)

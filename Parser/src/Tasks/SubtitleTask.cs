@@ -12,16 +12,16 @@ namespace Parser.Tasks
     public class SubtitleTask
     {
         private SubtitleTrack _track;
-        private string _url;
+        private string _videoId;
         private string _fileName;
         private string _subtitleListLink;
 
-        public SubtitleTask(SubtitleTrack track, string VideoID, string FileName, string SubtitleListLin)
+        public SubtitleTask(SubtitleTrack track, string videoId, string FileName, string subtitleListLink)
         {
             _track = track;
-            _url = VideoID;
+            _videoId = videoId;
             _fileName = FileName;
-            _subtitleListLink = SubtitleListLin;
+            _subtitleListLink = subtitleListLink;
         }
 
 
@@ -37,18 +37,18 @@ namespace Parser.Tasks
                 }
                 else if (_subtitleListLink.Contains("&asrs=1&type=list&tlangs=1"))
                 {
-                    string auto = "";
+                    string kindParameter = "";
                     if (_track.Kind != "")
                     {
-                        auto = "&kind=" + _track.Kind;
+                        kindParameter = "&kind=" + _track.Kind;
                     }
                     Link = _subtitleListLink.Replace("&asrs=1&type=list&tlangs=1", "");
-                    Link = Link + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&lang=" + _track.LangCode + auto + "&type=track";
+                    Link = Link + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&lang=" + _track.LangCode + kindParameter + "&type=track";
                 }
                 else
                 {
                     Link = "https://video.google.com/timedtext?hl=" + _track.LangCode +
-                            "&lang=" + _track.LangCode + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&v=" + _url;
+                            "&lang=" + _track.LangCode + "&name=" + HttpUtility.UrlEncode(_track.Name) + "&v=" + _videoId;
                 }
 
 
@@ -63,75 +63,75 @@ namespace Parser.Tasks
 
                 if (doc.DocumentElement != null)
                 {
-                    XmlNodeList node = doc.DocumentElement.SelectNodes("//text");
-                    if (node != null)
+                    XmlNodeList textNodes = doc.DocumentElement.SelectNodes("//text");
+                    if (textNodes != null)
                     {
 
 
-                        for (int i = 1; i < node.Count; i++)
+                        for (int i = 1; i < textNodes.Count; i++)
                         {
-                            var prevNode = node[i - 1];
-                            var node2 = node[i];
+                            var prevNode = textNodes[i - 1];
+                            var node = textNodes[i];
 
                             try
                             {
-                                string sourceStart = node2.Attributes["start"].Value;
-                                string sourceDur = node2.Attributes["dur"].Value;
+                                string sourceStart = node.Attributes["start"].Value;
+                                string sourceDur = node.Attributes["dur"].Value;
                                 double start = double.Parse(sourceStart, CultureInfo.InvariantCulture);
                                 double dur = double.Parse(sourceDur, CultureInfo.InvariantCulture);
                                 double end = start + dur;
 
                                 string prevSourceStart = prevNode.Attributes["start"].Value;
                                 string prevSourceDur = prevNode.Attributes["dur"].Value;
-                                double prevSTart = double.Parse(prevSourceStart, CultureInfo.InvariantCulture);
+                                double prevStart = double.Parse(prevSourceStart, CultureInfo.InvariantCulture);
                                 double prevDur = double.Parse(prevSourceDur, CultureInfo.InvariantCulture);
 
-                                if (Math.Round(prevSTart + prevDur, 3) > start)
+                                if (Math.Round(prevStart + prevDur, 3) > start)
                                 {
-                                    prevNode.InnerText = prevNode.InnerText + Environment.NewLine + node2.InnerText;
-                                    if (i + 1 < node.Count)
+                                    prevNode.InnerText = prevNode.InnerText + Environment.NewLine + node.InnerText;
+                                    if (i + 1 < textNodes.Count)
                                     {
-                                        double nextStart = double.Parse(node[i + 1].Attributes["start"].Value, CultureInfo.InvariantCulture);
-                                        prevNode.Attributes["dur"].Value = (nextStart - 0.01 - prevSTart).ToString(CultureInfo.InvariantCulture);
+                                        double nextStart = double.Parse(textNodes[i + 1].Attributes["start"].Value, CultureInfo.InvariantCulture);
+                                        prevNode.Attributes["dur"].Value = (nextStart - 0.01 - prevStart).ToString(CultureInfo.InvariantCulture);
                                     }
                                     else
                                     {
-                                        prevNode.Attributes["dur"].Value = (end - prevSTart).ToString(CultureInfo.InvariantCulture);
+                                        prevNode.Attributes["dur"].Value = (end - prevStart).ToString(CultureInfo.InvariantCulture);
                                     }
-                                    node2.InnerText = "SKIPPP$$$";
+                                    node.InnerText = "SKIPPP$$$";
                                     i++;
                                 }
                             }
                             catch (Exception ex)
                             {
-                                Console.WriteLine("Exception raised when parsing xml node {0}: {1}", node2, ex);
+                                Console.WriteLine("Exception raised when parsing xml node {0}: {1}", node, ex);
                             }
                         }
 
                         int number = 1;
-                        for (int i = 0; i < node.Count; i++)
+                        for (int i = 0; i < textNodes.Count; i++)
                         {
-                            var node2 = node[i];
+                            var node = textNodes[i];
                             try
                             {
-                                if (node2.InnerText == "SKIPPP$$$")
+                                if (node.InnerText == "SKIPPP$$$")
                                     continue;
 
-                                var sourceStart = node2.Attributes["start"].Value;
-                                var sourceDur = node2.Attributes["dur"].Value;
+                                var sourceStart = node.Attributes["start"].Value;
+                                var sourceDur = node.Attributes["dur"].Value;
                                 var start = double.Parse(sourceStart, CultureInfo.InvariantCulture);
                                 var dur = double.Parse(sourceDur, CultureInfo.InvariantCulture);
                                 var end = start + dur;
 
-                                var decodedText = HttpUtility.HtmlDecode(node2.InnerText);
+                                var decodedText = HttpUtility.HtmlDecode(node.InnerText);
 
-                                var s = TimeSpan.FromMilliseconds(start * 1000);
-                                var e = TimeSpan.FromMilliseconds(end * 1000);
-                                var fs = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", s.Hours, s.Minutes, s.Seconds, s.Milliseconds);
-                                var fe = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", e.Hours, e.Minutes, e.Seconds, e.Milliseconds);
+                                var startTime = TimeSpan.FromMilliseconds(start * 1000);
+                                var endTime = TimeSpan.FromMilliseconds(end * 1000);
+                                var startText = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", startTime.Hours, startTime.Minutes, startTime.Seconds, startTime.Milliseconds);
+                                var endText = string.Format("{0:D2}:{1:D2}:{2:D2},{3:D3}", endTime.Hours, endTime.Minutes, endTime.Seconds, endTime.Milliseconds);
 
                                 writer.WriteLine(number++);
-                                writer.WriteLine(fs + " --> " + fe);
+                                writer.WriteLine(startText + " --> " + endText);
                                 writer.WriteLine(decodedText);
                                 writer.WriteLine("");
 
@@ -139,7 +139,7 @@ namespace Parser.Tasks
                             }
                             catch (Exception ex)
                             {
-                                Console.WriteLine("Exception raised when parsing xml node {0}: {1}", node2, ex);
+                                Console.WriteLine("Exception raised when parsing xml node {0}: {1}", node, ex);
                             }
                         }
                     }

@@ -6,7 +6,7 @@ namespace Parser.Tasks
         private TaskErrors _error;
         private int _errorCount;
 
-        public int GenralCount
+        public int GeneralCount
         {
             get { return _generalCount; }
         }

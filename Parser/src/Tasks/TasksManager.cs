@@ -17,11 +17,11 @@ namespace Parser.Tasks
         private const int MaxAvselConnections = 5;
 
         private static object _locker = new object();
-        private string dataFilePath;
+        private string dataFolderPath;
 
-        private const string saveFilePath = "data.xml";
+        private const string saveFileName = "data.xml";
         private int UpdateHistoryTimes;
-        private ParserManager _parser;
+        private ParserManager _parserManager;
         private Queue<Task> downloadingWaitingQueue;
         private Queue<Task> waitingQueue;
         private Queue<Task> convertingWaitingQueue;
@@ -31,7 +31,7 @@ namespace Parser.Tasks
         private List<Task> _tasks;
         private List<Task> preLoadedTasks;
         private bool _queueSuspended;
-        private bool init = true;
+        private bool saveAllowed = true;
 
         public event PropertyChangedEventHandler PropertyChanged;
         
@@ -390,9 +390,9 @@ namespace Parser.Tasks
             get { return _tasks; }
         }
 
-        public TasksManager(ParserManager parser)
+        public TasksManager(ParserManager parserManager)
         {
-            _parser = parser;
+            _parserManager = parserManager;
             downloadingWaitingQueue = new Queue<Task>();
             waitingQueue = new Queue<Task>();
             convertingWaitingQueue = new Queue<Task>();
@@ -400,7 +400,7 @@ namespace Parser.Tasks
             _downloadingInProgressTasks = new List<Task>();
             _waitingInProgressTasks = new List<Task>();
             _convertingTasks = new List<Task>();
-            dataFilePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\YouTubeByClick";
+            dataFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\YouTubeByClick";
             this._tasks = new List<Task>();
             preLoadedTasks = new List<Task>();
         }
@@ -410,7 +410,7 @@ namespace Parser.Tasks
         {
 
             // A link typed without a scheme is requested over http, as ParserManager.RetrievePage does.
-            Task task = TaskFactory.CreateTask(parser, config, _parser, Url.StartsWith("http") ? Url : "http://" + Url, this, null);
+            Task task = TaskFactory.CreateTask(parser, config, _parserManager, Url.StartsWith("http") ? Url : "http://" + Url, this, null);
             return CreateTask(task);
         }
         public Task CreateTask(Task task)
@@ -429,9 +429,9 @@ namespace Parser.Tasks
         {
             lock (_locker)
             {
-                if (init)
+                if (saveAllowed)
                 {
-                    init = AllowSaveAfterThisTime;
+                    saveAllowed = AllowSaveAfterThisTime;
                     // The closing save keeps the saved tasks that still wait on the restore bar.
                     if (!AllowSaveAfterThisTime && preLoadedTasks.Count > 0)
                     {
@@ -450,7 +450,7 @@ namespace Parser.Tasks
                     }
                     try
                     {
-                        doc.Save(dataFilePath + "\\" + saveFilePath);
+                        doc.Save(dataFolderPath + "\\" + saveFileName);
                     }
                     catch
                     {
@@ -461,17 +461,17 @@ namespace Parser.Tasks
         }
         public string DataXmlPath
         {
-            get { return dataFilePath + "\\" + saveFilePath; }
+            get { return dataFolderPath + "\\" + saveFileName; }
         }
 
         public void LoadTasksFromXml(bool OnlyPreLoad)
         {
-            if (System.IO.File.Exists(dataFilePath + @"\" + saveFilePath))
+            if (System.IO.File.Exists(dataFolderPath + @"\" + saveFileName))
             {
                 XmlDocument doc = new XmlDocument();
                 try
                 {
-                    doc.Load(dataFilePath + @"\" + saveFilePath);
+                    doc.Load(dataFolderPath + @"\" + saveFileName);
                 }
                 catch
                 {
@@ -486,8 +486,8 @@ namespace Parser.Tasks
                     {
                         var url = GetUrl(t);
 
-                        var parser = _parser.GetParserForUrl(url, _parser.GetYouTubeSearchResultParser(), false);
-                        Task task = new PlaylistTask(t, parser, _parser, this);
+                        var parser = _parserManager.GetParserForUrl(url, _parserManager.GetYouTubeSearchResultParser(), false);
+                        Task task = new PlaylistTask(t, parser, _parserManager, this);
                         AddTask(task, OnlyPreLoad);
                     }
                     catch
@@ -500,7 +500,7 @@ namespace Parser.Tasks
                     try
                     {
                         var url = GetUrl(t);
-                        var parser = System.IO.File.Exists(url) ? _parser.GetConversionParser() : _parser.GetParserForUrl(url, _parser.GetAutomaticParser(), false);
+                        var parser = System.IO.File.Exists(url) ? _parserManager.GetConversionParser() : _parserManager.GetParserForUrl(url, _parserManager.GetAutomaticParser(), false);
 
                         if (parser != null)
                         {
@@ -780,12 +780,12 @@ namespace Parser.Tasks
             }
         }
 
-        public bool ContainsLink(string p)
+        public bool ContainsLink(string url)
         {
             lock (TasksManager._locker)
             {
                 foreach (var task in this._tasks)
-                    if (task.Url == p)
+                    if (task.Url == url)
                         return true;
 
                 return false;
@@ -806,28 +806,28 @@ namespace Parser.Tasks
             }
         }
 
-        public Task CreateConversionTask(string p, TaskConfig taskConfig)
+        public Task CreateConversionTask(string filePath, TaskConfig taskConfig)
         {
-            Task task = TaskFactory.CreateTask(_parser.GetConversionParser(), taskConfig, _parser, p, this, null);
+            Task task = TaskFactory.CreateTask(_parserManager.GetConversionParser(), taskConfig, _parserManager, filePath, this, null);
             return CreateTask(task);
         }
 
-        public Task CreateRestoreTask(string p, TaskConfig taskConfig)
+        public Task CreateRestoreTask(string url, TaskConfig taskConfig)
         {
-            Task task = TaskFactory.CreateTask(_parser.GetRestoreParser(), taskConfig, _parser, p, this, null);
+            Task task = TaskFactory.CreateTask(_parserManager.GetRestoreParser(), taskConfig, _parserManager, url, this, null);
             return CreateTask(task);
         }
 
 
         public Task CreateDownloadByNameTask(string query, TaskConfig taskConfig)
         {
-            var task = TaskFactory.CreateTask(_parser.GetAutomaticParser(), taskConfig, _parser, query, this, null);
+            var task = TaskFactory.CreateTask(_parserManager.GetAutomaticParser(), taskConfig, _parserManager, query, this, null);
             return CreateTask(task);
         }
 
         public Task CreateYouTubeSearchTask(string query, TaskConfig taskConfig)
         {
-            Task task = TaskFactory.CreateTask(_parser.GetYouTubeSearchResultParser(), taskConfig, _parser, query, this, null);
+            Task task = TaskFactory.CreateTask(_parserManager.GetYouTubeSearchResultParser(), taskConfig, _parserManager, query, this, null);
             return CreateTask(task);
         }
     }

@@ -28,18 +28,18 @@ namespace Parser.Tasks
 
             if (link != null && (prefHeight > link.FormatInfo.Height || !link.FormatInfo.Is60FPS) && m_Config.Format == "mp4" && !ParserBase.Online)
             {
-                var link2 = FindVideoByFormat(new string[] { "flv", "avi", "webm" });
+                var otherFormatLink = FindVideoByFormat(new string[] { "flv", "avi", "webm" });
 
-                if (link2 != null
-                    && link2.FormatInfo != null
+                if (otherFormatLink != null
+                    && otherFormatLink.FormatInfo != null
                     &&
                     (
-                        (link2.FormatInfo.Height > link.FormatInfo.Height && link.FormatInfo.Height < prefHeight)
-                        || (link2.FormatInfo.Height == link.FormatInfo.Height && link2.FormatInfo.Is60FPS && !link.FormatInfo.Is60FPS)
+                        (otherFormatLink.FormatInfo.Height > link.FormatInfo.Height && link.FormatInfo.Height < prefHeight)
+                        || (otherFormatLink.FormatInfo.Height == link.FormatInfo.Height && otherFormatLink.FormatInfo.Is60FPS && !link.FormatInfo.Is60FPS)
                     )
                     )
                 {
-                    link = link2;
+                    link = otherFormatLink;
                     m_ConversionNeeded = true;
                 }
             }
@@ -162,16 +162,16 @@ namespace Parser.Tasks
 
         private VideoLink FindVideoByFormat(string[] format)
         {
-            VideoLink ret = null;
-            VideoLink soundLink = null;
-            VideoLink streamingDashAllAudioLink = base.FindBestVideoLinkAccordingToConfiguration();
-            if (streamingDashAllAudioLink != null)
+            VideoLink linkWithAudio = null;
+            VideoLink videoOnlyLink = null;
+            VideoLink liveLink = base.FindBestVideoLinkAccordingToConfiguration();
+            if (liveLink != null)
             {
-                return streamingDashAllAudioLink;
+                return liveLink;
             }
             int targetQuality = CalculateVideoQuality(((VideoTaskConfig)m_Config).VideoQuality);
 
-            int minHeightDifSound = int.MaxValue;
+            int minHeightDifVideoOnly = int.MaxValue;
             int minHeightDif = int.MaxValue;
 
             foreach (var link in VidParseResult.VideoLinks)
@@ -190,20 +190,20 @@ namespace Parser.Tasks
                 {
                     if (link.Url.Count > 0 && link.Url[0] != null)
                     {
-                        if (heightDif < minHeightDifSound)
+                        if (heightDif < minHeightDifVideoOnly)
                         {
-                            minHeightDifSound = heightDif;
-                            soundLink = link;
+                            minHeightDifVideoOnly = heightDif;
+                            videoOnlyLink = link;
                         }
-                        else if (heightDif == minHeightDifSound)
+                        else if (heightDif == minHeightDifVideoOnly)
                         {
-                            if (targetQuality >= 720 && !soundLink.FormatInfo.Is60FPS && link.FormatInfo.Is60FPS)
+                            if (targetQuality >= 720 && !videoOnlyLink.FormatInfo.Is60FPS && link.FormatInfo.Is60FPS)
                             {
-                                soundLink = link;
+                                videoOnlyLink = link;
                             }
-                            else if (soundLink.FormatInfo.Format == "mp4" && link.FormatInfo.Format == "webm")
+                            else if (videoOnlyLink.FormatInfo.Format == "mp4" && link.FormatInfo.Format == "webm")
                             {
-                                soundLink = link;
+                                videoOnlyLink = link;
                             }
                         }
                     }
@@ -211,37 +211,37 @@ namespace Parser.Tasks
                 else if (heightDif < minHeightDif && link.Url.Count > 0 && link.Url[0] != null)
                 {
                     minHeightDif = heightDif;
-                    ret = link;
+                    linkWithAudio = link;
                 }
             }
 
-            if (minHeightDifSound < minHeightDif || (minHeightDifSound == minHeightDif && soundLink != null && soundLink.FormatInfo != null && ret != null && ret.FormatInfo != null && soundLink.FormatInfo.Is60FPS && !ret.FormatInfo.Is60FPS))
+            if (minHeightDifVideoOnly < minHeightDif || (minHeightDifVideoOnly == minHeightDif && videoOnlyLink != null && videoOnlyLink.FormatInfo != null && linkWithAudio != null && linkWithAudio.FormatInfo != null && videoOnlyLink.FormatInfo.Is60FPS && !linkWithAudio.FormatInfo.Is60FPS))
             {
-                var audioHeight = AudioQualityFromVideoHeight(soundLink.FormatInfo.Height);
-                VideoLink audio = FindAudioByFormat(soundLink.FormatInfo.Format, audioHeight, soundLink.WebmCanBeMergedWithM4A);
+                var audioQuality = AudioQualityFromVideoHeight(videoOnlyLink.FormatInfo.Height);
+                VideoLink audio = FindAudioByFormat(videoOnlyLink.FormatInfo.Format, audioQuality, videoOnlyLink.WebmCanBeMergedWithM4A);
                 if (audio != null)
                 {
-                    soundLink.Audio = audio;
-                    return soundLink;
+                    videoOnlyLink.Audio = audio;
+                    return videoOnlyLink;
                 }
                 else
                 {
-                    return ret;
+                    return linkWithAudio;
                 }
             }
-            else if (!ParserBase.Online && ret != null && soundLink != null && soundLink.Itag == 136 && ret.Itag == 22) // 720p m4v need audio
+            else if (!ParserBase.Online && linkWithAudio != null && videoOnlyLink != null && videoOnlyLink.Itag == 136 && linkWithAudio.Itag == 22) // 720p m4v need audio
             {
-                var firstAudioLinkQuality = AudioQualityFromVideoHeight(soundLink.FormatInfo.Height);
-                var firstAudio = FindAudioByFormat(soundLink.FormatInfo.Format, firstAudioLinkQuality, soundLink.WebmCanBeMergedWithM4A);
-                if (firstAudio != null)
+                var audioQuality = AudioQualityFromVideoHeight(videoOnlyLink.FormatInfo.Height);
+                var audio = FindAudioByFormat(videoOnlyLink.FormatInfo.Format, audioQuality, videoOnlyLink.WebmCanBeMergedWithM4A);
+                if (audio != null)
                 {
-                    soundLink.Audio = firstAudio;
+                    videoOnlyLink.Audio = audio;
 
-                    return soundLink;
+                    return videoOnlyLink;
 
                 }
             }
-            return ret;
+            return linkWithAudio;
         }
 
         /// <summary>
@@ -250,8 +250,8 @@ namespace Parser.Tasks
         /// <returns>A sound link or null</returns>
         private VideoLink FindAudioByFormat(string format, int audioQuality, bool webmCanBeMergedWithM4A)
         {
-            int minSize = int.MaxValue;
-            VideoLink ret = null;
+            int minQualityDif = int.MaxValue;
+            VideoLink bestAudio = null;
 
             foreach (var link in VidParseResult.VideoLinks)
             {
@@ -264,18 +264,18 @@ namespace Parser.Tasks
                 {
                     continue;
                 }
-                var heightDif = Math.Abs(audioQuality - formatInfo.AudioQuality);
-                if (heightDif < minSize && link.Url.Count > 0 && link.Url[0] != null)
+                var qualityDif = Math.Abs(audioQuality - formatInfo.AudioQuality);
+                if (qualityDif < minQualityDif && link.Url.Count > 0 && link.Url[0] != null)
                 {
-                    minSize = heightDif;
-                    ret = link;
+                    minQualityDif = qualityDif;
+                    bestAudio = link;
                 }
-                else if (heightDif == minSize && link.Url.Count > 0 && link.Url[0] != null && ret.Itag == link.Itag && !ret.IsOriginalAudio && link.IsOriginalAudio)
+                else if (qualityDif == minQualityDif && link.Url.Count > 0 && link.Url[0] != null && bestAudio.Itag == link.Itag && !bestAudio.IsOriginalAudio && link.IsOriginalAudio)
                 {
-                    ret = link;
+                    bestAudio = link;
                 }
             }
-            return ret;
+            return bestAudio;
         }
 
         private int AudioQualityFromVideoHeight(int height)

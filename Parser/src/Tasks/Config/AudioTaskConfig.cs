@@ -8,9 +8,9 @@ namespace Parser.Tasks.Config
     {
         private AudioQuality audioQuality;
         public AudioQuality AudioQuality { get { return audioQuality; } }
-        public AudioTaskConfig(string dir, string format, AudioQuality videoQuality, string prefix = "") : base(dir, format, prefix)
+        public AudioTaskConfig(string dir, string format, AudioQuality audioQuality, string prefix = "") : base(dir, format, prefix)
         {
-            audioQuality = videoQuality;
+            this.audioQuality = audioQuality;
         }
         public AudioTaskConfig(XmlElement xmlElement) : base(xmlElement)
         {
