@@ -48,12 +48,12 @@ namespace Parser.Parsers.YouTubeParser
 			req.KeepAlive = true;
 			if (req.CookieContainer == null)
 			{
-				string str = "";
+				string separator = "";
 				if (YouTubeParser.extraCookies2 != "" && YouTubeParser.extraCookies != "")
 				{
-					str = ";";
+					separator = ";";
 				}
-				req.Headers.Add("Cookie", "PREF=hl=en;" + YouTubeParser.extraCookies3 + YouTubeParser.extraCookies2 + str + YouTubeParser.extraCookies);
+				req.Headers.Add("Cookie", "PREF=hl=en;" + YouTubeParser.extraCookies3 + YouTubeParser.extraCookies2 + separator + YouTubeParser.extraCookies);
 				return;
 			}
 			if (YouTubeParser.extraCookies2 != "" || YouTubeParser.extraCookies != "")
@@ -97,8 +97,7 @@ namespace Parser.Parsers.YouTubeParser
 
 		public static bool HasBeenCalledMoreThanXTimesInLast120Seconds(int x)
 		{
-			object obj = YouTubeParser.callTimesLock;
-			lock (obj)
+			lock (callTimesLock)
 			{
 				DateTime utcNow = DateTime.UtcNow;
 				YouTubeParser.callTimes.RemoveAll((DateTime date) => utcNow.Subtract(date).TotalSeconds > 120.0);
@@ -181,7 +180,7 @@ namespace Parser.Parsers.YouTubeParser
 				return base.HandleParseException(e, url, lastUrl);
 			}
 			HttpWebResponse response = ((WebException)e).Response as HttpWebResponse;
-			if (response != null && response.StatusCode == (HttpStatusCode)429)
+			if (response != null && response.StatusCode == HttpStatusCode.TooManyRequests)
 			{
 				if (this.OnBlock != null)
 				{
@@ -205,10 +204,10 @@ namespace Parser.Parsers.YouTubeParser
 
 		private bool TestAccountLock(string htmlContent)
 		{
-			return htmlContent.Contains("The uploader has not made this video available in your country.") || htmlContent.Contains(", who has blocked it in your country on copyright grounds.") || (htmlContent.Contains("This video is not available.") && htmlContent.Contains("regionsAllowed")) || (htmlContent.Contains("This video is not available in your country.") && htmlContent.Contains("regionsAllowed")) || this.TestAccountLock1(htmlContent);
+			return htmlContent.Contains("The uploader has not made this video available in your country.") || htmlContent.Contains(", who has blocked it in your country on copyright grounds.") || (htmlContent.Contains("This video is not available.") && htmlContent.Contains("regionsAllowed")) || (htmlContent.Contains("This video is not available in your country.") && htmlContent.Contains("regionsAllowed")) || this.HasFewAllowedRegions(htmlContent);
 		}
 
-		private bool TestAccountLock1(string htmlContent)
+		private bool HasFewAllowedRegions(string htmlContent)
 		{
 			string regionData = this.getRegionData(htmlContent);
 			return !string.IsNullOrEmpty(regionData) && regionData.Length / 3 < 100;
@@ -293,17 +292,17 @@ namespace Parser.Parsers.YouTubeParser
 			}
 		}
 
-		internal static bool Save3EOK_CK_Cookies(ParseConfig parseConfig, AuthenticatorBase m_Authenticator)
+		internal static bool SaveConsentCookie(ParseConfig parseConfig, AuthenticatorBase authenticator)
 		{
 			if (parseConfig.ActualUrl != null && parseConfig.ActualUrl.StartsWith("https://consent.youtube.com"))
 			{
 				Match match = Regex.Match(parseConfig.PageContent, "&quot;(?<cookie>cb\\.[^&]+\\d+)?&quot");
 				if (match.Success)
 				{
-					string text = "CONSENT=YES+" + match.Groups["cookie"].Value;
-					if (m_Authenticator != null)
+					string consentCookie = "CONSENT=YES+" + match.Groups["cookie"].Value;
+					if (authenticator != null)
 					{
-						YouTubeParser.AddCookieToContainer(m_Authenticator.GetCookieContainer(), text);
+						YouTubeParser.AddCookieToContainer(authenticator.GetCookieContainer(), consentCookie);
 						return true;
 					}
 				}
@@ -313,21 +312,21 @@ namespace Parser.Parsers.YouTubeParser
 
 		protected override ParseResult ParserContent(ParseConfig parseConfig)
 		{
-			bool flag;
-			string text;
-			List<VideoLink> list = this.GetMediaLinks(parseConfig.PageContent, parseConfig.PageContent, parseConfig.Url, parseConfig.Config, false, out flag, out text);
-			int intValue = 0;
+			bool isVevo;
+			string captionData;
+			List<VideoLink> list = this.GetMediaLinks(parseConfig.PageContent, parseConfig.PageContent, parseConfig.Url, parseConfig.Config, false, out isVevo, out captionData);
+			int duration = 0;
 			if (list == null || list.Count == 0)
 			{
 				if (parseConfig.PageContent.Contains("player-age-gate-content\">") || this.HtmlContains(parseConfig.PageContent, "\"text\":\"This video may be inappropriate for some users.\"") || this.HtmlContains(parseConfig.PageContent, "\"reason\":\"Sign in to confirm your age\""))
 				{
-					string text3 = base.RetrieveURL("https://www.youtube.com/embed/" + YouTubeParser.GetYouTubeId(parseConfig.Url), 0);
+					string embedPageContent = base.RetrieveURL("https://www.youtube.com/embed/" + YouTubeParser.GetYouTubeId(parseConfig.Url), 0);
 					if (ParserBase.TestMode)
 					{
-						lastPageContent = lastPageContent + "**************" + Environment.NewLine + text3 + Environment.NewLine;
+						lastPageContent = lastPageContent + "**************" + Environment.NewLine + embedPageContent + Environment.NewLine;
 					}
-					list = this.GetMediaLinks(text3, text3, parseConfig.Url, parseConfig.Config, true, out flag, out text);
-					intValue = this.GetDurationFromInfoPage(text3);
+					list = this.GetMediaLinks(embedPageContent, embedPageContent, parseConfig.Url, parseConfig.Config, true, out isVevo, out captionData);
+					duration = this.GetDurationFromInfoPage(embedPageContent);
 					if (list == null || list.Count == 0)
 					{
 						return new VideoParseResult(null, null, this.GetSource(), "", 0, "", "", AuthenticationNeededReason.RatingDisabled, parseConfig.Url, "", "");
@@ -338,11 +337,11 @@ namespace Parser.Parsers.YouTubeParser
 			string imageUrl = YouTubeParser.GetImageUrl(parseConfig.PageContent, YouTubeParser.GetYouTubeId(parseConfig.Url));
 			if (list == null || list.Count == 0)
 			{
-				if (YouTubeParser.Save3EOK_CK_Cookies(parseConfig, base.Authenticator))
+				if (YouTubeParser.SaveConsentCookie(parseConfig, base.Authenticator))
 				{
-					ParseConfig parseConfig2 = parseConfig.Clone();
-					parseConfig2.Depth--;
-					return this.ParseUrl(parseConfig2);
+					ParseConfig retryConfig = parseConfig.Clone();
+					retryConfig.Depth--;
+					return this.ParseUrl(retryConfig);
 				}
 				if (this.TestPayForAccess(parseConfig.PageContent))
 				{
@@ -366,7 +365,7 @@ namespace Parser.Parsers.YouTubeParser
 				}
 				if (this.TestAccountRequired(parseConfig.PageContent))
 				{
-					this.ApplyAccount(parseConfig, ref flag, ref list);
+					this.ApplyAccount(parseConfig, ref isVevo, ref list);
 				}
 				else if (ParserBase.Online && parseConfig.PageContent.Contains("We have been receiving a large volume of requests from your network."))
 				{
@@ -377,16 +376,15 @@ namespace Parser.Parsers.YouTubeParser
 					return new VideoParseResult(null, null, this.GetSource(), "", 0, "", "", AuthenticationNeededReason.Captcha, parseConfig.Url, "", "");
 				}
 			}
-			string text5 = WebUtility.HtmlDecode(this.RetrieveTitle(parseConfig.PageContent));
-			if (intValue == 0)
+			string videoTitle = WebUtility.HtmlDecode(this.RetrieveTitle(parseConfig.PageContent));
+			if (duration == 0)
 			{
-				intValue = this.GetDurationFromInfoPage(parseConfig.PageContent);
+				duration = this.GetDurationFromInfoPage(parseConfig.PageContent);
 			}
-			string artist = null;
-			artist = this.GetArtist(parseConfig.PageContent, text5);
-			VideoParseResult result = new VideoParseResult(this.RetrieveAuthorHomePage(parseConfig.PageContent, parseConfig.Url, artist), list, this.GetSource(), title, intValue, imageUrl, artist, AuthenticationNeededReason.None, parseConfig.Url, this.getRegionData(parseConfig.PageContent), text)
+			string artist = this.GetArtist(parseConfig.PageContent, videoTitle);
+			VideoParseResult result = new VideoParseResult(this.RetrieveAuthorHomePage(parseConfig.PageContent, parseConfig.Url, artist), list, this.GetSource(), title, duration, imageUrl, artist, AuthenticationNeededReason.None, parseConfig.Url, this.getRegionData(parseConfig.PageContent), captionData)
 			{
-				IsVevo = flag
+				IsVevo = isVevo
 			};
 			if (!result.IsVevo)
 			{
@@ -409,8 +407,8 @@ namespace Parser.Parsers.YouTubeParser
 
 		private void ApplyAccount(ParseConfig parseConfig, ref bool is_vevo, ref List<VideoLink> videos)
 		{
-			string text = ParserBase.FindStringBetween(parseConfig.PageContent, "\"INNERTUBE_API_KEY\":\"", "\"");
-			HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.youtube.com/youtubei/v1/verify_age?key=" + text);
+			string apiKey = ParserBase.FindStringBetween(parseConfig.PageContent, "\"INNERTUBE_API_KEY\":\"", "\"");
+			HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.youtube.com/youtubei/v1/verify_age?key=" + apiKey);
 			if (base.Authenticator != null && base.Authenticator.AddCookieContainer() && (!GlobalConfiguration.Instance.Limited || !base.Authenticator.IsLimitedInTrial()))
 			{
 				httpWebRequest.CookieContainer = base.Authenticator.GetCookieContainer();
@@ -423,9 +421,9 @@ namespace Parser.Parsers.YouTubeParser
 			if (match.Success)
 			{
 				object ytcfg = JsonConvert.DeserializeObject(match.Groups["json"].Value);
-				string text2 = "{\"context\":" + (ytcfg as JObject)["INNERTUBE_CONTEXT"].ToString() + ",\"nextEndpoint\":{\"urlEndpoint\":{\"url\":\"/watch?v=" + this.GetId(parseConfig.Url) + "\"}},\"setControvercy\":true}";
+				string requestBody = "{\"context\":" + (ytcfg as JObject)["INNERTUBE_CONTEXT"].ToString() + ",\"nextEndpoint\":{\"urlEndpoint\":{\"url\":\"/watch?v=" + this.GetId(parseConfig.Url) + "\"}},\"setControvercy\":true}";
 				string xsrfToken = (ytcfg as JObject)["XSRF_TOKEN"].ToString();
-				byte[] bytes = Encoding.UTF8.GetBytes(text2);
+				byte[] bytes = Encoding.UTF8.GetBytes(requestBody);
 				using (Stream requestStream = httpWebRequest.GetRequestStream())
 				{
 					requestStream.Write(bytes, 0, bytes.Length);
@@ -442,9 +440,9 @@ namespace Parser.Parsers.YouTubeParser
 				}
 				Stream responseStream = httpWebResponse.GetResponseStream();
 				Encoding encoding = ParserBase.GetEncoding();
-				string text3 = new StreamReader(responseStream, encoding).ReadToEnd();
+				string responseContent = new StreamReader(responseStream, encoding).ReadToEnd();
 				httpWebResponse.Close();
-				object verifyResponse = JsonConvert.DeserializeObject(text3);
+				object verifyResponse = JsonConvert.DeserializeObject(responseContent);
 				httpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.youtube.com" + (verifyResponse as JObject)["actions"][0]["navigateAction"]["endpoint"]["urlEndpoint"]["url"].ToString() + "&pbj=1");
 				if (base.Authenticator != null && base.Authenticator.AddCookieContainer() && (!GlobalConfiguration.Instance.Limited || !base.Authenticator.IsLimitedInTrial()))
 				{
@@ -455,9 +453,9 @@ namespace Parser.Parsers.YouTubeParser
 				httpWebRequest.Headers.Add("origin", "https://www.youtube.com");
 				httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 				httpWebRequest.Referer = parseConfig.Url;
-				text2 = ((verifyResponse as JObject)["actions"][0]["navigateAction"]["endpoint"] as JObject).ToString(Newtonsoft.Json.Formatting.None, new JsonConverter[0]);
-				text2 = "command=" + HttpUtility.UrlEncode(text2) + "&session_token=" + HttpUtility.UrlEncode(xsrfToken);
-				bytes = Encoding.UTF8.GetBytes(text2);
+				requestBody = ((verifyResponse as JObject)["actions"][0]["navigateAction"]["endpoint"] as JObject).ToString(Newtonsoft.Json.Formatting.None, new JsonConverter[0]);
+				requestBody = "command=" + HttpUtility.UrlEncode(requestBody) + "&session_token=" + HttpUtility.UrlEncode(xsrfToken);
+				bytes = Encoding.UTF8.GetBytes(requestBody);
 				using (Stream requestStream2 = httpWebRequest.GetRequestStream())
 				{
 					requestStream2.Write(bytes, 0, bytes.Length);
@@ -473,9 +471,9 @@ namespace Parser.Parsers.YouTubeParser
 				}
 				Stream responseStream2 = httpWebResponse.GetResponseStream();
 				encoding = ParserBase.GetEncoding();
-				text3 = new StreamReader(responseStream2, encoding).ReadToEnd();
+				responseContent = new StreamReader(responseStream2, encoding).ReadToEnd();
 				httpWebResponse.Close();
-				videos = this.GetLinksFromHtmlContent(this.GetPlayerResponse(text3), parseConfig.PageContent, parseConfig.PageContent, out is_vevo);
+				videos = this.GetLinksFromHtmlContent(this.GetPlayerResponse(responseContent), parseConfig.PageContent, parseConfig.PageContent, out is_vevo);
 			}
 		}
 
@@ -489,45 +487,44 @@ namespace Parser.Parsers.YouTubeParser
 			if (!ParserBase.Online && ConfigurationManager.Instance.AttachImageToMp3)
 			{
 				MatchCollection matchCollection = Regex.Matches(htmlContent, "\\{\"url\":\"(?<image>https?[^\"]*" + videoId + "[^\"]*)\"[^\\}]*\\}");
-				string text = null;
-				int num = 0;
-				foreach (object obj in matchCollection)
+				string bestImageUrl = null;
+				int bestSize = 0;
+				foreach (Match match in matchCollection)
 				{
-					Match match = (Match)obj;
-					Match match2 = Regex.Match(match.Value, "\"width\":(?<width>\\d+)[^\\d]");
-					Match match3 = Regex.Match(match.Value, "\"height\":(?<height>\\d+)[^\\d]");
-					if (match2.Success && match3.Success)
+					Match widthMatch = Regex.Match(match.Value, "\"width\":(?<width>\\d+)[^\\d]");
+					Match heightMatch = Regex.Match(match.Value, "\"height\":(?<height>\\d+)[^\\d]");
+					if (widthMatch.Success && heightMatch.Success)
 					{
-						int num2 = int.Parse(match2.Groups["width"].Value);
-						int num3 = int.Parse(match3.Groups["height"].Value);
-						if (num2 + num3 > num && num2 + num3 < 1500)
+						int width = int.Parse(widthMatch.Groups["width"].Value);
+						int height = int.Parse(heightMatch.Groups["height"].Value);
+						if (width + height > bestSize && width + height < 1500)
 						{
-							num = num2 + num3;
-							text = Utils.ParseJsonString(match.Groups["image"].Value.Replace("\\/", "/").Replace("\\\\", "\\"));
+							bestSize = width + height;
+							bestImageUrl = Utils.ParseJsonString(match.Groups["image"].Value.Replace("\\/", "/").Replace("\\\\", "\\"));
 						}
 					}
 				}
-				if (text != null)
+				if (bestImageUrl != null)
 				{
-					if (text.IndexOf("&rs=") > -1)
+					if (bestImageUrl.IndexOf("&rs=") > -1)
 					{
-						return text.Substring(0, text.IndexOf("&rs="));
+						return bestImageUrl.Substring(0, bestImageUrl.IndexOf("&rs="));
 					}
-					return text;
+					return bestImageUrl;
 				}
 				else
 				{
-					Match match4 = Regex.Match(htmlContent, "<meta\\s*property=\"og:image\"\\s*content=\"(?<image>http[^\"]*)\"");
-					if (match4.Success)
+					Match ogImageMatch = Regex.Match(htmlContent, "<meta\\s*property=\"og:image\"\\s*content=\"(?<image>http[^\"]*)\"");
+					if (ogImageMatch.Success)
 					{
-						return HttpUtility.HtmlDecode(match4.Groups["image"].Value);
+						return HttpUtility.HtmlDecode(ogImageMatch.Groups["image"].Value);
 					}
 				}
 			}
-			Match match5 = Regex.Match(htmlContent, "\"thumbnail_url\"\\s*:\\s*\"(?<image>http[^\"]+\\.jpg)\"");
-			if (match5.Success)
+			Match thumbnailMatch = Regex.Match(htmlContent, "\"thumbnail_url\"\\s*:\\s*\"(?<image>http[^\"]+\\.jpg)\"");
+			if (thumbnailMatch.Success)
 			{
-				return match5.Groups["image"].Value.Replace("\\/", "/");
+				return thumbnailMatch.Groups["image"].Value.Replace("\\/", "/");
 			}
 			return "https://img.youtube.com/vi/" + videoId + "/1.jpg";
 		}
@@ -559,136 +556,136 @@ namespace Parser.Parsers.YouTubeParser
 		{
 			try
 			{
-				string text = null;
-				string[] array = htmlContent.Split(new string[]
+				string artist = null;
+				string[] sections = htmlContent.Split(new string[]
 				{
 					"metadata-info-title"
 				}, StringSplitOptions.None);
-				for (int i = 1; i < array.Length; i++)
+				for (int i = 1; i < sections.Length; i++)
 				{
-					string[] array2 = array[i].Split(new string[]
+					string[] parts = sections[i].Split(new string[]
 					{
 						"</span>"
 					}, StringSplitOptions.None);
-					if (array2[0].ToLower().Contains("artist") && array2.Length > 1)
+					if (parts[0].ToLower().Contains("artist") && parts.Length > 1)
 					{
-						foreach (string text2 in array2[1].Split(new char[]
+						foreach (string piece in parts[1].Split(new char[]
 						{
 							'>'
 						}))
 						{
-							text = text2.Split(new char[]
+							artist = piece.Split(new char[]
 							{
 								'<'
 							})[0].Trim();
-							if (text != "")
+							if (artist != "")
 							{
 								break;
 							}
 						}
 					}
 				}
-				if (string.IsNullOrEmpty(text))
+				if (string.IsNullOrEmpty(artist))
 				{
 					Match match = Regex.Match(htmlContent, "<meta[^>]*name=\"description\"[^>]*content=\"Music video by (?<artist>[^\"]*) performing");
 					if (match.Success)
 					{
-						text = match.Groups["artist"].Value;
+						artist = match.Groups["artist"].Value;
 					}
 					else
 					{
 						match = Regex.Match(htmlContent, "\"shortDescription\"\\s*:\\s*\"(?<description>[^\"]*)\"");
 						if (match.Success)
 						{
-							string text3 = Utils.ParseJsonString(match.Groups["description"].Value.Replace("\\n", "\n"));
-							match = Regex.Match(text3, "(\n|^)Main\\s+Artist:\\s*(?<artist>.+)($|\n)");
+							string description = Utils.ParseJsonString(match.Groups["description"].Value.Replace("\\n", "\n"));
+							match = Regex.Match(description, "(\n|^)Main\\s+Artist:\\s*(?<artist>.+)($|\n)");
 							if (match.Success)
 							{
-								text = match.Groups["artist"].Value;
+								artist = match.Groups["artist"].Value;
 							}
-							if (text == null)
+							if (artist == null)
 							{
-								match = Regex.Match(text3, "(\n|^)Performance:\\s*(?<artist>.+)($|\n)");
+								match = Regex.Match(description, "(\n|^)Performance:\\s*(?<artist>.+)($|\n)");
 								if (match.Success)
 								{
-									text = match.Groups["artist"].Value;
+									artist = match.Groups["artist"].Value;
 								}
 							}
-							if (text == null)
+							if (artist == null)
 							{
-								match = Regex.Match(text3, "(\n|^)Composer:\\s*(?<artist>.+)($|\n)");
+								match = Regex.Match(description, "(\n|^)Composer:\\s*(?<artist>.+)($|\n)");
 								if (match.Success)
 								{
-									text = match.Groups["artist"].Value;
+									artist = match.Groups["artist"].Value;
 								}
 							}
-							if (text == null)
+							if (artist == null)
 							{
-								match = Regex.Match(text3, "(\n|^)" + Regex.Escape(videoTitle) + "\\s*·\\s+(?<artist>.+)($|\n)");
+								match = Regex.Match(description, "(\n|^)" + Regex.Escape(videoTitle) + "\\s*·\\s+(?<artist>.+)($|\n)");
 								if (match.Success)
 								{
-									text = match.Groups["artist"].Value;
+									artist = match.Groups["artist"].Value;
 								}
 							}
 						}
-						if (text == null)
+						if (artist == null)
 						{
 							match = Regex.Match(htmlContent, "Music video by (?<artist>[^\"]*) performing");
 							if (match.Success && videoTitle.ToLower().Contains(Utils.ParseJsonString(match.Groups["artist"].Value).ToLower()))
 							{
-								text = Utils.ParseJsonString(match.Groups["artist"].Value);
+								artist = Utils.ParseJsonString(match.Groups["artist"].Value);
 							}
 							else
 							{
-								text = this.RetrieveArtistAlternativeWay(htmlContent);
+								artist = this.RetrieveArtistAlternativeWay(htmlContent);
 							}
 						}
 					}
 				}
-				if (text == null)
+				if (artist == null)
 				{
-					string[] array3 = videoTitle.Split(new string[]
+					string[] titleParts = videoTitle.Split(new string[]
 					{
 						" - "
 					}, StringSplitOptions.None);
-					if (array3.Length == 1)
+					if (titleParts.Length == 1)
 					{
-						array3 = videoTitle.Split(new char[]
+						titleParts = videoTitle.Split(new char[]
 						{
 							'-'
 						});
 					}
-					if (array3.Length > 1)
+					if (titleParts.Length > 1)
 					{
-						string text4 = array3[0].Trim();
-						string text5 = array3[1].Trim();
-						if (text == null)
+						string firstPart = titleParts[0].Trim();
+						string secondPart = titleParts[1].Trim();
+						if (artist == null)
 						{
-							string text6 = htmlContent.ToLower();
-							int num = text6.Split(new string[]
+							string lowerHtml = htmlContent.ToLower();
+							int firstPartCount = lowerHtml.Split(new string[]
 							{
-								text4.ToLower()
+								firstPart.ToLower()
 							}, StringSplitOptions.RemoveEmptyEntries).Length;
-							int num2 = text6.Split(new string[]
+							int secondPartCount = lowerHtml.Split(new string[]
 							{
-								text5.ToLower()
+								secondPart.ToLower()
 							}, StringSplitOptions.RemoveEmptyEntries).Length;
-							if (num > num2 + 5)
+							if (firstPartCount > secondPartCount + 5)
 							{
-								text = text4;
+								artist = firstPart;
 							}
-							else if (num2 > num + 5)
+							else if (secondPartCount > firstPartCount + 5)
 							{
-								text = text5;
+								artist = secondPart;
 							}
 						}
 					}
 				}
-				if (text == null)
+				if (artist == null)
 				{
 					return null;
 				}
-				return WebUtility.HtmlDecode(text);
+				return WebUtility.HtmlDecode(artist);
 			}
 			catch
 			{
@@ -704,9 +701,9 @@ namespace Parser.Parsers.YouTubeParser
 			}, StringSplitOptions.RemoveEmptyEntries);
 			if (array.Length == 2)
 			{
-				string text = "<" + array[1];
-				string text2 = text.Substring(0, text.IndexOf("</"));
-				return HttpUtility.HtmlDecode(text2.Substring(text2.LastIndexOf('>') + 1));
+				string afterBy = "<" + array[1];
+				string linkHtml = afterBy.Substring(0, afterBy.IndexOf("</"));
+				return HttpUtility.HtmlDecode(linkHtml.Substring(linkHtml.LastIndexOf('>') + 1));
 			}
 			return null;
 		}
@@ -724,33 +721,33 @@ namespace Parser.Parsers.YouTubeParser
 			}
 			if (url.Contains("y2u.be/"))
 			{
-				string[] array = url.Split(new string[]
+				string[] parts = url.Split(new string[]
 				{
 					"y2u.be/"
 				}, StringSplitOptions.RemoveEmptyEntries);
-				return array[array.Length - 1].Split(new char[]
+				return parts[parts.Length - 1].Split(new char[]
 				{
 					'?'
 				})[0];
 			}
 			if (url.Contains("youtu.be/"))
 			{
-				string[] array2 = url.Split(new string[]
+				string[] parts = url.Split(new string[]
 				{
 					"youtu.be/"
 				}, StringSplitOptions.RemoveEmptyEntries);
-				return array2[array2.Length - 1].Split(new char[]
+				return parts[parts.Length - 1].Split(new char[]
 				{
 					'?'
 				})[0];
 			}
 			if (url.Contains("youtube.com/embed/"))
 			{
-				string[] array3 = url.Split(new string[]
+				string[] parts = url.Split(new string[]
 				{
 					"youtube.com/embed/"
 				}, StringSplitOptions.RemoveEmptyEntries);
-				return array3[array3.Length - 1].Split(new char[]
+				return parts[parts.Length - 1].Split(new char[]
 				{
 					'/'
 				})[0].Split(new char[]
@@ -760,11 +757,11 @@ namespace Parser.Parsers.YouTubeParser
 			}
 			if (url.Contains("youtube.com/shorts/"))
 			{
-				string[] array4 = url.Split(new string[]
+				string[] parts = url.Split(new string[]
 				{
 					"youtube.com/shorts/"
 				}, StringSplitOptions.RemoveEmptyEntries);
-				return array4[array4.Length - 1].Split(new char[]
+				return parts[parts.Length - 1].Split(new char[]
 				{
 					'/'
 				})[0].Split(new char[]
@@ -774,11 +771,11 @@ namespace Parser.Parsers.YouTubeParser
 			}
 			if (url.Contains("youtube.com/podcast/"))
 			{
-				string[] array5 = url.Split(new string[]
+				string[] parts = url.Split(new string[]
 				{
 					"youtube.com/podcast/"
 				}, StringSplitOptions.RemoveEmptyEntries);
-				return array5[array5.Length - 1].Split(new char[]
+				return parts[parts.Length - 1].Split(new char[]
 				{
 					'/'
 				})[0].Split(new char[]
@@ -814,19 +811,19 @@ namespace Parser.Parsers.YouTubeParser
 
 		private int GetDurationFromInfoPage(string infoPageContent)
 		{
-			string text = ParserBase.FindStringBetween(infoPageContent, "\"length_seconds\":", ',');
-			if (text == null)
+			string lengthSeconds = ParserBase.FindStringBetween(infoPageContent, "\"length_seconds\":", ',');
+			if (lengthSeconds == null)
 			{
-				text = ParserBase.FindStringBetween(infoPageContent, "\"lengthSeconds\":", ',');
+				lengthSeconds = ParserBase.FindStringBetween(infoPageContent, "\"lengthSeconds\":", ',');
 			}
-			if (text != null)
+			if (lengthSeconds != null)
 			{
-				text = text.Trim();
-				text = text.Replace("\"", "");
+				lengthSeconds = lengthSeconds.Trim();
+				lengthSeconds = lengthSeconds.Replace("\"", "");
 				int result;
 				try
 				{
-					result = Utils.ParseInt(text.Split(new char[]
+					result = Utils.ParseInt(lengthSeconds.Split(new char[]
 					{
 						'}'
 					})[0].Replace("\"", ""));
@@ -848,10 +845,10 @@ namespace Parser.Parsers.YouTubeParser
 			}, StringSplitOptions.RemoveEmptyEntries);
 			if (array.Length > 1)
 			{
-				string text = ParserBase.FindStringBetween(array[1], "title=\"", '"');
-				if (text != null)
+				string title = ParserBase.FindStringBetween(array[1], "title=\"", '"');
+				if (title != null)
 				{
-					return WebUtility.HtmlDecode(text);
+					return WebUtility.HtmlDecode(title);
 				}
 			}
 			else
@@ -861,36 +858,35 @@ namespace Parser.Parsers.YouTubeParser
 				{
 					return Utils.ParseJsonString(Regex.Unescape(match.Groups["title"].Value)).Replace("\\/", "/").Replace("\\\"", "");
 				}
-				int num = htmlContent.IndexOf("\"subMenuItems\":[");
-				if (num > -1)
+				int subMenuStart = htmlContent.IndexOf("\"subMenuItems\":[");
+				if (subMenuStart > -1)
 				{
-					int num2 = htmlContent.IndexOf(']', num);
-					htmlContent = htmlContent.Substring(0, num) + htmlContent.Substring(num2 + 1);
+					int subMenuEnd = htmlContent.IndexOf(']', subMenuStart);
+					htmlContent = htmlContent.Substring(0, subMenuStart) + htmlContent.Substring(subMenuEnd + 1);
 				}
 				match = Regex.Match(htmlContent, "\\{[^\\}]*\"videoId\"[^\\}]*\"title\"\\s*:\\s*\"(?<title>.*?[^\\\\])\"");
 				if (match.Success)
 				{
 					return Utils.ParseJsonString(match.Groups["title"].Value).Replace("\\/", "/").Replace("\\\"", "");
 				}
-				foreach (object obj in Regex.Matches(htmlContent, "\"title\"\\s*:\\s*\"(?<title>.*?[^\\\\])\""))
+				foreach (Match titleMatch in Regex.Matches(htmlContent, "\"title\"\\s*:\\s*\"(?<title>.*?[^\\\\])\""))
 				{
-					match = (Match)obj;
-					if (!(match.Groups["title"].Value == "Download unavailable"))
+					if (!(titleMatch.Groups["title"].Value == "Download unavailable"))
 					{
-						return match.Groups["title"].Value;
+						return titleMatch.Groups["title"].Value;
 					}
 				}
 			}
 			return "YouTube TalmeZo";
 		}
 
-		private List<VideoLink> GetMediaLinks(string playerResponse, string videoInfo, string htmlContent, TaskConfig taskConfig, bool embedContent, out bool is_vevo, out string captionData)
+		private List<VideoLink> GetMediaLinks(string playerResponse, string videoInfo, string pageUrl, TaskConfig taskConfig, bool embedContent, out bool is_vevo, out string captionData)
 		{
 			captionData = "";
 			List<VideoLink> list;
 			if (this.isWindowsXP || embedContent)
 			{
-				list = this.GetLinks(playerResponse, videoInfo, htmlContent, taskConfig, out is_vevo);
+				list = this.GetLinks(playerResponse, videoInfo, pageUrl, taskConfig, out is_vevo);
 			}
 			else
 			{
@@ -901,32 +897,31 @@ namespace Parser.Parsers.YouTubeParser
 				Match match = Regex.Match(playerResponse, "\\\\?\"hlsManifestUrl\\\\?\"\\s*:\\s*\\\\?\"(?<link>[^\"]*)\"");
 				if (match.Success)
 				{
-					List<VideoLink> list2 = new List<VideoLink>();
+					List<VideoLink> liveLinks = new List<VideoLink>();
 					if (ConfigurationManager.Instance.LiveVideoMode == LiveVideoMode.Separated)
 					{
-						list2 = this.GetMediaLinks(playerResponse, new List<int>(), true, out is_vevo);
+						liveLinks = this.GetMediaLinks(playerResponse, new List<int>(), true, out is_vevo);
 					}
-					if (list2.Count == 0)
+					if (liveLinks.Count == 0)
 					{
-						string url_0 = match.Groups["link"].Value.Replace("\\/", "/").Trim(new char[]
+						string hlsManifestUrl = match.Groups["link"].Value.Replace("\\/", "/").Trim(new char[]
 						{
 							'\\'
 						});
-						foreach (Match match2 in Regex.Matches(this.RetrieveURL(url_0, 0), "RESOLUTION=\\d+x(?<quality>\\d+)[^\n]*\n(?<link>[^\n]*)\n"))
+						foreach (Match variantMatch in Regex.Matches(this.RetrieveURL(hlsManifestUrl, 0), "RESOLUTION=\\d+x(?<quality>\\d+)[^\n]*\n(?<link>[^\n]*)\n"))
 						{
-							MatchCollection matchCollection = Regex.Matches(this.RetrieveURL(match2.Groups["link"].Value, 0), "\n(?<segLink>https://[^\n]*)\n");
-							List<string> list3 = new List<string>();
-							foreach (object obj2 in matchCollection)
+							MatchCollection matchCollection = Regex.Matches(this.RetrieveURL(variantMatch.Groups["link"].Value, 0), "\n(?<segLink>https://[^\n]*)\n");
+							List<string> segmentUrls = new List<string>();
+							foreach (Match match3 in matchCollection)
 							{
-								Match match3 = (Match)obj2;
-								list3.Add(match3.Groups["segLink"].Value);
+								segmentUrls.Add(match3.Groups["segLink"].Value);
 							}
-							list2.Add(new VideoLink(match2.Groups["link"].Value, new FormatInfo("mp4", int.Parse(match2.Groups["quality"].Value), 128, false, false)));
+							liveLinks.Add(new VideoLink(variantMatch.Groups["link"].Value, new FormatInfo("mp4", int.Parse(variantMatch.Groups["quality"].Value), 128, false, false)));
 						}
 					}
-					if (list2.Count > 0)
+					if (liveLinks.Count > 0)
 					{
-						list = list2;
+						list = liveLinks;
 					}
 				}
 				else
@@ -937,33 +932,33 @@ namespace Parser.Parsers.YouTubeParser
 			if (list == null || list.Count <= 0 || !list[0].IsLive)
 			{
 				List<VideoLink> list4 = new List<VideoLink>();
-				List<VideoLink> list5 = this.RetrieveVisionOSLinks(playerResponse, htmlContent, taskConfig, ref is_vevo, out captionData);
-				if (list5.Count == 0)
+				List<VideoLink> innerTubeLinks = this.RetrieveVisionOSLinks(playerResponse, pageUrl, taskConfig, ref is_vevo, out captionData);
+				if (innerTubeLinks.Count == 0)
 				{
-					list5 = this.RetrieveAndroidLinks(playerResponse, htmlContent, taskConfig, ref is_vevo, out captionData);
+					innerTubeLinks = this.RetrieveAndroidLinks(playerResponse, pageUrl, taskConfig, ref is_vevo, out captionData);
 				}
-				if (list5.Count == 0)
+				if (innerTubeLinks.Count == 0)
 				{
-					list5 = this.RetrieveIOSLinks(playerResponse, htmlContent, taskConfig, ref is_vevo, out captionData);
+					innerTubeLinks = this.RetrieveIOSLinks(playerResponse, pageUrl, taskConfig, ref is_vevo, out captionData);
 				}
 				List<int> ignore = this.RetrieveIds(list4);
-				for (int i = list5.Count - 1; i >= 0; i--)
+				for (int i = innerTubeLinks.Count - 1; i >= 0; i--)
 				{
-					if (ignore.Contains(list5[i].Itag))
+					if (ignore.Contains(innerTubeLinks[i].Itag))
 					{
-						list5.RemoveAt(i);
+						innerTubeLinks.RemoveAt(i);
 					}
 				}
-				List<VideoLink> list6 = new List<VideoLink>();
-				list6.AddRange(list4);
-				list6.AddRange(list5);
+				List<VideoLink> combinedLinks = new List<VideoLink>();
+				combinedLinks.AddRange(list4);
+				combinedLinks.AddRange(innerTubeLinks);
 				if (list == null)
 				{
-					list = list6;
+					list = combinedLinks;
 				}
 				else
 				{
-					ignore = this.RetrieveIds(list6);
+					ignore = this.RetrieveIds(combinedLinks);
 					for (int j = list.Count - 1; j >= 0; j--)
 					{
 						if (ignore.Contains(list[j].Itag))
@@ -971,7 +966,7 @@ namespace Parser.Parsers.YouTubeParser
 							list.RemoveAt(j);
 						}
 					}
-					list.AddRange(list6);
+					list.AddRange(combinedLinks);
 				}
 			}
 			if (list == null || list.Count == 0)
@@ -981,7 +976,7 @@ namespace Parser.Parsers.YouTubeParser
 			return list;
 		}
 
-		private (string VisitorData, string RemoteHost, string EmbeddedPlayerEncryptedContext, string AppInstallData, string DeviceExperimentId) GetVisitorDataFromYoutubeSearch(string videoId)
+		private (string VisitorData, string RemoteHost, string EmbeddedPlayerEncryptedContext, string AppInstallData, string DeviceExperimentId) GetVisitorData(string videoId)
 		{
 			try
 			{
@@ -998,24 +993,24 @@ namespace Parser.Parsers.YouTubeParser
 				Stream responseStream = httpWebResponse.GetResponseStream();
 				Encoding encoding = ParserBase.GetEncoding();
 				StreamReader streamReader = new StreamReader(responseStream, encoding);
-				string text = streamReader.ReadToEnd();
+				string tvPageContent = streamReader.ReadToEnd();
 				streamReader.Close();
 				httpWebResponse.Close();
-				string item = null;
-				string item2 = null;
-				Match match = Regex.Match(text, "ytcfg\\.set\\(\\{(.+?)\\}\\);", RegexOptions.Singleline);
+				string visitorData = null;
+				string remoteHost = null;
+				Match match = Regex.Match(tvPageContent, "ytcfg\\.set\\(\\{(.+?)\\}\\);", RegexOptions.Singleline);
 				if (match.Success)
 				{
-					string value = match.Groups[1].Value;
-					Match match2 = Regex.Match(value, "\"visitorData\"\\s*:\\s*\"([^\"]+)\"");
-					if (match2.Success)
+					string ytcfgJson = match.Groups[1].Value;
+					Match visitorDataMatch = Regex.Match(ytcfgJson, "\"visitorData\"\\s*:\\s*\"([^\"]+)\"");
+					if (visitorDataMatch.Success)
 					{
-						item = match2.Groups[1].Value;
+						visitorData = visitorDataMatch.Groups[1].Value;
 					}
-					Match match3 = Regex.Match(value, "\"remoteHost\"\\s*:\\s*\"([^\"]+)\"");
-					if (match3.Success)
+					Match remoteHostMatch = Regex.Match(ytcfgJson, "\"remoteHost\"\\s*:\\s*\"([^\"]+)\"");
+					if (remoteHostMatch.Success)
 					{
-						item2 = match3.Groups[1].Value;
+						remoteHost = remoteHostMatch.Groups[1].Value;
 					}
 				}
 				string embeddedPlayerEncryptedContext = null;
@@ -1030,25 +1025,25 @@ namespace Parser.Parsers.YouTubeParser
 				httpWebRequest2.AutomaticDecompression = (DecompressionMethods.GZip | DecompressionMethods.Deflate);
 				HttpWebResponse httpWebResponse2 = (HttpWebResponse)httpWebRequest2.GetResponse();
 				StreamReader streamReader2 = new StreamReader(httpWebResponse2.GetResponseStream(), encoding);
-				string text2 = streamReader2.ReadToEnd();
+				string embedPageContent = streamReader2.ReadToEnd();
 				streamReader2.Close();
 				httpWebResponse2.Close();
-				Match match4 = Regex.Match(text2, "\"embeddedPlayerEncryptedContext\"\\s*:\\s*\"([^\"]+)\"");
-				if (match4.Success)
+				Match encryptedContextMatch = Regex.Match(embedPageContent, "\"embeddedPlayerEncryptedContext\"\\s*:\\s*\"([^\"]+)\"");
+				if (encryptedContextMatch.Success)
 				{
-					embeddedPlayerEncryptedContext = match4.Groups[1].Value;
+					embeddedPlayerEncryptedContext = encryptedContextMatch.Groups[1].Value;
 				}
-				Match match5 = Regex.Match(text2, "\"appInstallData\"\\s*:\\s*\"([^\"]+)\"");
-				if (match5.Success)
+				Match installDataMatch = Regex.Match(embedPageContent, "\"appInstallData\"\\s*:\\s*\"([^\"]+)\"");
+				if (installDataMatch.Success)
 				{
-					appInstallData = match5.Groups[1].Value;
+					appInstallData = installDataMatch.Groups[1].Value;
 				}
-				Match match6 = Regex.Match(text2, "\"deviceExperimentId\"\\s*:\\s*\"([^\"]+)\"");
-				if (match6.Success)
+				Match experimentIdMatch = Regex.Match(embedPageContent, "\"deviceExperimentId\"\\s*:\\s*\"([^\"]+)\"");
+				if (experimentIdMatch.Success)
 				{
-					deviceExperimentId = match6.Groups[1].Value;
+					deviceExperimentId = experimentIdMatch.Groups[1].Value;
 				}
-				return (item, item2, embeddedPlayerEncryptedContext, appInstallData, deviceExperimentId);
+				return (visitorData, remoteHost, embeddedPlayerEncryptedContext, appInstallData, deviceExperimentId);
 			}
 			catch (Exception)
 			{
@@ -1056,43 +1051,39 @@ namespace Parser.Parsers.YouTubeParser
 			}
 		}
 
-		private List<VideoLink> RetrieveAndroidLinks(string originalContent, string htmlContent, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
+		private List<VideoLink> RetrieveAndroidLinks(string originalContent, string pageUrl, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
 		{
-			var visitorDataFromYoutubeSearch = this.GetVisitorDataFromYoutubeSearch(this.GetId(htmlContent));
-			string source = visitorDataFromYoutubeSearch.VisitorData;
-			string text = "{\"context\": {\"client\": {\"clientName\": \"ANDROID_VR\", \"clientVersion\": \"1.65.10\", \"deviceMake\": \"Oculus\", \"deviceModel\": \"Quest 3\", \"androidSdkVersion\": 32, \"userAgent\": \"com.google.android.apps.youtube.vr.oculus/1.65.10 (Linux; U; Android 12L; eureka-user Build/SQ3A.220605.009.A1) gzip\", \"osName\": \"Android\", \"osVersion\": \"12L\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(htmlContent) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
-			string text2 = "com.google.android.apps.youtube.vr.oculus/1.65.10 (Linux; U; Android 12L; eureka-user Build/SQ3A.220605.009.A1) gzip";
-			return this.RetrieveInnerTubeLinks(originalContent, text, taskConfig, source, true, this.GetId(htmlContent), text2, "28", "1.65.10", ref is_vevo, out captionData);
+			string visitorData = this.GetVisitorData(this.GetId(pageUrl)).VisitorData;
+			string requestBody = "{\"context\": {\"client\": {\"clientName\": \"ANDROID_VR\", \"clientVersion\": \"1.65.10\", \"deviceMake\": \"Oculus\", \"deviceModel\": \"Quest 3\", \"androidSdkVersion\": 32, \"userAgent\": \"com.google.android.apps.youtube.vr.oculus/1.65.10 (Linux; U; Android 12L; eureka-user Build/SQ3A.220605.009.A1) gzip\", \"osName\": \"Android\", \"osVersion\": \"12L\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(pageUrl) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
+			string userAgent = "com.google.android.apps.youtube.vr.oculus/1.65.10 (Linux; U; Android 12L; eureka-user Build/SQ3A.220605.009.A1) gzip";
+			return this.RetrieveInnerTubeLinks(originalContent, requestBody, taskConfig, visitorData, true, this.GetId(pageUrl), userAgent, "28", "1.65.10", ref is_vevo, out captionData);
 		}
 
-		private List<VideoLink> RetrieveIOSLinks(string originalContent, string htmlContent, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
+		private List<VideoLink> RetrieveIOSLinks(string originalContent, string pageUrl, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
 		{
-			var visitorDataFromYoutubeSearch = this.GetVisitorDataFromYoutubeSearch(this.GetId(htmlContent));
-			string source = visitorDataFromYoutubeSearch.VisitorData;
-			string text = "{\"context\": {\"client\": {\"clientName\": \"IOS\", \"clientVersion\": \"20.10.4\", \"deviceMake\": \"Apple\", \"deviceModel\": \"iPhone16,2\", \"userAgent\": \"com.google.ios.youtube/20.10.4 (iPhone16,2; U; CPU iOS 18_3_2 like Mac OS X;)\", \"osName\": \"iPhone\", \"osVersion\": \"18.3.2.22D82\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(htmlContent) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
-			string text2 = "com.google.ios.youtube/20.10.4 (iPhone16,2; U; CPU iOS 18_3_2 like Mac OS X;)";
-			return this.RetrieveInnerTubeLinks(originalContent, text, taskConfig, source, true, this.GetId(htmlContent), text2, "5", "20.10.4", ref is_vevo, out captionData);
+			string visitorData = this.GetVisitorData(this.GetId(pageUrl)).VisitorData;
+			string requestBody = "{\"context\": {\"client\": {\"clientName\": \"IOS\", \"clientVersion\": \"20.10.4\", \"deviceMake\": \"Apple\", \"deviceModel\": \"iPhone16,2\", \"userAgent\": \"com.google.ios.youtube/20.10.4 (iPhone16,2; U; CPU iOS 18_3_2 like Mac OS X;)\", \"osName\": \"iPhone\", \"osVersion\": \"18.3.2.22D82\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(pageUrl) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
+			string userAgent = "com.google.ios.youtube/20.10.4 (iPhone16,2; U; CPU iOS 18_3_2 like Mac OS X;)";
+			return this.RetrieveInnerTubeLinks(originalContent, requestBody, taskConfig, visitorData, true, this.GetId(pageUrl), userAgent, "5", "20.10.4", ref is_vevo, out captionData);
 		}
 
-		private List<VideoLink> RetrieveVisionOSLinks(string originalContent, string htmlContent, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
+		private List<VideoLink> RetrieveVisionOSLinks(string originalContent, string pageUrl, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
 		{
-			var visitorDataFromYoutubeSearch = this.GetVisitorDataFromYoutubeSearch(this.GetId(htmlContent));
-			string source = visitorDataFromYoutubeSearch.VisitorData;
-			string text = "{\"context\": {\"client\": {\"clientName\": \"VISIONOS\", \"clientVersion\": \"1.02\", \"deviceMake\": \"Apple\", \"deviceModel\": \"RealityDevice14,1\", \"userAgent\": \"com.google.ios.youtube/8.12.0 (RealityDevice14,1; U; visionOS 2.4)\", \"osName\": \"visionOS\", \"osVersion\": \"2.4\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(htmlContent) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
-			string text2 = "Mozilla/5.0 (Macintosh; Intel Mac OS X 15_7_3) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/26.0 Safari/605.1.15";
-			return this.RetrieveInnerTubeLinks(originalContent, text, taskConfig, source, true, this.GetId(htmlContent), text2, "101", "1.02", ref is_vevo, out captionData);
+			string visitorData = this.GetVisitorData(this.GetId(pageUrl)).VisitorData;
+			string requestBody = "{\"context\": {\"client\": {\"clientName\": \"VISIONOS\", \"clientVersion\": \"1.02\", \"deviceMake\": \"Apple\", \"deviceModel\": \"RealityDevice14,1\", \"userAgent\": \"com.google.ios.youtube/8.12.0 (RealityDevice14,1; U; visionOS 2.4)\", \"osName\": \"visionOS\", \"osVersion\": \"2.4\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(pageUrl) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
+			string userAgent = "Mozilla/5.0 (Macintosh; Intel Mac OS X 15_7_3) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/26.0 Safari/605.1.15";
+			return this.RetrieveInnerTubeLinks(originalContent, requestBody, taskConfig, visitorData, true, this.GetId(pageUrl), userAgent, "101", "1.02", ref is_vevo, out captionData);
 		}
 
-		private List<VideoLink> RetrieveWebLinks(string originalContent, string htmlContent, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
+		private List<VideoLink> RetrieveWebLinks(string originalContent, string pageUrl, TaskConfig taskConfig, ref bool is_vevo, out string captionData)
 		{
-			var visitorDataFromYoutubeSearch = this.GetVisitorDataFromYoutubeSearch(this.GetId(htmlContent));
-			string source = visitorDataFromYoutubeSearch.VisitorData;
-			string text = "{\"context\": {\"client\": {\"clientName\": \"WEB\", \"clientVersion\": \"2.20260114.08.00\", \"userAgent\": \"Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/15.5 Safari/605.1.15,gzip(gfe)\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(htmlContent) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
-			string text2 = "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/15.5 Safari/605.1.15,gzip(gfe)";
-			return this.RetrieveInnerTubeLinks(originalContent, text, taskConfig, source, true, this.GetId(htmlContent), text2, "1", "2.20260114.08.00", ref is_vevo, out captionData);
+			string visitorData = this.GetVisitorData(this.GetId(pageUrl)).VisitorData;
+			string requestBody = "{\"context\": {\"client\": {\"clientName\": \"WEB\", \"clientVersion\": \"2.20260114.08.00\", \"userAgent\": \"Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/15.5 Safari/605.1.15,gzip(gfe)\", \"hl\": \"en\", \"timeZone\": \"UTC\", \"utcOffsetMinutes\": 0}}, \"videoId\": \"" + this.GetId(pageUrl) + "\", \"playbackContext\": {\"contentPlaybackContext\": {\"html5Preference\": \"HTML5_PREF_WANTS\", \"signatureTimestamp\": " + YouTubeParser.GetSignatureTimestamp(originalContent) + "}}, \"contentCheckOk\": true, \"racyCheckOk\": true}";
+			string userAgent = "Mozilla/5.0 (Macintosh; Intel Mac OS X 10_15_7) AppleWebKit/605.1.15 (KHTML, like Gecko) Version/15.5 Safari/605.1.15,gzip(gfe)";
+			return this.RetrieveInnerTubeLinks(originalContent, requestBody, taskConfig, visitorData, true, this.GetId(pageUrl), userAgent, "1", "2.20260114.08.00", ref is_vevo, out captionData);
 		}
 
-		private List<VideoLink> RetrieveInnerTubeLinks(string htmlContent, string requestBody, TaskConfig taskConfig, string visitorId, bool enforceHTML5, string videoId, string userAgent, string clientNameNumber, string clientVersion, ref bool isVevo, out string captionData)
+		private List<VideoLink> RetrieveInnerTubeLinks(string htmlContent, string requestBody, TaskConfig taskConfig, string visitorId, bool includeAdaptiveFormats, string videoId, string userAgent, string clientNameNumber, string clientVersion, ref bool isVevo, out string captionData)
 		{
 			captionData = "";
 			try
@@ -1111,9 +1102,9 @@ namespace Parser.Parsers.YouTubeParser
 					httpWebRequest.Headers.Add("X-Goog-Visitor-Id", visitorId);
 					if (base.m_WriteDebugLog)
 					{
-						string str = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\YouTubeTalmeZo\\DebugLog.txt";
-						File.AppendAllText(str, "X-Goog-Visitor-Id:" + Environment.NewLine);
-						File.AppendAllText(str, "visitorId:" + visitorId + Environment.NewLine);
+						string debugLogPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\YouTubeTalmeZo\\DebugLog.txt";
+						File.AppendAllText(debugLogPath, "X-Goog-Visitor-Id:" + Environment.NewLine);
+						File.AppendAllText(debugLogPath, "visitorId:" + visitorId + Environment.NewLine);
 					}
 				}
 				httpWebRequest.Headers["X-YouTube-Client-Name"] = clientNameNumber;
@@ -1133,16 +1124,16 @@ namespace Parser.Parsers.YouTubeParser
 				httpWebRequest.CookieContainer = base.Authenticator.GetCookieContainer();
 				using Stream responseStream = httpWebResponse.GetResponseStream();
 				Encoding encoding = ParserBase.GetEncoding();
-				string text = new StreamReader(responseStream, encoding).ReadToEnd();
+				string playerResponse = new StreamReader(responseStream, encoding).ReadToEnd();
 				httpWebResponse.Close();
 				if (base.m_WriteDebugLog)
 				{
-					string str2 = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\YouTubeTalmeZo\\DebugLog.txt";
-					File.AppendAllText(str2, "ANDROID LINK:" + Environment.NewLine);
-					File.AppendAllText(str2, "Content:" + text + Environment.NewLine);
+					string debugLogPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\YouTubeTalmeZo\\DebugLog.txt";
+					File.AppendAllText(debugLogPath, "ANDROID LINK:" + Environment.NewLine);
+					File.AppendAllText(debugLogPath, "Content:" + playerResponse + Environment.NewLine);
 				}
-				captionData = this.GetCaptionTrackFromPlayerResponse(text);
-				return this.GetMediaLinksNonLocal(htmlContent, htmlContent, taskConfig, ref isVevo, text, enforceHTML5);
+				captionData = this.GetCaptionTrackFromPlayerResponse(playerResponse);
+				return this.GetMediaLinksNonLocal(htmlContent, htmlContent, taskConfig, ref isVevo, playerResponse, includeAdaptiveFormats);
 			}
 			catch (Exception ex)
 			{
@@ -1184,62 +1175,61 @@ namespace Parser.Parsers.YouTubeParser
 			return "";
 		}
 
-		private List<VideoLink> GetLinksFromHtmlContent(string ytPlayerConfig, string htmlContent, string playerResponse, out bool is_vevo)
+		private List<VideoLink> GetLinksFromHtmlContent(string playerResponse, string htmlContent, string videoInfo, out bool is_vevo)
 		{
 			is_vevo = false;
-			if (ytPlayerConfig != null)
+			if (playerResponse != null)
 			{
-				List<VideoLink> list = this.GetMediaLinksNonLocal(htmlContent, playerResponse, null, ref is_vevo, ytPlayerConfig, false);
+				List<VideoLink> list = this.GetMediaLinksNonLocal(htmlContent, videoInfo, null, ref is_vevo, playerResponse, false);
 				if (!ParserBase.Online)
 				{
-					bool ignoreVevoState = true;
-					List<VideoLink> mediaLinksNonLocal = this.GetMediaLinks(htmlContent, new List<int>(), false, out ignoreVevoState);
-					if (ignoreVevoState)
+					bool dashIsVevo;
+					List<VideoLink> dashLinks = this.GetMediaLinks(htmlContent, new List<int>(), false, out dashIsVevo);
+					if (dashIsVevo)
 					{
 						is_vevo = true;
 					}
-					List<int> ig = this.RetrieveIds(mediaLinksNonLocal);
+					List<int> dashItags = this.RetrieveIds(dashLinks);
 					list = (from video in list
-					where !ig.Contains(video.Itag)
+					where !dashItags.Contains(video.Itag)
 					select video).ToList<VideoLink>();
-					list.AddRange(mediaLinksNonLocal);
+					list.AddRange(dashLinks);
 				}
 				return list;
 			}
 			return null;
 		}
 
-		private List<VideoLink> GetMediaLinksNonLocal(string ytPlayerConfig, string htmlContent, TaskConfig taskConfig, ref bool enforceHTML5, string playerResponse, bool replaceParameterN = true)
+		private List<VideoLink> GetMediaLinksNonLocal(string ytPlayerConfig, string htmlContent, TaskConfig taskConfig, ref bool isVevo, string playerResponse, bool includeAdaptiveFormats = true)
 		{
 			JObject jobject = JsonConvert.DeserializeObject(playerResponse) as JObject;
 			List<VideoLink> list = new List<VideoLink>();
 			if (jobject != null && jobject["streamingData"] != null)
 			{
-				if (replaceParameterN && jobject["streamingData"]["adaptiveFormats"] != null)
+				if (includeAdaptiveFormats && jobject["streamingData"]["adaptiveFormats"] != null)
 				{
 					JArray streamInfoArray = jobject["streamingData"]["adaptiveFormats"] as JArray;
-					list.AddRange(this.CreateVideoLinks(streamInfoArray, ytPlayerConfig, htmlContent, ref enforceHTML5));
+					list.AddRange(this.CreateVideoLinks(streamInfoArray, ytPlayerConfig, htmlContent, ref isVevo));
 				}
 				if (jobject["streamingData"]["hlsManifestUrl"] != null)
 				{
-					string input = this.RetrieveURL(jobject["streamingData"]["hlsManifestUrl"].ToString(), 0);
-					Regex regex = new Regex("https?:\\/\\/[^\\s\\\"]+\\.m3u8?", RegexOptions.Compiled);
-					foreach (string text in (from Match m in regex.Matches(input)
+					string hlsManifest = this.RetrieveURL(jobject["streamingData"]["hlsManifestUrl"].ToString(), 0);
+					Regex playlistUrlRegex = new Regex("https?:\\/\\/[^\\s\\\"]+\\.m3u8?", RegexOptions.Compiled);
+					foreach (string playlistUrl in (from Match m in playlistUrlRegex.Matches(hlsManifest)
 					select m.Value).ToList<string>())
 					{
-						Regex regex2 = new Regex("/itag/(\\d+)/", RegexOptions.Compiled);
-						Match match = regex2.Match(text);
+						Regex itagRegex = new Regex("/itag/(\\d+)/", RegexOptions.Compiled);
+						Match match = itagRegex.Match(playlistUrl);
 						if (match.Success)
 						{
-							int num = int.Parse(match.Groups[1].Value);
-							if (KnownYouTubeFormats.GetFormatInfoForYouTubeItag(num) != null)
+							int itag = int.Parse(match.Groups[1].Value);
+							if (KnownYouTubeFormats.GetFormatInfoForYouTubeItag(itag) != null)
 							{
-								string text2 = this.RetrieveURL(text, 0);
-								Regex regex3 = new Regex("https?:\\/\\/[^\\s\"]+", RegexOptions.Compiled);
-								List<string> item = (from Match m in regex3.Matches(text2)
+								string playlistContent = this.RetrieveURL(playlistUrl, 0);
+								Regex segmentUrlRegex = new Regex("https?:\\/\\/[^\\s\"]+", RegexOptions.Compiled);
+								List<string> segmentUrls = (from Match m in segmentUrlRegex.Matches(playlistContent)
 								select m.Value).ToList<string>();
-								VideoLink item2 = new VideoLink(item, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(num), num, null, false, null);
-								list.Add(item2);
+								list.Add(new VideoLink(segmentUrls, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(itag), itag, null, false, null));
 							}
 						}
 					}
@@ -1253,19 +1243,19 @@ namespace Parser.Parsers.YouTubeParser
 			return taskConfig is VideoTaskConfig && VideoTask.CalculateVideoQuality(((VideoTaskConfig)taskConfig).VideoQuality) > 720;
 		}
 
-		private List<VideoLink> CreateVideoLinks(JArray streamInfoArray, string ytPlayerConfig, string htmlContent, ref bool enforceHTML5)
+		private List<VideoLink> CreateVideoLinks(JArray streamInfoArray, string ytPlayerConfig, string htmlContent, ref bool isVevo)
 		{
 			List<VideoLink> list = new List<VideoLink>();
 			foreach (JToken token in streamInfoArray)
 			{
 				JObject jobject = (JObject)token;
-				bool live2;
-				int lastProcessedUrlBytesPerRequest;
-				int lastProcessedUrlItag;
-				VideoLink videoLinkFromStreamInfo = this.GetVideoLinkFromStreamInfo(jobject, ytPlayerConfig, htmlContent, out live2, out lastProcessedUrlBytesPerRequest, out lastProcessedUrlItag);
-				bool breakWhile;
-				this.FinalizeVideoLinkCreation(list, videoLinkFromStreamInfo, live2, ref enforceHTML5, lastProcessedUrlBytesPerRequest, lastProcessedUrlItag, out breakWhile);
-				if (breakWhile)
+				bool linkIsVevo;
+				int bitrate;
+				int streamType;
+				VideoLink videoLinkFromStreamInfo = this.GetVideoLinkFromStreamInfo(jobject, ytPlayerConfig, htmlContent, out linkIsVevo, out bitrate, out streamType);
+				bool linkMissing;
+				this.FinalizeVideoLinkCreation(list, videoLinkFromStreamInfo, linkIsVevo, ref isVevo, bitrate, streamType, out linkMissing);
+				if (linkMissing)
 				{
 					return null;
 				}
@@ -1273,28 +1263,26 @@ namespace Parser.Parsers.YouTubeParser
 			return list;
 		}
 
-		private List<VideoLink> GetLinks(string ytPlayerConfig, string playerResponse, string htmlContent, TaskConfig taskConfig, out bool is_vevo)
+		private List<VideoLink> GetLinks(string ytPlayerConfig, string playerResponse, string pageUrl, TaskConfig taskConfig, out bool is_vevo)
 		{
 			is_vevo = false;
-			string s = "&sts=" + YouTubeParser.GetSignatureTimestamp(ytPlayerConfig);
+			string stsParameter = "&sts=" + YouTubeParser.GetSignatureTimestamp(ytPlayerConfig);
 			List<VideoLink> list = null;
-			string text = "https";
-			string yid = YouTubeParser.GetYouTubeId(htmlContent);
+			string videoId = YouTubeParser.GetYouTubeId(pageUrl);
 			try
 			{
-				string text2 = this.RetrieveURL(string.Concat(new string[]
+				string infoPage = this.RetrieveURL(string.Concat(new string[]
 				{
-					text,
-					"://www.youtube.com/get_video_info?video_id=",
-					yid,
-					s,
+					"https://www.youtube.com/get_video_info?video_id=",
+					videoId,
+					stsParameter,
 					"&disable_polymer=true&eurl=https%3A%2F%2Fyoutube.googleapis.com%2Fv%2F",
-					yid
+					videoId
 				}), 0);
-				list = this.GetMediaLinks(text2, playerResponse, ytPlayerConfig, "(&|^)url_encoded_fmt_stream_map=(?<url>[^&]+)(&|$)", "(&|^)adaptive_fmts=(?<url>[^&]+)(&|$)", true, taskConfig, out is_vevo);
+				list = this.GetMediaLinks(infoPage, playerResponse, ytPlayerConfig, "(&|^)url_encoded_fmt_stream_map=(?<url>[^&]+)(&|$)", "(&|^)adaptive_fmts=(?<url>[^&]+)(&|$)", true, taskConfig, out is_vevo);
 				if (list == null || list.Count == 0)
 				{
-					string playerResponseFromInfoPage = this.GetPlayerResponseFromInfoPage(text2);
+					string playerResponseFromInfoPage = this.GetPlayerResponseFromInfoPage(infoPage);
 					if (playerResponseFromInfoPage != null)
 					{
 						list = this.GetMediaLinksNonLocal(ytPlayerConfig, playerResponse, null, ref is_vevo, playerResponseFromInfoPage, true);
@@ -1309,69 +1297,68 @@ namespace Parser.Parsers.YouTubeParser
 
 		private static string GetSignatureTimestamp(string htmlContent)
 		{
-			string text = Regex.Match(htmlContent, "\"STS\"\\s*:\\s*(?<sts>\\d+)[^\\d]").Success ? Regex.Match(htmlContent, "\"STS\"\\s*:\\s*(?<sts>\\d+)[^\\d]").Groups["sts"].Value : "";
-			return text;
+			return Regex.Match(htmlContent, "\"STS\"\\s*:\\s*(?<sts>\\d+)[^\\d]").Success ? Regex.Match(htmlContent, "\"STS\"\\s*:\\s*(?<sts>\\d+)[^\\d]").Groups["sts"].Value : "";
 		}
 
-		private List<VideoLink> GetLinksNonLocal(string ytPlayerConfig, string htmlContent, TaskConfig taskConfig, out bool enforceHTML5)
+		private List<VideoLink> GetLinksNonLocal(string ytPlayerConfig, string htmlContent, TaskConfig taskConfig, out bool isVevo)
 		{
-			return this.GetMediaLinks(ytPlayerConfig, ytPlayerConfig, ytPlayerConfig, "\"url_encoded_fmt_stream_map\"\\s*:\\s*\"(?<url>[^\"]+)\"", "\"adaptive_fmts\"\\s*:\\s*\"(?<url>[^\"]+)\"", false, taskConfig, out enforceHTML5);
+			return this.GetMediaLinks(ytPlayerConfig, ytPlayerConfig, ytPlayerConfig, "\"url_encoded_fmt_stream_map\"\\s*:\\s*\"(?<url>[^\"]+)\"", "\"adaptive_fmts\"\\s*:\\s*\"(?<url>[^\"]+)\"", false, taskConfig, out isVevo);
 		}
 
-		private List<VideoLink> GetMediaLinks(string playerResponse, string ytPlayerConfig, string htmlContent, string pattern, string pattern2, bool replaceParameterN, TaskConfig taskConfig, out bool enforceHTML5)
+		private List<VideoLink> GetMediaLinks(string playerResponse, string ytPlayerConfig, string htmlContent, string pattern, string adaptiveFmtsPattern, bool isUrlEncoded, TaskConfig taskConfig, out bool isVevo)
 		{
 			Match match = Regex.Match(playerResponse, pattern);
-			enforceHTML5 = false;
-			List<VideoLink> list2 = null;
+			isVevo = false;
+			List<VideoLink> links = null;
 			if (match.Success)
 			{
-				string text = match.Groups["url"].Value;
-				if (replaceParameterN)
+				string streamMap = match.Groups["url"].Value;
+				if (isUrlEncoded)
 				{
-					text = HttpUtility.UrlDecode(text);
+					streamMap = HttpUtility.UrlDecode(streamMap);
 				}
-				bool flag;
-				list2 = this.GetMediaLinksNonLocal(text, ytPlayerConfig, htmlContent, replaceParameterN, out flag);
-				if (flag)
+				bool partIsVevo;
+				links = this.GetMediaLinksNonLocal(streamMap, ytPlayerConfig, htmlContent, isUrlEncoded, out partIsVevo);
+				if (partIsVevo)
 				{
-					enforceHTML5 = true;
+					isVevo = true;
 				}
-				if (list2 != null && !string.IsNullOrEmpty(pattern2))
+				if (links != null && !string.IsNullOrEmpty(adaptiveFmtsPattern))
 				{
-					match = Regex.Match(playerResponse, pattern2);
+					match = Regex.Match(playerResponse, adaptiveFmtsPattern);
 					if (match.Success)
 					{
-						text = match.Groups["url"].Value;
-						if (replaceParameterN)
+						streamMap = match.Groups["url"].Value;
+						if (isUrlEncoded)
 						{
-							text = HttpUtility.UrlDecode(text);
+							streamMap = HttpUtility.UrlDecode(streamMap);
 						}
-						List<VideoLink> mediaLinksNonLocal = this.GetMediaLinksNonLocal(text, ytPlayerConfig, htmlContent, replaceParameterN, out flag);
-						if (flag)
+						List<VideoLink> adaptiveLinks = this.GetMediaLinksNonLocal(streamMap, ytPlayerConfig, htmlContent, isUrlEncoded, out partIsVevo);
+						if (partIsVevo)
 						{
-							enforceHTML5 = true;
+							isVevo = true;
 						}
-						if (mediaLinksNonLocal != null)
+						if (adaptiveLinks != null)
 						{
-							list2.AddRange(mediaLinksNonLocal);
+							links.AddRange(adaptiveLinks);
 						}
 					}
 					if (!ParserBase.Online || (taskConfig != null && taskConfig.Format == "m4a"))
 					{
-						List<VideoLink> mediaLinks = this.GetMediaLinks(playerResponse, this.RetrieveIds(list2), false, out flag);
-						if (flag)
+						List<VideoLink> dashLinks = this.GetMediaLinks(playerResponse, this.RetrieveIds(links), false, out partIsVevo);
+						if (partIsVevo)
 						{
-							enforceHTML5 = true;
+							isVevo = true;
 						}
 						if (ParserBase.Online)
 						{
-							YouTubeParser.RemoveNonM4aLinks(mediaLinks);
+							YouTubeParser.RemoveNonM4aLinks(dashLinks);
 						}
-						list2.AddRange(mediaLinks);
+						links.AddRange(dashLinks);
 					}
 				}
 			}
-			return list2;
+			return links;
 		}
 
 		private static void RemoveNonM4aLinks(List<VideoLink> links)
@@ -1395,9 +1382,9 @@ namespace Parser.Parsers.YouTubeParser
 			return null;
 		}
 
-		private List<VideoLink> GetMediaLinks(string playerResponse, List<int> ignore, bool livestreaming, out bool enforceHTML5)
+		private List<VideoLink> GetMediaLinks(string playerResponse, List<int> ignore, bool livestreaming, out bool isVevo)
 		{
-			enforceHTML5 = false;
+			isVevo = false;
 			List<VideoLink> list = new List<VideoLink>();
 			Match match = Regex.Match(playerResponse, "\"dashmpd\"\\s*:\\s*\"(?<link>https?:[^\"]*)\"");
 			if (!match.Success)
@@ -1413,27 +1400,27 @@ namespace Parser.Parsers.YouTubeParser
 				string playerResponseFromInfoPage = this.GetPlayerResponseFromInfoPage(playerResponse);
 				if (playerResponseFromInfoPage != null)
 				{
-					return this.GetMediaLinks(playerResponseFromInfoPage, ignore, livestreaming, out enforceHTML5);
+					return this.GetMediaLinks(playerResponseFromInfoPage, ignore, livestreaming, out isVevo);
 				}
 			}
-			enforceHTML5 = false;
+			isVevo = false;
 			if (match.Success)
 			{
-				string text = match.Groups["link"].Value.Replace("\\/", "/");
-				text = this.ModifyForVevo(text, playerResponse, out enforceHTML5);
+				string dashUrl = match.Groups["link"].Value.Replace("\\/", "/");
+				dashUrl = this.ModifyForVevo(dashUrl, playerResponse, out isVevo);
 				string dashContent = null;
 				try
 				{
-					dashContent = this.RetrieveURL(text, 0);
+					dashContent = this.RetrieveURL(dashUrl, 0);
 				}
 				catch
 				{
-					if (text.Contains("/sig/"))
+					if (dashUrl.Contains("/sig/"))
 					{
-						text = text.Replace("/sig/", "/signature/");
+						dashUrl = dashUrl.Replace("/sig/", "/signature/");
 						try
 						{
-							dashContent = this.RetrieveURL(text, 0);
+							dashContent = this.RetrieveURL(dashUrl, 0);
 						}
 						catch
 						{
@@ -1449,31 +1436,30 @@ namespace Parser.Parsers.YouTubeParser
 				foreach (object obj in xmlDocument.GetElementsByTagName("Representation"))
 				{
 					XmlElement xmlElement = obj as XmlElement;
-					int num;
-					if (int.TryParse(xmlElement.GetAttribute("id"), out num) && !ignore.Contains(num))
+					int itag;
+					if (int.TryParse(xmlElement.GetAttribute("id"), out itag) && !ignore.Contains(itag))
 					{
-						string attribute = xmlElement.GetElementsByTagName("BaseURL")[0].InnerText;
+						string baseUrl = xmlElement.GetElementsByTagName("BaseURL")[0].InnerText;
 						VideoLink item;
 						if (ParserBase.Online)
 						{
-							item = new VideoLink(attribute, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(num), num, null, false, null);
+							item = new VideoLink(baseUrl, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(itag), itag, null, false, null);
 						}
 						else
 						{
-							List<string> list2 = new List<string>();
+							List<string> segmentUrls = new List<string>();
 							if (xmlElement.GetElementsByTagName("Initialization").Count > 0)
 							{
-								list2.Add(attribute + ((XmlElement)xmlElement.GetElementsByTagName("Initialization")[0]).GetAttribute("sourceURL"));
+								segmentUrls.Add(baseUrl + ((XmlElement)xmlElement.GetElementsByTagName("Initialization")[0]).GetAttribute("sourceURL"));
 							}
 							XmlNodeList elementsByTagName = xmlElement.GetElementsByTagName("SegmentURL");
-							string str = "";
-							foreach (object obj2 in elementsByTagName)
+							string segmentPath = "";
+							foreach (XmlElement xmlElement2 in elementsByTagName)
 							{
-								XmlElement xmlElement2 = (XmlElement)obj2;
-								str = xmlElement2.GetAttribute("media");
-								list2.Add(attribute + str);
+								segmentPath = xmlElement2.GetAttribute("media");
+								segmentUrls.Add(baseUrl + segmentPath);
 							}
-							item = new VideoLink(list2, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(num), num, null, false, null)
+							item = new VideoLink(segmentUrls, KnownYouTubeFormats.GetFormatInfoForYouTubeItag(itag), itag, null, false, null)
 							{
 								IsLive = livestreaming
 							};
@@ -1490,65 +1476,65 @@ namespace Parser.Parsers.YouTubeParser
 			return list;
 		}
 
-		private string DashUrlConvert(string _url)
+		private string DashUrlConvert(string url)
 		{
-			Match match = Regex.Match(_url, "(?<resha>^.*\\/videoplayback)\\/(?<sefa>.*$)");
+			Match match = Regex.Match(url, "(?<resha>^.*\\/videoplayback)\\/(?<sefa>.*$)");
 			if (match.Success)
 			{
-				string text = match.Groups["resha"].Value + "?";
+				string queryUrl = match.Groups["resha"].Value + "?";
 				string[] array = match.Groups["sefa"].Value.Split(new string[]
 				{
 					"/"
 				}, StringSplitOptions.RemoveEmptyEntries);
 				for (int i = 0; i < array.Length; i += 2)
 				{
-					text = text + array[i] + "=" + array[i + 1] + "&";
+					queryUrl = queryUrl + array[i] + "=" + array[i + 1] + "&";
 				}
-				text = text.Substring(0, text.Length - 1);
-				return text;
+				queryUrl = queryUrl.Substring(0, queryUrl.Length - 1);
+				return queryUrl;
 			}
-			return _url;
+			return url;
 		}
 
 		private string ModifyForVevo(string url, string htmlContent, out bool is_vevo)
 		{
-			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			string[] array = url.Split(new string[]
+			Dictionary<string, string> pathParameters = new Dictionary<string, string>();
+			string[] parts = url.Split(new string[]
 			{
 				"/dash/"
 			}, StringSplitOptions.RemoveEmptyEntries);
-			if (array.Length > 1)
+			if (parts.Length > 1)
 			{
-				string[] array2 = array[1].Split(new char[]
+				string[] pathSegments = parts[1].Split(new char[]
 				{
 					'/'
 				});
-				for (int i = 0; i < array2.Length - 1; i += 2)
+				for (int i = 0; i < pathSegments.Length - 1; i += 2)
 				{
-					dictionary.Add(array2[i], array2[i + 1]);
+					pathParameters.Add(pathSegments[i], pathSegments[i + 1]);
 				}
 			}
-			string text = this.GetSignature(dictionary, htmlContent, out is_vevo);
-			if (text != "")
+			string signature = this.GetSignature(pathParameters, htmlContent, out is_vevo);
+			if (signature != "")
 			{
 				Match match = Regex.Match(url, "(?<resha>^.*\\/)s\\/(?<signature>[^\\/]*)(?<sefa>\\/.*$)");
 				if (match.Success)
 				{
-					return match.Groups["resha"].Value + "signature/" + text + match.Groups["sefa"].Value;
+					return match.Groups["resha"].Value + "signature/" + signature + match.Groups["sefa"].Value;
 				}
-				int num = url.IndexOf("/s/");
-				int num2 = -1;
-				if (num > -1)
+				int sStart = url.IndexOf("/s/");
+				int sEnd = -1;
+				if (sStart > -1)
 				{
-					num2 = url.IndexOf("/", num + 3);
+					sEnd = url.IndexOf("/", sStart + 3);
 				}
-				if (num > -1)
+				if (sStart > -1)
 				{
-					if (num2 == -1)
+					if (sEnd == -1)
 					{
-						num2 = url.Length;
+						sEnd = url.Length;
 					}
-					return url.Substring(0, num) + "/signature/" + text + "/" + url.Substring(num2);
+					return url.Substring(0, sStart) + "/signature/" + signature + "/" + url.Substring(sEnd);
 				}
 			}
 			return url;
@@ -1564,9 +1550,9 @@ namespace Parser.Parsers.YouTubeParser
 			return list;
 		}
 
-		private List<VideoLink> GetMediaLinksNonLocal(string urlEncodedFmtStreamMap, string htmlContent, string playerResponse, bool replaceParameterN, out bool enforceHTML5)
+		private List<VideoLink> GetMediaLinksNonLocal(string urlEncodedFmtStreamMap, string htmlContent, string playerResponse, bool isUrlEncoded, out bool isVevo)
 		{
-			enforceHTML5 = false;
+			isVevo = false;
 			List<VideoLink> list = new List<VideoLink>();
 			string[] array = urlEncodedFmtStreamMap.Split(new char[]
 			{
@@ -1575,23 +1561,23 @@ namespace Parser.Parsers.YouTubeParser
 			int i = 0;
 			while (i < array.Length)
 			{
-				string text = array[i];
+				string streamInfo = array[i];
 				VideoLink item;
-				bool flag;
-				int lastProcessedUrlBytesPerRequest;
-				int lastProcessedUrlItag;
+				bool linkIsVevo;
+				int bitrate;
+				int streamType;
 				try
 				{
-					item = this.GetVideoLinkFromStreamInfo(text, htmlContent, playerResponse, replaceParameterN, out flag, out lastProcessedUrlBytesPerRequest, out lastProcessedUrlItag);
+					item = this.GetVideoLinkFromStreamInfo(streamInfo, htmlContent, playerResponse, isUrlEncoded, out linkIsVevo, out bitrate, out streamType);
 				}
 				catch (Exception ex)
 				{
-					item = this.GetVideoLinkFromStreamInfo(text, htmlContent, playerResponse, replaceParameterN, out flag, out lastProcessedUrlBytesPerRequest, out lastProcessedUrlItag);
+					item = this.GetVideoLinkFromStreamInfo(streamInfo, htmlContent, playerResponse, isUrlEncoded, out linkIsVevo, out bitrate, out streamType);
 					Console.Write(ex.Message);
 				}
-				bool breakWhile;
-				this.FinalizeVideoLinkCreation(list, item, flag, ref enforceHTML5, lastProcessedUrlBytesPerRequest, lastProcessedUrlItag, out breakWhile);
-				if (!breakWhile)
+				bool linkMissing;
+				this.FinalizeVideoLinkCreation(list, item, linkIsVevo, ref isVevo, bitrate, streamType, out linkMissing);
+				if (!linkMissing)
 				{
 					i++;
 				}
@@ -1603,36 +1589,35 @@ namespace Parser.Parsers.YouTubeParser
 			return list;
 		}
 
-		private void FinalizeVideoLinkCreation(List<VideoLink> retVal, VideoLink formatLink, bool isVevo, ref bool enforceHTML5, int lastProcessedUrlBytesPerRequest, int lastProcessedUrlItag, out bool breakWhile)
+		private void FinalizeVideoLinkCreation(List<VideoLink> links, VideoLink formatLink, bool linkIsVevo, ref bool isVevo, int bitrate, int streamType, out bool linkMissing)
 		{
-			breakWhile = false;
-			if (isVevo)
+			linkMissing = false;
+			if (linkIsVevo)
 			{
-				enforceHTML5 = true;
+				isVevo = true;
 			}
 			if (formatLink == null)
 			{
-				breakWhile = true;
+				linkMissing = true;
 				return;
 			}
 			if (formatLink.Url != null && formatLink.Url.Count == 1 && formatLink.Url[0] == "")
 			{
 				return;
 			}
-			if ((formatLink.Itag == 135 && lastProcessedUrlBytesPerRequest > 0 && lastProcessedUrlBytesPerRequest < 50000) || lastProcessedUrlItag == 3)
+			if ((formatLink.Itag == 135 && bitrate > 0 && bitrate < 50000) || streamType == 3)
 			{
 				return;
 			}
 			if (formatLink.Url != null && formatLink.Url.Count > 0 && !formatLink.Url[0].Contains("dur=0.000"))
 			{
-				retVal.Add(formatLink);
+				links.Add(formatLink);
 			}
 		}
 
-		private VideoLink GetVideoLinkFromStreamInfo(JObject streamInfo, string ytPlayerConfig, string htmlContent, out bool is_vevo, out int lastProcessedUrlBytesPerRequest, out int lastProcessedUrlItag)
+		private VideoLink GetVideoLinkFromStreamInfo(JObject streamInfo, string ytPlayerConfig, string htmlContent, out bool is_vevo, out int bitrate, out int streamType)
 		{
-			Dictionary<string, string> property = this.GetProperties(streamInfo);
-			return this.GetVideoLinkFromStreamInfo(ytPlayerConfig, htmlContent, out is_vevo, out lastProcessedUrlBytesPerRequest, out lastProcessedUrlItag, property);
+			return this.GetVideoLinkFromStreamInfo(ytPlayerConfig, htmlContent, out is_vevo, out bitrate, out streamType, this.GetProperties(streamInfo));
 		}
 
 		private Dictionary<string, string> GetProperties(JObject streamInfo)
@@ -1651,13 +1636,13 @@ namespace Parser.Parsers.YouTubeParser
 						'&'
 					}))
 					{
-						string[] array = pair.Split(new char[]
+						string[] keyValue = pair.Split(new char[]
 						{
 							'='
 						});
-						if (array.Length == 2)
+						if (keyValue.Length == 2)
 						{
-							dictionary.Add(array[0], array[1]);
+							dictionary.Add(keyValue[0], keyValue[1]);
 						}
 					}
 				}
@@ -1665,96 +1650,95 @@ namespace Parser.Parsers.YouTubeParser
 			return dictionary;
 		}
 
-		private VideoLink GetVideoLinkFromStreamInfo(string streamInfo, string htmlContent, string playerResponse, bool enforceMulti2, out bool is_vevo, out int lastProcessedUrlBytesPerRequest, out int lastProcessedUrlItag)
+		private VideoLink GetVideoLinkFromStreamInfo(string streamInfo, string htmlContent, string playerResponse, bool isUrlEncoded, out bool is_vevo, out int bitrate, out int streamType)
 		{
-			Dictionary<string, string> property = this.GetProperties(streamInfo, enforceMulti2);
-			return this.GetVideoLinkFromStreamInfo(htmlContent, playerResponse, out is_vevo, out lastProcessedUrlBytesPerRequest, out lastProcessedUrlItag, property);
+			return this.GetVideoLinkFromStreamInfo(htmlContent, playerResponse, out is_vevo, out bitrate, out streamType, this.GetProperties(streamInfo, isUrlEncoded));
 		}
 
-		private VideoLink GetVideoLinkFromStreamInfo(string ytPlayerConfig, string htmlContent, out bool is_vevo, out int lastProcessedUrlBytesPerRequest, out int lastProcessedUrlItag, Dictionary<string, string> StreamInfo)
+		private VideoLink GetVideoLinkFromStreamInfo(string ytPlayerConfig, string htmlContent, out bool is_vevo, out int bitrate, out int streamType, Dictionary<string, string> StreamInfo)
 		{
-			lastProcessedUrlItag = 0;
-			int streamType;
-			if (StreamInfo.ContainsKey("stream_type") && int.TryParse(StreamInfo["stream_type"], out streamType))
+			streamType = 0;
+			int parsedStreamType;
+			if (StreamInfo.ContainsKey("stream_type") && int.TryParse(StreamInfo["stream_type"], out parsedStreamType))
 			{
-				lastProcessedUrlItag = streamType;
+				streamType = parsedStreamType;
 			}
-			lastProcessedUrlBytesPerRequest = 0;
-			int bitrate;
-			if (StreamInfo.ContainsKey("bitrate") && int.TryParse(StreamInfo["bitrate"], out bitrate))
+			bitrate = 0;
+			int parsedBitrate;
+			if (StreamInfo.ContainsKey("bitrate") && int.TryParse(StreamInfo["bitrate"], out parsedBitrate))
 			{
-				lastProcessedUrlBytesPerRequest = bitrate;
+				bitrate = parsedBitrate;
 			}
 			string signature = this.GetSignature(StreamInfo, htmlContent, out is_vevo);
-			string text = "";
+			string url = "";
 			if (StreamInfo.ContainsKey("url"))
 			{
-				text = WebUtility.HtmlDecode(Uri.UnescapeDataString(StreamInfo["url"]));
+				url = WebUtility.HtmlDecode(Uri.UnescapeDataString(StreamInfo["url"]));
 			}
 			if (signature != "")
 			{
-				string text2 = "signature";
+				string signatureParameter = "signature";
 				if (StreamInfo.ContainsKey("sp") && StreamInfo["sp"] == "sig")
 				{
-					text2 = "sig";
+					signatureParameter = "sig";
 				}
-				text = text + "&" + text2 + "=" + HttpUtility.UrlEncode(signature);
+				url = url + "&" + signatureParameter + "=" + HttpUtility.UrlEncode(signature);
 			}
-			if (!ParserBase.TestMode && text != "")
+			if (!ParserBase.TestMode && url != "")
 			{
-				text = this.ReplaceParameterN(text, htmlContent);
+				url = this.ReplaceParameterN(url, htmlContent);
 			}
-			bool is_default = false;
-			string track = null;
+			bool isOriginalAudio = false;
+			string langId = null;
 			if (StreamInfo.ContainsKey("audioTrack"))
 			{
-				is_default = StreamInfo["audioTrack"].Contains("\"audioIsDefault\": true");
-				track = ParserBase.FindStringBetween(StreamInfo["audioTrack"], "\"id\": \"", "-");
+				isOriginalAudio = StreamInfo["audioTrack"].Contains("\"audioIsDefault\": true");
+				langId = ParserBase.FindStringBetween(StreamInfo["audioTrack"], "\"id\": \"", "-");
 			}
-			List<string> list = new List<string>(new string[]
+			List<string> urls = new List<string>(new string[]
 			{
-				text
+				url
 			});
-			if (StreamInfo.ContainsKey("contentLength") && text != "")
+			if (StreamInfo.ContainsKey("contentLength") && url != "")
 			{
 				int contentLength = 0;
 				if (int.TryParse(StreamInfo["contentLength"], out contentLength))
 				{
-					list = this.GetMultiValue(text, (long)contentLength, 10485760L);
+					urls = this.GetRangeUrls(url, contentLength, 10485760L);
 				}
 			}
-			return new VideoLink(list, this.GetFormatInfo(StreamInfo), int.Parse(StreamInfo["itag"]), null, is_default, track)
+			return new VideoLink(urls, this.GetFormatInfo(StreamInfo), int.Parse(StreamInfo["itag"]), null, isOriginalAudio, langId)
 			{
 				BinaryMerge = true
 			};
 		}
 
-		private List<string> GetMultiValue(string url, long fileSize, long multi2Size)
+		private List<string> GetRangeUrls(string url, long fileSize, long chunkSize)
 		{
 			List<string> list = new List<string>();
-			long num = 0L;
-			while (num < fileSize)
+			long rangeStart = 0L;
+			while (rangeStart < fileSize)
 			{
-				long num2 = Math.Min(num + multi2Size - 1L, fileSize - 1L);
-				string item = string.Format("{0}&range={1}-{2}", url, num, num2);
-				list.Add(item);
-				num += multi2Size;
+				long rangeEnd = Math.Min(rangeStart + chunkSize - 1L, fileSize - 1L);
+				string rangeUrl = string.Format("{0}&range={1}-{2}", url, rangeStart, rangeEnd);
+				list.Add(rangeUrl);
+				rangeStart += chunkSize;
 			}
 			return list;
 		}
 
-		private string ReplaceParameterN(string url, string sourceUrl)
+		private string ReplaceParameterN(string url, string htmlContent)
 		{
 			Uri uri = new Uri(url);
 			NameValueCollection nameValueCollection = HttpUtility.ParseQueryString(uri.Query);
-			string text = nameValueCollection.Get("n");
-			if (text != null)
+			string n = nameValueCollection.Get("n");
+			if (n != null)
 			{
-				string value = deciphering_functions.decipherN(text, sourceUrl, this);
-				nameValueCollection.Set("n", value);
-				string text2 = this.GetQueryString(nameValueCollection);
+				string decipheredN = deciphering_functions.decipherN(n, htmlContent, this);
+				nameValueCollection.Set("n", decipheredN);
+				string query = this.GetQueryString(nameValueCollection);
 				UriBuilder uriBuilder = new UriBuilder(uri);
-				uriBuilder.Query = text2.TrimStart(new char[]
+				uriBuilder.Query = query.TrimStart(new char[]
 				{
 					'?'
 				});
@@ -1767,17 +1751,17 @@ namespace Parser.Parsers.YouTubeParser
 		private string GetQueryString(NameValueCollection queryParameters)
 		{
 			StringBuilder stringBuilder = new StringBuilder();
-			bool flag = true;
+			bool isFirst = true;
 			foreach (string name in queryParameters.AllKeys)
 			{
 				foreach (string value in queryParameters.GetValues(name))
 				{
-					if (!flag)
+					if (!isFirst)
 					{
 						stringBuilder.Append("&");
 					}
 					stringBuilder.AppendFormat("{0}={1}", HttpUtility.UrlEncode(name), HttpUtility.UrlEncode(value));
-					flag = false;
+					isFirst = false;
 				}
 			}
 			return stringBuilder.ToString();
@@ -1793,10 +1777,10 @@ namespace Parser.Parsers.YouTubeParser
 			return KnownYouTubeFormats.GetFormatInfoForYouTubeItag(itag);
 		}
 
-		private Dictionary<string, string> GetProperties(string streamInfo, bool enforceMulti2)
+		private Dictionary<string, string> GetProperties(string streamInfo, bool isUrlEncoded)
 		{
 			string[] array;
-			if (enforceMulti2)
+			if (isUrlEncoded)
 			{
 				array = streamInfo.Split(new string[]
 				{
@@ -1811,20 +1795,20 @@ namespace Parser.Parsers.YouTubeParser
 				}, StringSplitOptions.RemoveEmptyEntries);
 			}
 			Dictionary<string, string> dictionary = new Dictionary<string, string>();
-			foreach (string text in array)
+			foreach (string pair in array)
 			{
-				string[] array2 = text.Split(new char[]
+				string[] keyValue = pair.Split(new char[]
 				{
 					'='
 				});
-				if (array2.Length > 1)
+				if (keyValue.Length > 1)
 				{
-					string text2 = array2[1];
-					if (enforceMulti2)
+					string value = keyValue[1];
+					if (isUrlEncoded)
 					{
-						text2 = WebUtility.HtmlDecode(text2);
+						value = WebUtility.HtmlDecode(value);
 					}
-					dictionary.Add(array2[0], text2);
+					dictionary.Add(keyValue[0], value);
 				}
 			}
 			return dictionary;

@@ -33,9 +33,9 @@ namespace Parser.Parsers.YouTubeParser
 
         private static readonly Dictionary<string, PlayerScript> m_Players = new Dictionary<string, PlayerScript>();
 
-        public static string decipherN(string n, string sourceUrl, YouTubeParser parser)
+        public static string decipherN(string n, string htmlContent, YouTubeParser parser)
         {
-            return Run(NFunctionPatterns, n, sourceUrl, parser);
+            return Run(NFunctionPatterns, n, htmlContent, parser);
         }
 
         /// <summary>
