@@ -6,10 +6,10 @@ namespace GUI
 {
     class ResultSort : IComparer
     {
-        private ListSortDirection sortDirection;
-        public ResultSort(ListSortDirection sortDirection)
+        private ListSortDirection lsd;
+        public ResultSort(ListSortDirection lsd)
         {
-            this.sortDirection = sortDirection;
+            this.lsd = lsd;
         }
         public int Compare(object x, object y)
         {
@@ -27,7 +27,7 @@ namespace GUI
             }
 
             
-            if (this.sortDirection == ListSortDirection.Ascending)
+            if (this.lsd == ListSortDirection.Ascending)
             {
                 return comparison;
             }
